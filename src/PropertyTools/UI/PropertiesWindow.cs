@@ -1,0 +1,14 @@
+using System;
+using Autodesk.Inventor;
+using PropertyTools.Utilities;
+
+namespace PropertyTools.UI
+{
+    internal sealed record ModelStateInfo(ModelStateScope Scope, string[] ModelStateNames)
+    {
+        public static ModelStateInfo None { get; } = new ModelStateInfo(
+            ModelStateScope.None,
+            Array.Empty<string>());
+    }
+    internal sealed record PropertyGroupRenderInfo(string Name, bool CollapsedByDefault, int PropertyCount);
+}

@@ -1,0 +1,17 @@
+using System.Buffers.Binary;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Windows.Forms;
+using System.Xml.XPath;
+using AddInSecurity;
+using CWAI;
+using QRCoder;
+using ModelShareGuard;
+using LibraryUI;
+using NotesSync;
+
+namespace ToolsModule
+{
+    internal sealed record VaultServiceContext(object DocumentService, object NumberingService);
+}
