@@ -20,7 +20,7 @@ public interface AssemblyDocument
     }
 
     [DispId(2130706434)]
-    object Parent
+    Application Parent
     {
         [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig)]
         [DispId(2130706434)]

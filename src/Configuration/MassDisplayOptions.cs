@@ -59,3 +59,28 @@ internal static class MassDisplayOptions
         };
     }
 }
+
+/// <summary>
+/// The unit the mass is shown in.
+/// </summary>
+internal enum MassDisplayUnitOption
+{
+    DocumentSettings,
+    Lbmass,
+    Slug,
+    Gram,
+    Kilogram
+}
+
+/// <summary>
+/// The number of decimals the mass is shown with.
+/// </summary>
+internal enum MassDisplayPrecisionOption
+{
+    DocumentSettings,
+    Zero,
+    One,
+    Two,
+    Three,
+    Four
+}

@@ -66,3 +66,13 @@ internal sealed class PropertyPanelPropertyDefinition
         return clone;
     }
 }
+
+/// <summary>
+/// The kind of editor a configured property uses.
+/// </summary>
+internal enum PropertyPanelPropertyType
+{
+    Text,
+    Number,
+    YesNo
+}

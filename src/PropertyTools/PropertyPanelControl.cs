@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
 using System.Windows.Forms;
-using PropertyTools.Storage;
 using PropertyTools.Utilities;
 using System.Xml.Linq;
 

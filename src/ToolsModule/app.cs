@@ -4,12 +4,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows.Forms;
 using System.Xml.XPath;
-using AddInSecurity;
-using CWAI;
-using QRCoder;
-using ModelShareGuard;
-using LibraryUI;
-using NotesSync;
 
 namespace ToolsModule
 {

@@ -53,4 +53,12 @@ namespace PropertyTools.Utilities
         internal string StatusMessage { get; }
         internal UpdateManifestInfo Info { get; }
     }
+
+    internal enum UpdateManifestCheckState
+    {
+        NotChecked,
+        UpToDate,
+        UpdateAvailable,
+        Failed
+    }
 }

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using PropertyTools.Configuration;
-using PropertyTools.Scripting;
 using PropertyTools.Utilities;
 
 namespace PropertyTools.UI

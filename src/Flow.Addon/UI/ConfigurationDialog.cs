@@ -1,9 +1,6 @@
 using System.Drawing;
 using PropertyTools.Configuration;
-using PropertyTools.Forms.Controls;
-using PropertyTools.Licensing;
 using PropertyTools.Modules;
-using PropertyTools.Sources;
 using PropertyTools.Utilities;
 
 namespace PropertyTools.UI;

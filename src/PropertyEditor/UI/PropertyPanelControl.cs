@@ -6,7 +6,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using System.Windows.Forms;
-using PropertyTools.Project;
 using PropertyTools.Utilities;
 
 namespace PropertyTools.UI

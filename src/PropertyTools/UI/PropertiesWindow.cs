@@ -1,5 +1,4 @@
 using System;
-using Autodesk.Inventor;
 using PropertyTools.Utilities;
 
 namespace PropertyTools.UI

@@ -6,8 +6,6 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Inventor;
 using PropertyTools.Configuration;
-using PropertyTools.Models;
-using PropertyTools.Services;
 using PropertyTools.Utilities;
 
 namespace PropertyTools.UI

@@ -787,4 +787,15 @@ namespace PropertyTools.Utilities
             return Directory.GetFiles(directory, "*.lic", SearchOption.TopDirectoryOnly);
         }
     }
+
+    /// <summary>
+    /// The mode the add-in runs in, as the licence entitles it.
+    /// </summary>
+    internal enum AddonWorkingState
+    {
+        Freeware,
+        Donation,
+        Reseller,
+        Licensed
+    }
 }

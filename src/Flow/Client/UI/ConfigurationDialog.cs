@@ -5,8 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using PropertyTools.Configuration;
-using PropertyTools.Content.Lists;
-using PropertyTools.Configuration.Doc;
 
 namespace PropertyTools.UI
 {

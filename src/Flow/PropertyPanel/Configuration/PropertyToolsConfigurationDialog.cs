@@ -14,7 +14,6 @@ namespace PropertyTools.UI
     // editor arrow button painting and loading the stored configuration.
     internal sealed partial class ConfigurationDialog
     {
-        private readonly PropertyPanelManager m_propertyPanelManager;
 
         // ─── Hide rule test ──────────────────────────────────────────────
         // Evaluates the hide rule currently shown in the editor against the

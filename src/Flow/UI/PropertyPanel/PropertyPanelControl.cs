@@ -1,5 +1,4 @@
 using PropertyTools.Configuration;
-using PropertyTools.Tooling;
 using PropertyTools.Utilities;
 using System;
 using System.Collections.Generic;

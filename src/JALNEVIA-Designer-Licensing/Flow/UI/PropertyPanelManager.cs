@@ -8,8 +8,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using PropertyTools;
-using PropertyTools.Schema;
-using PropertyTools.Util;
 
 namespace PropertyTools.UI
 {

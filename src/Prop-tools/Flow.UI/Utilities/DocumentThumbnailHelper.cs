@@ -14,7 +14,7 @@ namespace PropertyTools.Utilities
 
             public static System.Drawing.Image Convert(object ipic)
             {
-                return GetPictureFromIPicture(ipic);
+                return ipic as System.Drawing.Image ?? GetPictureFromIPicture(ipic);
             }
         }
 

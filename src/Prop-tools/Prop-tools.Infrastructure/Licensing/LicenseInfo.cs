@@ -18,7 +18,7 @@ namespace PropertyTools.Utilities
         public int MaxInventorYear { get; }
 
         public bool IsValid => State != default(LicenseState);
-        public bool IsExpired => State == LicenseState.Grace;
+        public bool IsExpired => State == LicenseState.Expired;
 
         public string Name => Customer;
         public int Count => MaxSeats;
@@ -60,5 +60,12 @@ namespace PropertyTools.Utilities
             State = state;
             MaxInventorYear = maxInventorYear;
         }
+    }
+
+    public enum LicenseState
+    {
+        Invalid = 0,
+        Active,
+        Expired
     }
 }

@@ -7,16 +7,6 @@ using PropertyTools.Utilities;
 namespace PropertyTools.UI;
 internal sealed partial class PropertyPanelControl : UserControl
 {
-    private const int PreviewSizeLarge = 200; // mirror Sheet Preview full thumbnail for control icons.
-    private ToolTip m_toolTip = default!;
-    private Bitmap? m_typeConflictSourceImage;
-    private Bitmap? m_mandatorySourceImage;
-    private bool m_allowEditingReadOnlyFiles;
-    private List<ConfiguredPropertyRow> m_configuredPropertyRows = default!;
-    private PropertyPanelValues m_loadedValues = default!;
-    private readonly HashSet<TextBox> m_variesTextBoxes = new();
-    private readonly HashSet<ComboBox> m_variesComboBoxes = new();
-    private static readonly Color s_variesForeColor = Color.FromArgb(PreviewSizeLarge, 160, 80, 0);
 
     private ConfiguredPropertyRow CreateConfiguredPropertyRow(PropertyPanelPropertyValue property, int rowIndex)
     {

@@ -1,0 +1,42 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace PropertyTools.Utilities
+{
+    /// <summary>
+    /// Turns an image into the OLE picture Inventor's button icons take. Where the runtime has no OLE
+    /// pictures (Mono), the image itself is handed on.
+    /// </summary>
+    internal static class PictureDispConverter
+    {
+        internal static object ToIPictureDisp(Image image)
+        {
+            if (image == null)
+            {
+                return null;
+            }
+
+            try
+            {
+                return AxHostConverter.ToPictureDisp(image);
+            }
+            catch (NotImplementedException)
+            {
+                return image;
+            }
+        }
+
+        private sealed class AxHostConverter : AxHost
+        {
+            private AxHostConverter() : base(string.Empty)
+            {
+            }
+
+            internal static object ToPictureDisp(Image image)
+            {
+                return GetIPictureDispFromPicture(image);
+            }
+        }
+    }
+}
