@@ -42,7 +42,7 @@ namespace PropertyTools.UI
                 return;
             }
 
-            if (!TryCommitPropertyEdits(commitVisibleEditor: false))
+            if (!TryCommitPropertyEdits(showSavedMessage: false))
                 return;
 
             MassDisplayUnitOption massUnit = MassDisplayOptions.ParseUnitDisplayName(Convert.ToString(m_massUnitComboBox.SelectedItem));
@@ -543,8 +543,8 @@ namespace PropertyTools.UI
             {
                 m_docCategoryControl.SetAvailableProperties(m_propertyDefinitions);
                 m_docCategoryControl.SetDisplayMode(string.Equals(tabKey, GroupsTabKey, StringComparison.Ordinal)
-                    ? DocCategoryControl.DisplayMode.GroupEditor
-                    : DocCategoryControl.DisplayMode.DocumentCategory);
+                    ? DocCategoryControl.DisplayMode.GroupsOnly
+                    : DocCategoryControl.DisplayMode.CategoriesOnly);
             }
 
             // These Visible assignments are what switch between sibling tab pages or tab roots.
@@ -611,7 +611,7 @@ namespace PropertyTools.UI
                 m_dialogIconSourceImage,
                 16,
                 m_currentColors.LabelText,
-                edgeAware: false);
+                forceOpaque: false);
 
             nint iconHandle = iconBitmap.GetHicon();
             Icon? newDialogIcon = null;

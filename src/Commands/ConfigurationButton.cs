@@ -92,7 +92,7 @@ namespace PropertyTools.Commands
                         m_allModuleInfos,
                         nonLicensedModuleIds: m_nonLicensedModuleIds,
                         disableNonLicensedModuleSettings: m_disableNonLicensedModuleSettings,
-                        initializationReporter: step =>
+                        progressCallback: step =>
                     {
                         loadingScreen.ReportStep(step);
 

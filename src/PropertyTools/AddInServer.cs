@@ -52,6 +52,137 @@ namespace PropertyTools
         internal static Inventor.Application InventorApp { get; private set; }
         internal static string AddInCLSID { get; private set; }
 
+        /// <summary>
+        /// Inventor's start of the add-in: the licence, the buttons, the property panel, the modules, the timers,
+        /// the event hooks and the ribbon.
+        /// </summary>
+        public void Activate(ApplicationAddInSite addInSiteObject, bool firstTime)
+        {
+            try
+            {
+                InventorApp = addInSiteObject.Application;
+                AddInCLSID = typeof(AddInServer).GUID.ToString("B").ToUpperInvariant();
+                CommandButton.InventorApplication = InventorApp;
+                InitializeLoggingConfiguration();
+                PropertyToolsLog.Write(nameof(AddInServer), $"Activate; firstTime={firstTime}");
+
+                string addInDirectory = System.IO.Path.GetDirectoryName(typeof(AddInServer).Assembly.Location) ?? AppContext.BaseDirectory;
+                PropertyToolsConfigurationData configuration = PropertyToolsConfigurationStore.Load();
+                LicenseHelper.SetInventorReleaseYear(ReadInventorReleaseYear());
+                LicenseInfo license = LicenseHelper.LoadLicense(addInDirectory, configuration.ConfigurationFolderPath);
+                AddonWorkingState workingState = LicenseHelper.DetermineWorkingState(license);
+                IReadOnlyList<string> licensedModules = LicenseHelper.GetEffectiveModulesForRuntime(license);
+                new TrialSplashScreen(workingState, license).Show();
+                m_isFeatureAccessEnabled = !string.Equals(PostHogClient.AddonEnabledFlag, "false", StringComparison.OrdinalIgnoreCase);
+
+                m_hoverButton = new HoverButton(AddInCLSID);
+                m_thicknessButton = new ThicknessButton(AddInCLSID);
+                m_propertyPanelManager = new PropertyPanelManager(InventorApp, AddInCLSID, m_hoverButton, m_thicknessButton);
+                m_propertyPanelManager.ApplyConfiguration(configuration);
+                m_propertyPanelManager.ConfigurePropertiesRequested += (s, e) => m_configurationButton?.ExecuteInternal("Properties");
+                m_propertyCopyButton = new PropertyCopyButton(AddInCLSID, m_propertyPanelManager);
+                m_propertyPasteButton = new PropertyPasteButton(AddInCLSID, m_propertyPanelManager);
+
+                m_moduleLoader = new ModuleLoader(InventorApp, AddInCLSID);
+                m_moduleLoader.DiscoverAndLoad(System.IO.Path.Combine(addInDirectory, "Modules"), configuration.DisabledModuleIds, licensedModules, true);
+
+                m_configurationButton = new ConfigurationButton(
+                    AddInCLSID,
+                    m_propertyPanelManager,
+                    m_moduleLoader.SettingsModules,
+                    m_moduleLoader.AllDiscoveredModules,
+                    m_moduleLoader.NonLicensedModuleIds,
+                    disableNonLicensedModuleSettings: true,
+                    onConfigSaved: ReloadModuleButtons);
+                m_aboutButton = new AboutButton(AddInCLSID);
+                if (workingState is AddonWorkingState.Freeware or AddonWorkingState.Donation && !LicenseHelper.HasExpiredCoreOrResellerLicense)
+                    m_donationButton = new DonationButton(AddInCLSID);
+
+                m_deferredModuleButtonRefreshTimer = new System.Windows.Forms.Timer { Interval = 300 };
+                m_deferredModuleButtonRefreshTimer.Tick += DeferredModuleButtonRefreshTimer_Tick;
+                m_documentActivityRefreshTimer = new System.Windows.Forms.Timer { Interval = (int)s_documentActivityQuietPeriod.TotalMilliseconds };
+                m_documentActivityRefreshTimer.Tick += DocumentActivityRefreshTimer_Tick;
+
+                m_applicationEvents = InventorApp.ApplicationEvents;
+                m_newDocumentHandler = ApplicationEvents_OnNewDocument;
+                m_openDocumentHandler = ApplicationEvents_OnOpenDocument;
+                m_activateDocumentHandler = ApplicationEvents_OnActivateDocument;
+                m_readyHandler = ApplicationEvents_OnReady;
+                m_saveDocumentHandler = ApplicationEvents_OnSaveDocument;
+                m_documentChangeHandler = ApplicationEvents_OnDocumentChange;
+                m_applicationOptionChangeHandler = ApplicationEvents_OnApplicationOptionChange;
+                m_applicationEvents.OnNewDocument += m_newDocumentHandler;
+                m_applicationEvents.OnOpenDocument += m_openDocumentHandler;
+                m_applicationEvents.OnActivateDocument += m_activateDocumentHandler;
+                m_applicationEvents.OnReady += m_readyHandler;
+                m_applicationEvents.OnSaveDocument += m_saveDocumentHandler;
+                m_applicationEvents.OnDocumentChange += m_documentChangeHandler;
+                m_applicationEvents.OnApplicationOptionChange += m_applicationOptionChangeHandler;
+                m_uiEvents = InventorApp.UserInterfaceManager.UserInterfaceEvents;
+                m_environmentChangeHandler = UserInterfaceEvents_OnEnvironmentChange;
+                m_resetRibbonHandler = OnResetRibbonInterface;
+                m_uiEvents.OnEnvironmentChange += m_environmentChangeHandler;
+                m_uiEvents.OnResetRibbonInterface += m_resetRibbonHandler;
+
+                RibbonSetup.CreateRibbonUI(InventorApp, m_configurationButton, m_aboutButton, m_donationButton,
+                    m_isFeatureAccessEnabled ? m_propertyPanelManager : null,
+                    m_isFeatureAccessEnabled ? m_hoverButton : null,
+                    m_isFeatureAccessEnabled ? m_thicknessButton : null,
+                    m_isFeatureAccessEnabled ? m_propertyCopyButton : null,
+                    m_isFeatureAccessEnabled ? m_propertyPasteButton : null,
+                    AddInCLSID, m_moduleLoader.ModuleButtons);
+                WireExpressionPickerProbes();
+                m_moduleLoader.UpdateButtonStates(InventorApp.ActiveDocument);
+                UpdateHoverAndThicknessAvailability();
+                if (m_isFeatureAccessEnabled)
+                    m_propertyPanelManager.EnsureDockableWindowCreated();
+            }
+            catch (Exception ex)
+            {
+                PropertyToolsLog.WriteAlways(nameof(AddInServer), "Activation failed.", ex);
+                MessageBox.Show("Property-tools could not start:\n" + ex.Message, "Property-tools Error",
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+
+        // The release year of the running Inventor ("2025.2" gives 2025); 0 when it cannot be read.
+        private static int ReadInventorReleaseYear()
+        {
+            try
+            {
+                string version = InventorApp.SoftwareVersion?.DisplayVersion ?? string.Empty;
+                string digits = new string(version.SkipWhile(c => !char.IsDigit(c)).TakeWhile(char.IsDigit).ToArray());
+                return int.TryParse(digits, out int year) && year >= 1000 ? year : 0;
+            }
+            catch (COMException ex)
+            {
+                PropertyToolsLog.Write(nameof(AddInServer), "Reading the Inventor version failed.", ex);
+                return 0;
+            }
+        }
+
+        // Refreshes the panel once documents have been saved or changed and then left alone for the quiet period.
+        private void DocumentActivityRefreshTimer_Tick(object sender, EventArgs e)
+        {
+            if (!m_documentActivityRefreshPending)
+            {
+                m_documentActivityRefreshTimer?.Stop();
+                return;
+            }
+
+            if (DateTime.UtcNow - m_lastDocumentActivityUtc < s_documentActivityQuietPeriod)
+                return;
+
+            m_documentActivityRefreshTimer?.Stop();
+            m_documentActivityRefreshPending = false;
+            _Document documentHint = m_documentActivityDocumentHint;
+            m_documentActivityDocumentHint = null;
+            m_performanceInvestigationState.RecordDeferredDocumentActivityRefresh(m_pendingSaveActivityCount, m_pendingDocumentChangeActivityCount);
+            m_pendingSaveActivityCount = 0;
+            m_pendingDocumentChangeActivityCount = 0;
+            RequestPanelRefresh(EventTimingEnum.kAfter, false, false, documentHint);
+        }
+
         public void Deactivate()
         {
             try
@@ -385,10 +516,6 @@ namespace PropertyTools
             {
                 m_propertyPanelManager.RefreshToggleButtonAppearance();
                 m_propertyPanelManager.NotifyApplicationReady(beforeOrAfter);
-                m_propertyPanelManager.ConfigurePropertiesRequested += (s, e) =>
-                {
-                    m_configurationButton?.ExecuteInternal("Properties");
-                };
             }
             m_moduleLoader?.UpdateButtonStates(null);
         }

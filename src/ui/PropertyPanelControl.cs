@@ -715,5 +715,167 @@ namespace PropertyTools.UI
             comboBox.ForeColor = m_currentColors.ComboBoxForeground;
             comboBox.Font = new Font("Segoe UI", 8.5f, FontStyle.Regular);
         }
+
+        /// <summary>
+        /// Keyboard, wheel and paint handling of the list editor: Enter applies, Esc escapes, the wheel
+        /// changes the value only when the panel option allows it, and a read-only combo neither opens nor
+        /// shows a text selection.
+        /// </summary>
+        private sealed partial class ApplyShortcutComboBox
+        {
+            private nint m_editBgBrush;
+            private System.Drawing.Color m_editBgBrushColor;
+            private bool m_visualRefreshScheduled;
+
+            public HashSet<int> ExpandedCategoryIds { get; } = new HashSet<int>();
+
+            public Color NormalBackColor { get; set; }
+
+            protected override void OnHandleCreated(EventArgs e)
+            {
+                base.OnHandleCreated(e);
+                RefreshVisualState();
+            }
+
+            protected override void WndProc(ref Message m)
+            {
+                switch (m.Msg)
+                {
+                    case WM_KEYDOWN when !DroppedDown && HandleKey((int)m.WParam):
+                        return;
+                    case WM_MOUSEWHEEL when !AllowScrollWheel && !DroppedDown:
+                        return;
+                    case WM_LBUTTONDOWN or WM_LBUTTONDBLCLK when IsReadOnly:
+                        Focus();
+                        return;
+                    case WM_CTLCOLOREDIT:
+                        base.WndProc(ref m);
+                        Color back = NotInList && DroppedDown && !NormalBackColor.IsEmpty ? NormalBackColor : BackColor;
+                        _ = SetTextColor(m.WParam, ToWin32Color(ForeColor));
+                        _ = SetBkColor(m.WParam, ToWin32Color(back));
+                        m.Result = GetOrCreateEditBrush(back);
+                        return;
+                }
+
+                base.WndProc(ref m);
+                if (m.Msg == WM_PAINT && ShouldSuppressEditChildSelection)
+                {
+                    SuppressEditSelectionHighlight();
+                }
+            }
+
+            private bool HandleKey(int virtualKey)
+            {
+                switch (virtualKey)
+                {
+                    case VK_RETURN:
+                        ApplyShortcutRequested?.Invoke(this, EventArgs.Empty);
+                        return true;
+                    case VK_ESCAPE:
+                        EscapeRequested?.Invoke(this, EventArgs.Empty);
+                        return true;
+                    case VK_TAB:
+                        return false;
+                    default:
+                        return IsReadOnly;
+                }
+            }
+
+            private void ApplyImmediateVisualState()
+            {
+                if (DropDownStyle == ComboBoxStyle.DropDown)
+                {
+                    ReattachEditChildSubclassIfChanged();
+                    if (ShouldSuppressEditChildSelection)
+                    {
+                        SuppressEditSelectionHighlight();
+                    }
+                }
+
+                Invalidate();
+            }
+
+            private void ScheduleDeferredVisualRefresh()
+            {
+                if (m_visualRefreshScheduled || !IsHandleCreated)
+                {
+                    return;
+                }
+
+                m_visualRefreshScheduled = true;
+                BeginInvoke(new Action(() =>
+                {
+                    m_visualRefreshScheduled = false;
+                    if (IsDisposed || m_visualRefreshPassesPending <= 0)
+                    {
+                        return;
+                    }
+
+                    m_visualRefreshPassesPending--;
+                    RefreshVisualStateImmediate();
+                    ScheduleDeferredVisualRefresh();
+                }));
+            }
+
+            private void ReattachEditChildSubclassIfChanged()
+            {
+                nint editHandle = IsHandleCreated ? GetWindow(Handle, GW_CHILD) : IntPtr.Zero;
+                if (m_editSubclass?.Handle == editHandle)
+                {
+                    return;
+                }
+
+                m_editSubclass?.ReleaseHandle();
+                m_editSubclass = editHandle == IntPtr.Zero ? null : new EditChildSubclass(this, editHandle);
+            }
+
+            private void SuppressEditSelectionHighlight()
+            {
+                if (!IsHandleCreated || DropDownStyle != ComboBoxStyle.DropDown)
+                {
+                    return;
+                }
+
+                _ = SendMessage(Handle, CB_SETEDITSEL, IntPtr.Zero, IntPtr.Zero);
+                if (m_editSubclass != null)
+                {
+                    _ = SendMessage(m_editSubclass.Handle, EM_SETSEL, IntPtr.Zero, IntPtr.Zero);
+                    _ = SendMessage(m_editSubclass.Handle, EM_SCROLLCARET, IntPtr.Zero, IntPtr.Zero);
+                }
+            }
+
+            /// <summary>
+            /// Listens to the combo's own edit child, which receives the keys while the user types.
+            /// </summary>
+            private sealed class EditChildSubclass : NativeWindow
+            {
+                private readonly ApplyShortcutComboBox m_owner;
+
+                internal EditChildSubclass(ApplyShortcutComboBox owner, nint editHandle)
+                {
+                    m_owner = owner;
+                    AssignHandle(editHandle);
+                }
+
+                protected override void WndProc(ref Message m)
+                {
+                    if (m.Msg == WM_KEYDOWN && !m_owner.DroppedDown && (int)m.WParam is VK_RETURN or VK_ESCAPE && m_owner.HandleKey((int)m.WParam))
+                    {
+                        return;
+                    }
+
+                    if (m.Msg == WM_MOUSEWHEEL && !m_owner.AllowScrollWheel && !m_owner.DroppedDown)
+                    {
+                        return;
+                    }
+
+                    base.WndProc(ref m);
+                }
+            }
+        }
     }
+
+    internal delegate void ExpressionPickerSourceProbeDelegate(
+        out IReadOnlyList<ExpressionPickerDialog.PropertyEntry> standardEntries,
+        out IReadOnlyList<ExpressionPickerDialog.PropertyEntry> customEntries);
 }

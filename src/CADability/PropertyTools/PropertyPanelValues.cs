@@ -22,4 +22,13 @@ namespace PropertyTools.UI {
         Bitmap? Thumbnail,
         IReadOnlyList<PropertyPanelPropertyValue> DefinedProperties,
         IReadOnlyList<PropertyGroupRenderInfo>? DefinedPropertyGroups = null);
+
+    /// <summary>
+    /// Whether the panel edits the active document or the selected component(s).
+    /// </summary>
+    internal enum PropertyEditScope
+    {
+        ActiveDocument,
+        SelectedComponent
+    }
 }

@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Windows.Forms;
 using PropertyTools.Configuration;
 using PropertyTools.Modules;
 using PropertyTools.Utilities;

@@ -72,3 +72,12 @@ internal sealed class PropertyPanelTransitionTracker
         onFlushReady?.Invoke(reason);
     }
 }
+
+/// <summary>
+/// Whether an Inventor event is raised before or after its action.
+/// </summary>
+internal enum EventTiming
+{
+    Before,
+    After
+}

@@ -46,7 +46,7 @@ internal sealed partial class ThicknessButton : HoverTooltipBase
     private DateTime m_lastRaycastTime = DateTime.MinValue;
     private static readonly TimeSpan s_raycastInterval = TimeSpan.FromMilliseconds(90);
 
-    protected override void OnUpdateTooltipPropertiesExtras(IReadOnlyList<(string PropertyName, string DisplayName)> properties)
+    protected override void OnUpdateTooltipPropertiesExtras(IReadOnlyList<(string Name, string Label)> properties)
     {
         m_lastTooltipFace = null;
         m_lastTooltipThicknessKey = null;
@@ -82,7 +82,7 @@ internal sealed partial class ThicknessButton : HoverTooltipBase
         clientId: clientId,
         description: "Continuously evaluate thickness on hover",
         tooltip: "Thickness analysis",
-        buttonDisplayType: ButtonDisplayEnum.kDisplayTextInLearningMode)
+        displayType: ButtonDisplayEnum.kDisplayTextInLearningMode)
     {
         m_showThumbnail = false;
         m_tooltipOpacityPercent = 85;
@@ -118,6 +118,45 @@ internal sealed partial class ThicknessButton : HoverTooltipBase
         }
 
         StartThickness();
+    }
+
+    /// <summary>
+    /// Starts an interaction in the graphics view: the wall thickness under the cursor is shown, a click freezes it.
+    /// </summary>
+    private void StartThickness()
+    {
+        try
+        {
+            Inventor.Application application = CommandButton.InventorApplication;
+            m_interactionEvents = application.CommandManager.CreateInteractionEvents();
+            m_mouseEvents = m_interactionEvents.MouseEvents;
+            m_interactionGraphics = m_interactionEvents.InteractionGraphics;
+            m_mouseEvents.MouseMoveEnabled = true;
+            m_terminateHandler = OnTerminate;
+            m_mouseClickHandler = OnMouseClick;
+            m_mouseMoveHandler = OnMouseMove;
+            m_interactionEvents.OnTerminate += m_terminateHandler;
+            m_mouseEvents.OnMouseClick += m_mouseClickHandler;
+            m_mouseEvents.OnMouseMove += m_mouseMoveHandler;
+            m_interactionEvents.Start();
+            m_isActive = true;
+            ButtonDefinition.Pressed = true;
+            application.StatusBarText = "Flow Thickness: move over a face to measure. Left-click pins, Esc exits.";
+        }
+        catch (Exception ex)
+        {
+            PropertyToolsLog.Write("ThicknessButton", "StartThickness failed.", ex);
+            StopThickness();
+        }
+    }
+
+    /// <summary>Whether the ray is drawn and how long it is, from ThicknessAnalysis/ShowRay and RayLengthMm.</summary>
+    internal void UpdateRayOptions(bool showRay, int rayLengthMm)
+    {
+        m_showRay = showRay;
+        m_rayLengthCm = rayLengthMm / 10.0;
+        if (!showRay)
+            DrawRayGraphic(null, null, null);
     }
 
     private void StopThickness()

@@ -418,7 +418,7 @@ namespace PropertyTools.UI
             Document document;
             try
             {
-                PropertyTools.UI.PropertyPanelTarget target = ResolveCurrentTargetSafe();
+                PropertyTargetContext target = ResolveCurrentTargetSafe();
                 document = target?.Document;
             }
             catch (Exception ex)

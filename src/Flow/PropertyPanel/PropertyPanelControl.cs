@@ -489,3 +489,12 @@ internal sealed partial class PropertyPanelControl : UserControl
         m_propertyTable.RowCount = 8;
     }
 }
+
+/// <summary>
+/// How a property label lines up with the editor beside it.
+/// </summary>
+internal enum PropertyLabelAlignmentMode
+{
+    TextEditor,
+    ComboEditor
+}

@@ -29,7 +29,7 @@ internal abstract class HoverTooltipBase : CommandButton
     protected int m_tooltipOpacityPercent;
     protected MassDisplayUnitOption m_massUnit = MassDisplayUnitOption.DocumentSettings;
     protected MassDisplayPrecisionOption m_massPrecision = MassDisplayPrecisionOption.DocumentSettings;
-    protected IReadOnlyList<(string Label, string Value)>? m_tooltipProperties;
+    protected IReadOnlyList<(string Name, string Label)>? m_tooltipProperties;
 
     #endregion
 
@@ -142,7 +142,7 @@ internal abstract class HoverTooltipBase : CommandButton
 
     #region Public settings API (shared)
 
-    internal void UpdateTooltipProperties(IReadOnlyList<(string Label, string Value)>? properties)
+    internal void UpdateTooltipProperties(IReadOnlyList<(string Name, string Label)>? properties)
     {
         m_tooltipProperties = properties;
         m_lastTooltipText = null;
@@ -194,7 +194,7 @@ internal abstract class HoverTooltipBase : CommandButton
     {
     }
 
-    protected virtual void OnUpdateTooltipPropertiesExtras(IReadOnlyList<(string Label, string Value)>? properties)
+    protected virtual void OnUpdateTooltipPropertiesExtras(IReadOnlyList<(string Name, string Label)>? properties)
     {
     }
 

@@ -35,8 +35,8 @@ internal sealed partial class PropertyCopyButton
         if (raw == null || m_buttonDefinition == null)
             return;
 
-        using var standard = ThemeImageHelper.CreateThemedBitmap(raw, 16, iconColor, preserveColor: false);
-        using var large = ThemeImageHelper.CreateThemedBitmap(raw, 32, iconColor, preserveColor: false);
+        using var standard = ThemeImageHelper.CreateThemedBitmap(raw, 16, iconColor, forceOpaque: false);
+        using var large = ThemeImageHelper.CreateThemedBitmap(raw, 32, iconColor, forceOpaque: false);
         m_buttonDefinition.StandardIcon = PictureDispConverter.ToIPictureDisp(standard);
         m_buttonDefinition.LargeIcon = PictureDispConverter.ToIPictureDisp(large);
     }
@@ -59,6 +59,19 @@ internal sealed partial class PropertyCopyButton
         {
             PropertyToolsLog.Write(nameof(PropertyCopyButton), "Property Copy command failed.", ex);
         }
+    }
+
+    private void CreateButtonDefinition()
+    {
+        m_buttonDefinition = m_inventorApp.CommandManager.ControlDefinitions.AddButtonDefinition(
+            "Property Copy",
+            "PropertyTools:PropertyTools:PropertyCopyCmd",
+            CommandTypesEnum.kQueryOnlyCmdType,
+            m_clientId,
+            "Copies the settable properties of the selected model",
+            "Copy properties");
+        m_executeHandler = OnExecute;
+        m_buttonDefinition.OnExecute += m_executeHandler;
     }
 
     public void Dispose()

@@ -37,8 +37,8 @@ internal sealed partial class PropertyPasteButton
         if (raw == null || m_buttonDefinition == null)
             return;
 
-        using var standard = ThemeImageHelper.CreateThemedBitmap(raw, 16, iconColor, preserveColor: false);
-        using var large = ThemeImageHelper.CreateThemedBitmap(raw, 32, iconColor, preserveColor: false);
+        using var standard = ThemeImageHelper.CreateThemedBitmap(raw, 16, iconColor, forceOpaque: false);
+        using var large = ThemeImageHelper.CreateThemedBitmap(raw, 32, iconColor, forceOpaque: false);
         m_buttonDefinition.StandardIcon = PictureDispConverter.ToIPictureDisp(standard);
         m_buttonDefinition.LargeIcon = PictureDispConverter.ToIPictureDisp(large);
     }
@@ -70,6 +70,19 @@ internal sealed partial class PropertyPasteButton
         {
             PropertyToolsLog.Write(nameof(PropertyPasteButton), "Property Paste command failed.", ex);
         }
+    }
+
+    private void CreateButtonDefinition()
+    {
+        m_buttonDefinition = m_inventorApp.CommandManager.ControlDefinitions.AddButtonDefinition(
+            "Property Paste",
+            "PropertyTools:PropertyTools:PropertyPasteCmd",
+            CommandTypesEnum.kQueryOnlyCmdType,
+            m_clientId,
+            "Pastes the copied properties onto the selected components",
+            "Paste properties");
+        m_executeHandler = OnExecute;
+        m_buttonDefinition.OnExecute += m_executeHandler;
     }
 
     public void Dispose()

@@ -319,6 +319,69 @@ namespace PropertyTools.UI
             m_targetFileSuffixRegularFont = null;
             base.OnHandleDestroyed(e);
         }
+
+        /// <summary>
+        /// A keyboard hook on the panel's thread: Enter pressed while the focus is in the panel applies the
+        /// pending changes before the host's own window handles the key. Where the system offers no hooks,
+        /// the editors' own Enter handling remains.
+        /// </summary>
+        private sealed class EnterKeyboardHook : IDisposable
+        {
+            private const int WH_KEYBOARD = 2;
+            private const int VK_RETURN = 0x0D;
+
+            private readonly PropertyPanelControl m_owner;
+            private readonly HookProc m_hookProc;
+            private IntPtr m_hook;
+
+            private delegate IntPtr HookProc(int code, IntPtr wParam, IntPtr lParam);
+
+            internal EnterKeyboardHook(PropertyPanelControl owner)
+            {
+                m_owner = owner;
+                m_hookProc = OnKeyboard;
+                try
+                {
+                    m_hook = SetWindowsHookEx(WH_KEYBOARD, m_hookProc, IntPtr.Zero, GetCurrentThreadId());
+                }
+                catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
+                {
+                    PropertyToolsLog.Write(nameof(PropertyPanelControl), "Keyboard hook is not available; editors handle Enter themselves.", ex);
+                }
+            }
+
+            public void Dispose()
+            {
+                if (m_hook != IntPtr.Zero)
+                {
+                    _ = UnhookWindowsHookEx(m_hook);
+                    m_hook = IntPtr.Zero;
+                }
+            }
+
+            private IntPtr OnKeyboard(int code, IntPtr wParam, IntPtr lParam)
+            {
+                bool keyDown = ((long)lParam & 0x80000000L) == 0;
+                if (code >= 0 && keyDown && (int)wParam == VK_RETURN && m_owner.ContainsFocus && m_owner.TryApplyFromShortcut())
+                {
+                    return new IntPtr(1);
+                }
+
+                return CallNextHookEx(m_hook, code, wParam, lParam);
+            }
+
+            [System.Runtime.InteropServices.DllImport("user32.dll")]
+            private static extern IntPtr SetWindowsHookEx(int idHook, HookProc lpfn, IntPtr hMod, uint dwThreadId);
+
+            [System.Runtime.InteropServices.DllImport("user32.dll")]
+            private static extern bool UnhookWindowsHookEx(IntPtr hhk);
+
+            [System.Runtime.InteropServices.DllImport("user32.dll")]
+            private static extern IntPtr CallNextHookEx(IntPtr hhk, int nCode, IntPtr wParam, IntPtr lParam);
+
+            [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+            private static extern uint GetCurrentThreadId();
+        }
     }
 }
 #pragma warning restore CA1416

@@ -119,6 +119,35 @@ namespace PropertyTools.Commands
                 StartHover();
         }
 
+        /// <summary>
+        /// Starts an interaction in the graphics view: mouse moves show the tooltip, a click pins it, Esc ends it.
+        /// </summary>
+        private void StartHover()
+        {
+            try
+            {
+                Inventor.Application application = CommandButton.InventorApplication;
+                m_interactionEvents = application.CommandManager.CreateInteractionEvents();
+                m_mouseEvents = m_interactionEvents.MouseEvents;
+                m_mouseEvents.MouseMoveEnabled = true;
+                m_terminateHandler = OnTerminate;
+                m_mouseClickHandler = OnMouseClick;
+                m_mouseMoveHandler = OnMouseMove;
+                m_interactionEvents.OnTerminate += m_terminateHandler;
+                m_mouseEvents.OnMouseClick += m_mouseClickHandler;
+                m_mouseEvents.OnMouseMove += m_mouseMoveHandler;
+                m_interactionEvents.Start();
+                m_isActive = true;
+                ButtonDefinition.Pressed = true;
+                application.StatusBarText = "Flow Hover: move over a component to see its properties. Left-click pins, Esc exits.";
+            }
+            catch (Exception ex)
+            {
+                PropertyToolsLog.Write("HoverButton", "StartHover failed.", ex);
+                StopHover();
+            }
+        }
+
         private void StopHover()
         {
             DisposeContextMenu();

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using Inventor;
+using PropertyTools.Commands;
 using PropertyTools.Configuration;
 using PropertyTools.UI;
 using PropertyTools.Utilities;
@@ -19,6 +20,293 @@ namespace PropertyTools.UI
     /// </summary>
     internal sealed partial class PropertyPanelManager : IDisposable
     {
+        private const string DockWndInternalName = "PropertyTools:PropertyTools:PropertyPanel";
+        private const string DefaultDockWndTitle = "Property Flow";
+        private const string ToggleButtonInternalName = "PropertyTools:PropertyTools:PropertyPanelCmd";
+        private const string PanelOptionsRegistryPath = @"Software\Autodesk\InventorConfig\PropertyExtensions\PropertyPanel";
+        private const string VariesSentinel = "*varies*";
+        private const string CustomPropertySetName = "Inventor User Defined Properties";
+        private const string SummaryPropertySetName = "Inventor Summary Information";
+        private const string DescriptionPropertySetName = "Design Tracking Properties";
+        private const string DescriptionPropertyName = "Description";
+        private const string AuthorPropertyName = "Author";
+        private const int RefreshTimerIntervalMs = 500;
+
+        private readonly Inventor.Application m_inventorApp;
+        private readonly string m_clientId;
+        private readonly HoverButton m_hoverButton;
+        private readonly ThicknessButton m_thicknessButton;
+        private readonly ButtonDefinition m_toggleButtonDef;
+        private readonly System.Windows.Forms.Timer m_refreshTimer;
+        private readonly PropertyPanelTransitionTracker m_transitionTracker = new PropertyPanelTransitionTracker();
+        private DockableWindow m_dockableWindow;
+        private PropertyPanelControl m_panelControl;
+        private System.Drawing.Bitmap m_toggleButtonSourceImage;
+        private string m_panelTitle = DefaultDockWndTitle;
+        private bool m_preferredVisible;
+        private bool m_preferredUserClosed;
+        private bool m_hasPersistedLayoutState;
+        private bool m_temporarilyHiddenForNoDocuments;
+        private bool m_visibilityHiddenLogged;
+        private bool m_allowEditingReadOnlyFiles = true;
+        private IReadOnlyList<PropertyPanelPropertyDefinition> m_propertyDefinitions = Array.Empty<PropertyPanelPropertyDefinition>();
+        private IReadOnlyList<PropertyPanelListDefinition> m_listDefinitions = Array.Empty<PropertyPanelListDefinition>();
+        private IReadOnlyList<DocumentCategoryDefinition> m_categoryDefinitions = Array.Empty<DocumentCategoryDefinition>();
+        private IReadOnlyList<PropertyPanelGroupDefinition> m_propertyPanelGroups = Array.Empty<PropertyPanelGroupDefinition>();
+        private MassDisplayUnitOption m_massUnit = MassDisplayUnitOption.DocumentSettings;
+        private MassDisplayPrecisionOption m_massPrecision = MassDisplayPrecisionOption.DocumentSettings;
+        private string m_hoverTooltipGroupName = "Default properties";
+        private int? m_hoverTooltipGroupId;
+        private bool m_hoverShowThumbnail = true;
+        private int m_hoverTooltipOpacityPercent = 85;
+        private string m_thicknessTooltipGroupName = "Default properties";
+        private int? m_thicknessTooltipGroupId;
+        private bool m_thicknessShowThumbnail;
+        private int m_thicknessTooltipOpacityPercent = 85;
+        private PanelColors? m_lastAppliedPanelColors;
+        private PropertyEditScope m_currentScope = PropertyEditScope.ActiveDocument;
+        private PropertyTargetContext? m_lastSelectedTarget;
+        private PropertyTargetContext? m_loadedTarget;
+        private Document? m_lastSelectedDocument;
+        private Document? m_lastActiveDocument;
+        private MultiSelectInfo? m_lastMultiSelectInfo;
+        private string m_lastTargetKey;
+        private System.Drawing.Bitmap m_cachedThumbnail;
+        private string m_cachedThumbnailKey;
+        private string m_cachedMassDisplay = string.Empty;
+        private string m_cachedMassTargetKey = string.Empty;
+        private bool m_activeDocumentChangedSinceLastUpdate;
+        private bool m_pendingRefresh;
+        private bool m_pendingApplyTheme;
+        private bool m_pendingResetSelection;
+        private Func<ExpressionPickerDialog.AutoSizeInfo?> m_autoSizeProbe;
+        private Action m_runAutoSizeCallback;
+        private Action m_deactivateAutoSizeCallback;
+        private Func<bool> m_isAutoSizeActive;
+        private Func<IWin32Window> m_inventorMainWindowProbe;
+        private IReadOnlyList<PropertyPanelPropertyValue> m_copiedProperties = Array.Empty<PropertyPanelPropertyValue>();
+        private string m_copiedSourceName = string.Empty;
+
+        internal PropertyPanelManager(Inventor.Application inventorApp, string clientId, HoverButton hoverButton, ThicknessButton thicknessButton)
+        {
+            ArgumentNullException.ThrowIfNull(inventorApp);
+            m_inventorApp = inventorApp;
+            m_clientId = clientId;
+            m_hoverButton = hoverButton;
+            m_thicknessButton = thicknessButton;
+            m_toggleButtonDef = inventorApp.CommandManager.ControlDefinitions.AddButtonDefinition(
+                "Property Panel",
+                ToggleButtonInternalName,
+                CommandTypesEnum.kQueryOnlyCmdType,
+                clientId,
+                "Shows or hides the property panel",
+                "Property panel");
+            m_toggleButtonDef.OnExecute += OnToggleExecute;
+            m_refreshTimer = new System.Windows.Forms.Timer { Interval = RefreshTimerIntervalMs };
+            m_refreshTimer.Tick += OnRefreshTimerTick;
+            RefreshToggleButtonAppearance();
+        }
+
+        /// <summary>Raised by the panel's "Configure properties" menu item.</summary>
+        internal event EventHandler ConfigurePropertiesRequested;
+
+        internal Inventor.Application InventorApp => m_inventorApp;
+
+        internal ButtonDefinition ToggleButtonDefinition => m_toggleButtonDef;
+
+        /// <summary>True while a document opens: refreshes wait until it has finished.</summary>
+        internal bool IsRefreshSuspended => m_transitionTracker.DocumentOpenSuspendCount > 0;
+
+        private static string ExternalILogicRulePath => Path.Combine(Path.GetTempPath(), "Prop-tools", "iLogic", "ExternalRule.iLogicVb");
+
+        internal void RequestRefresh(bool applyTheme, bool resetSelection)
+        {
+            if (IsRefreshSuspended)
+            {
+                QueueDeferredRefresh(applyTheme, resetSelection);
+                return;
+            }
+
+            RequestRefreshCore(applyTheme, resetSelection);
+        }
+
+        internal void NotifyDocumentOpen(EventTimingEnum beforeOrAfter)
+        {
+            m_transitionTracker.NotifyDocumentOpen(ToEventTiming(beforeOrAfter), OnTransitionFlushReady);
+        }
+
+        internal void NotifyApplicationReady(EventTimingEnum beforeOrAfter)
+        {
+            m_transitionTracker.NotifyApplicationReady(ToEventTiming(beforeOrAfter), OnTransitionFlushReady);
+        }
+
+        /// <summary>A changed document leaves its mass out of date until the user updates it.</summary>
+        internal void NotifyDocumentChanged(_Document document)
+        {
+            if (document is Document changed && (IsSameDocument(changed, m_loadedTarget?.Document) || IsSameDocument(changed, TryGetActiveDocumentSafe())))
+            {
+                m_activeDocumentChangedSinceLastUpdate = true;
+            }
+        }
+
+        internal void SetInventorMainWindowProbe(Func<IWin32Window> probe)
+        {
+            m_inventorMainWindowProbe = probe;
+            if (m_panelControl != null)
+            {
+                m_panelControl.InventorMainWindowProbe = probe;
+            }
+        }
+
+        internal void SetAutoSizeProbes(
+            Func<ExpressionPickerDialog.AutoSizeInfo?> autoSizeProbe,
+            Action runAutoSize,
+            Action deactivateAutoSize,
+            Func<bool> isAutoSizeActive)
+        {
+            m_autoSizeProbe = autoSizeProbe;
+            m_runAutoSizeCallback = runAutoSize;
+            m_deactivateAutoSizeCallback = deactivateAutoSize;
+            m_isAutoSizeActive = isAutoSizeActive;
+            if (m_panelControl != null)
+            {
+                m_panelControl.AutoSizeProbe = autoSizeProbe;
+                m_panelControl.RunAutoSizeCallback = runAutoSize;
+                m_panelControl.DeactivateAutoSizeCallback = deactivateAutoSize;
+            }
+        }
+
+        public void Dispose()
+        {
+            m_refreshTimer.Stop();
+            m_refreshTimer.Tick -= OnRefreshTimerTick;
+            m_refreshTimer.Dispose();
+            try
+            {
+                m_toggleButtonDef.OnExecute -= OnToggleExecute;
+            }
+            catch (COMException ex)
+            {
+                PropertyToolsLog.Write("PropertyPanelManager", "Detaching the toggle button failed.", ex);
+            }
+
+            m_panelControl?.Dispose();
+            m_panelControl = null;
+            m_dockableWindow = null;
+            m_cachedThumbnail?.Dispose();
+            m_cachedThumbnail = null;
+            m_toggleButtonSourceImage?.Dispose();
+            m_toggleButtonSourceImage = null;
+        }
+
+        private void RequestRefreshCore(bool applyTheme, bool resetSelection)
+        {
+            if (resetSelection)
+            {
+                m_lastSelectedDocument = null;
+                m_lastSelectedTarget = null;
+                m_lastMultiSelectInfo = null;
+            }
+
+            m_temporarilyHiddenForNoDocuments = TryGetActiveDocumentSafe() == null && m_dockableWindow?.Visible == false;
+            if (applyTheme)
+            {
+                ApplyCurrentTheme();
+            }
+
+            ApplyPendingChangesBeforeContextSwitch();
+            RefreshPanel();
+        }
+
+        private void OnTransitionFlushReady(string reason)
+        {
+            LogState(reason);
+            FlushDeferredRefresh();
+        }
+
+        private static EventTiming ToEventTiming(EventTimingEnum beforeOrAfter)
+        {
+            return beforeOrAfter == EventTimingEnum.kBefore ? EventTiming.Before : EventTiming.After;
+        }
+
+        /// <summary>
+        /// The target the panel edits: the selected component(s) in that scope, else the document being edited.
+        /// </summary>
+        private PropertyTargetContext ResolveCurrentTarget()
+        {
+            if (m_currentScope == PropertyEditScope.SelectedComponent)
+            {
+                return ResolveSelectedComponentTarget();
+            }
+
+            m_lastMultiSelectInfo = null;
+            Document document = TryGetActiveEditDocument() ?? TryGetActiveDocumentSafe();
+            if (document == null)
+            {
+                return new PropertyTargetContext(null, "(No document open)", false, "(No document open)", ModelStateInfo.None);
+            }
+
+            if (!IsSameDocument(m_lastActiveDocument, document))
+            {
+                m_activeDocumentChangedSinceLastUpdate = false;
+            }
+
+            m_lastActiveDocument = document;
+            return CreateTargetContext(document);
+        }
+
+        private PropertyTargetContext ResolveCurrentTargetSafe()
+        {
+            try
+            {
+                return ResolveCurrentTarget();
+            }
+            catch (Exception ex)
+            {
+                PropertyToolsLog.Write("PropertyPanelManager", "Target resolution failed.", ex);
+                return new PropertyTargetContext(null, "(Not available)", false, string.Empty, ModelStateInfo.None);
+            }
+        }
+
+        private bool ShouldPollForTargetChanges()
+        {
+            return m_dockableWindow?.Visible == true && m_panelControl is { IsDisposed: false };
+        }
+
+        /// <summary>The document edited in place (a part opened inside an assembly), where the host offers one.</summary>
+        private Document? TryGetActiveEditDocument()
+        {
+            return TryReadProperty(m_inventorApp, "ActiveEditDocument") as Document;
+        }
+
+        private Document? TryResolveThemeTargetDocument()
+        {
+            return m_loadedTarget?.Document ?? TryGetActiveDocumentSafe();
+        }
+
+        private static bool IsSameDocument(Document? left, Document? right)
+        {
+            if (left == null || right == null)
+            {
+                return false;
+            }
+
+            if (ReferenceEquals(left, right))
+            {
+                return true;
+            }
+
+            try
+            {
+                return !string.IsNullOrWhiteSpace(left.FullFileName)
+                    ? string.Equals(left.FullFileName, right.FullFileName, StringComparison.OrdinalIgnoreCase)
+                    : string.Equals(left.InternalName, right.InternalName, StringComparison.OrdinalIgnoreCase);
+            }
+            catch (COMException)
+            {
+                return false;
+            }
+        }
         private static MultiSelectInfo? TryResolveMultiSelectInfo(Inventor.SelectSet selectSet)
         {
             var docs = new System.Collections.Generic.List<Inventor.Document>();
@@ -224,7 +512,7 @@ namespace PropertyTools.UI
             return new PropertyTargetContext(
                 document,
                 GetDocumentDisplayName(document),
-                supportsCustomPropertyWrites: true,
+                CanEdit: true,
                 BuildTargetKey(document, modelState),
                 modelState,
                 false,
@@ -406,6 +694,164 @@ namespace PropertyTools.UI
                 && left.ButtonHoverBackground == right.ButtonHoverBackground
                 && left.ButtonPressedBackground == right.ButtonPressedBackground
                 && left.Accent == right.Accent;
+        }
+
+        internal bool HasCopyPasteCache => m_copiedProperties.Count > 0;
+
+        /// <summary>Properties can be copied from a part, an assembly or a virtual component.</summary>
+        internal bool CanCopyPropertiesFromCurrentTarget()
+        {
+            PropertyTargetContext target = ResolveCurrentTargetSafe();
+            return target.Document != null && (target.IsVirtual || IsPartOrAssembly(target.Document));
+        }
+
+        /// <summary>
+        /// Copies the settable properties of the current target: not read-only, present on the target and
+        /// not varying across a multi-selection.
+        /// </summary>
+        internal void ExecutePropertyCopy()
+        {
+            PropertyTargetContext target = ResolveCurrentTargetSafe();
+            if (!CanCopyPropertiesFromCurrentTarget())
+            {
+                return;
+            }
+
+            m_copiedProperties = ReadConfiguredPropertyValues(target.Document, target.VirtualDefinition)
+                .Where(p => !p.IsReadOnly && p.Exists && !string.Equals(p.TextValue, VariesSentinel, StringComparison.Ordinal))
+                .ToList();
+            m_copiedSourceName = target.DisplayName;
+            m_inventorApp.StatusBarText = $"{m_copiedProperties.Count} properties copied from {m_copiedSourceName}.";
+            PropertyToolsLog.Write("PropertyPanelManager", $"Copied {m_copiedProperties.Count} properties from '{m_copiedSourceName}'.");
+        }
+
+        /// <summary>
+        /// Pastes the copied properties the user keeps onto the selected components (or the active document)
+        /// and shows what was written, skipped and refused.
+        /// </summary>
+        internal void ExecutePropertyPaste()
+        {
+            if (!HasCopyPasteCache)
+            {
+                return;
+            }
+
+            List<(Document Document, object VirtualDefinition)> targets = ResolvePasteTargets();
+            if (targets.Count == 0)
+            {
+                return;
+            }
+
+            IWin32Window owner = m_inventorMainWindowProbe?.Invoke();
+            List<PropertyPanelPropertyValue> selected;
+            using (var dialog = new PropertiesPasteDialog(m_copiedProperties, m_copiedSourceName, targets.Count))
+            {
+                if (dialog.ShowDialog(owner) != DialogResult.OK)
+                {
+                    return;
+                }
+
+                selected = dialog.SelectedIndices.Select(index => m_copiedProperties[index]).ToList();
+            }
+
+            PasteReport report = PasteProperties(targets, selected);
+            using (var reportDialog = new PasteReportDialog(report))
+            {
+                reportDialog.ShowDialog(owner);
+            }
+
+            RefreshPanel();
+        }
+
+        private List<(Document Document, object VirtualDefinition)> ResolvePasteTargets()
+        {
+            var targets = new List<(Document Document, object VirtualDefinition)>();
+            SelectSet selectSet = TryGetActiveDocumentSafe()?.SelectSet;
+            if (selectSet != null && selectSet.Count > 1 && TryResolveMultiSelectInfo(selectSet) is MultiSelectInfo multi)
+            {
+                for (int i = 0; i < multi.Documents.Count; i++)
+                {
+                    targets.Add((multi.Documents[i], multi.VirtualDefinitions?[i]));
+                }
+
+                return targets;
+            }
+
+            PropertyTargetContext target = selectSet != null && selectSet.Count == 1
+                ? TryResolveTargetContextFromSelection(selectSet[1]) ?? ResolveCurrentTargetSafe()
+                : ResolveCurrentTargetSafe();
+            if (target.Document != null)
+            {
+                targets.Add((target.Document, target.VirtualDefinition));
+            }
+
+            return targets;
+        }
+
+        private PasteReport PasteProperties(IReadOnlyList<(Document Document, object VirtualDefinition)> targets, IReadOnlyList<PropertyPanelPropertyValue> properties)
+        {
+            var report = new PasteReport();
+            foreach ((Document document, object virtualDefinition) in targets)
+            {
+                string fileName = virtualDefinition is VirtualComponentDefinition virtualComponent
+                    ? virtualComponent.DisplayName + " (virtual)"
+                    : GetDocumentDisplayName(document);
+                bool fileReadOnly = virtualDefinition == null && IsFileReadOnly(document) && !m_allowEditingReadOnlyFiles;
+                var onTargetById = ReadConfiguredPropertyValues(document, virtualDefinition).ToDictionary(p => p.Id);
+                foreach (PropertyPanelPropertyValue property in properties)
+                {
+                    if (!onTargetById.TryGetValue(property.Id, out PropertyPanelPropertyValue onTarget))
+                    {
+                        report.AddSkippedCategory(property, fileName);
+                        continue;
+                    }
+
+                    if (fileReadOnly || onTarget.IsReadOnly)
+                    {
+                        report.AddSkippedReadOnly(property, fileName);
+                        continue;
+                    }
+
+                    try
+                    {
+                        PropertyPanelPropertyValue loaded = string.IsNullOrEmpty(property.ExpressionText)
+                            ? onTarget with { ExpressionText = string.Empty }
+                            : onTarget;
+                        ApplyConfiguredProperty(document, loaded, property, new[] { property.Id }, virtualDefinition);
+                        report.AddWritten(property, fileName);
+                    }
+                    catch (Exception ex)
+                    {
+                        report.AddError(property, fileName, ex.Message);
+                        PropertyToolsLog.Write("PropertyPanelManager", $"Pasting '{property.Name}' onto '{fileName}' failed.", ex);
+                    }
+                }
+            }
+
+            return report;
+        }
+
+        private void OnPropertiesCopyRequested(object sender, EventArgs e)
+        {
+            RunCopyPasteCommand(ExecutePropertyCopy, "Copying properties failed");
+        }
+
+        private void OnPropertiesPasteRequested(object sender, EventArgs e)
+        {
+            RunCopyPasteCommand(ExecutePropertyPaste, "Pasting properties failed");
+        }
+
+        private static void RunCopyPasteCommand(Action command, string failureMessage)
+        {
+            try
+            {
+                command();
+            }
+            catch (Exception ex)
+            {
+                PropertyToolsLog.Write("PropertyPanelManager", failureMessage + ".", ex);
+                MessageBox.Show(failureMessage + ":\n" + ex.Message, "Flow", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
 
         /// <summary>

@@ -10,4 +10,15 @@ namespace PropertyTools.UI
             Array.Empty<string>());
     }
     internal sealed record PropertyGroupRenderInfo(string Name, bool CollapsedByDefault, int PropertyCount);
+
+    /// <summary>
+    /// The model states a property edit reaches.
+    /// </summary>
+    internal enum ModelStateScope
+    {
+        None,
+        Factory,
+        Member,
+        Multiple
+    }
 }

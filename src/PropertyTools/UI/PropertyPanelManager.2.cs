@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Inventor;
 using PropertyTools.Configuration;
@@ -777,6 +778,448 @@ namespace PropertyTools.UI
             }
 
             return expressionText;
+        }
+
+        /// <summary>
+        /// Reads the Flow special properties: the mass (read-only), the BOM structure and the material.
+        /// Returns false for every other property.
+        /// </summary>
+        private bool TryReadSpecialPropertyValue(
+            Document document,
+            PropertyPanelPropertyDefinition definition,
+            out string value,
+            out bool boolValue,
+            out bool exists,
+            out bool isReadOnly,
+            bool useStaleMassCache)
+        {
+            value = string.Empty;
+            boolValue = false;
+            exists = false;
+            isReadOnly = definition.IsReadOnly;
+            if (!SpecialPropertyCatalog.TryGet(definition.Name, out var special))
+            {
+                return false;
+            }
+
+            isReadOnly = special.IsReadOnly;
+            if (document == null)
+            {
+                return true;
+            }
+
+            try
+            {
+                switch (special.Id)
+                {
+                    case SpecialPropertyCatalog.MassPropertyId:
+                        exists = MassDisplayFormatter.IsSupportedMassDocument(document);
+                        value = !exists ? string.Empty : useStaleMassCache ? m_cachedMassDisplay : ReadMassDisplay(document);
+                        break;
+                    case SpecialPropertyCatalog.BomStructurePropertyId:
+                        BOMStructureEnum? structure = document switch
+                        {
+                            PartDocument part => part.ComponentDefinition.BOMStructure,
+                            AssemblyDocument assembly => assembly.ComponentDefinition.BOMStructure,
+                            _ => null
+                        };
+                        exists = structure.HasValue;
+                        value = structure.HasValue ? BomStructureToDisplayText(structure.Value) : string.Empty;
+                        break;
+                    case SpecialPropertyCatalog.MaterialSelectorPropertyId:
+                        string materialName = (TryReadProperty(document, "ActiveMaterial") as Asset)?.DisplayName;
+                        exists = document is PartDocument;
+                        value = string.IsNullOrWhiteSpace(materialName) ? string.Empty : FindMaterialLibraryName(materialName) + "|" + materialName;
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                PropertyToolsLog.Write(nameof(PropertyPanelManager), $"Read special property '{definition.Name}' failed.", ex);
+            }
+
+            return true;
+        }
+
+        private string ReadMassDisplay(Document document)
+        {
+            if (!MassDisplayFormatter.IsSupportedMassDocument(document))
+            {
+                return string.Empty;
+            }
+
+            try
+            {
+                object componentDefinition = document is PartDocument part
+                    ? part.ComponentDefinition
+                    : ((AssemblyDocument)document).ComponentDefinition;
+                object massKilograms = TryReadProperty(TryReadProperty(componentDefinition, "MassProperties"), "Mass");
+                return massKilograms == null
+                    ? string.Empty
+                    : MassDisplayFormatter.Format(Convert.ToDouble(massKilograms, CultureInfo.InvariantCulture), m_massUnit, m_massPrecision, document.UnitsOfMeasure);
+            }
+            catch (Exception ex)
+            {
+                PropertyToolsLog.Write(nameof(PropertyPanelManager), "Reading the mass failed.", ex);
+                return string.Empty;
+            }
+        }
+
+        private static string BomStructureToDisplayText(BOMStructureEnum structure)
+        {
+            return structure switch
+            {
+                BOMStructureEnum.kNormalBOMStructure => "Normal",
+                BOMStructureEnum.kInseparableBOMStructure => "Inseparable",
+                BOMStructureEnum.kPurchasedBOMStructure => "Purchased",
+                BOMStructureEnum.kPhantomBOMStructure => "Phantom",
+                BOMStructureEnum.kReferenceBOMStructure => "Reference",
+                _ => string.Empty
+            };
+        }
+
+        private static bool TryDisplayTextToBomStructure(string text, out BOMStructureEnum structure)
+        {
+            foreach (BOMStructureEnum candidate in new[]
+                     {
+                         BOMStructureEnum.kNormalBOMStructure, BOMStructureEnum.kInseparableBOMStructure, BOMStructureEnum.kPurchasedBOMStructure,
+                         BOMStructureEnum.kPhantomBOMStructure, BOMStructureEnum.kReferenceBOMStructure
+                     })
+            {
+                if (string.Equals(BomStructureToDisplayText(candidate), text?.Trim(), StringComparison.OrdinalIgnoreCase))
+                {
+                    structure = candidate;
+                    return true;
+                }
+            }
+
+            structure = BOMStructureEnum.kDefaultBOMStructure;
+            return false;
+        }
+
+        /// <summary>The material libraries the selector offers: its value is "library|material".</summary>
+        private IReadOnlyList<string> ReadMaterialLibraryNames(Document document)
+        {
+            var names = new List<string>();
+            if (document is not PartDocument)
+            {
+                return names;
+            }
+
+            try
+            {
+                AssetLibraries libraries = m_inventorApp.AssetLibraries;
+                for (int i = 1; i <= libraries.Count; i++)
+                {
+                    string name = libraries[i]?.DisplayName;
+                    if (!string.IsNullOrWhiteSpace(name))
+                    {
+                        names.Add(name);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                PropertyToolsLog.Write(nameof(PropertyPanelManager), "Reading the material libraries failed.", ex);
+            }
+
+            return names;
+        }
+
+        private string FindMaterialLibraryName(string materialName)
+        {
+            AssetLibraries libraries = m_inventorApp.AssetLibraries;
+            for (int i = 1; i <= libraries.Count; i++)
+            {
+                AssetsEnumerator materials = libraries[i].MaterialAssets;
+                for (int j = 1; j <= materials.Count; j++)
+                {
+                    if (string.Equals(materials[j]?.DisplayName, materialName, StringComparison.OrdinalIgnoreCase))
+                    {
+                        return libraries[i].DisplayName;
+                    }
+                }
+            }
+
+            return string.Empty;
+        }
+
+        private static void WriteMaterialSelector(Document document, string textValue)
+        {
+            if (document is not PartDocument)
+            {
+                return;
+            }
+
+            string[] parts = (textValue ?? string.Empty).Split('|');
+            string libraryName = parts.Length > 1 ? parts[0] : string.Empty;
+            string materialName = parts[parts.Length - 1].Trim();
+            AssetLibraries libraries = AddInServer.InventorApp.AssetLibraries;
+            for (int i = 1; i <= libraries.Count; i++)
+            {
+                AssetLibrary library = libraries[i];
+                if (libraryName.Length > 0 && !string.Equals(library.DisplayName, libraryName, StringComparison.OrdinalIgnoreCase))
+                {
+                    continue;
+                }
+
+                AssetsEnumerator materials = library.MaterialAssets;
+                for (int j = 1; j <= materials.Count; j++)
+                {
+                    if (string.Equals(materials[j]?.DisplayName, materialName, StringComparison.OrdinalIgnoreCase))
+                    {
+                        document.GetType().InvokeMember("ActiveMaterial", System.Reflection.BindingFlags.SetProperty, null, document, new object[] { materials[j] });
+                        return;
+                    }
+                }
+            }
+
+            throw new InvalidOperationException($"Material '{materialName}' was not found in library '{libraryName}'.");
+        }
+
+        private static Property TryGetConfiguredProperty(Document document, PropertyPanelPropertyDefinition definition, out bool exists)
+        {
+            return TryGetConfiguredProperty(document.PropertySets, definition, out exists);
+        }
+
+        private static Property TryGetConfiguredPropertyFromVirtual(object virtualDefinition, PropertyPanelPropertyDefinition definition, out bool exists)
+        {
+            exists = false;
+            return virtualDefinition is VirtualComponentDefinition virtualComponent
+                ? TryGetConfiguredProperty(virtualComponent.PropertySets, definition, out exists)
+                : null;
+        }
+
+        private static Property TryGetConfiguredProperty(PropertySets propertySets, PropertyPanelPropertyDefinition definition, out bool exists)
+        {
+            exists = false;
+            string setName = definition.IsCustom
+                ? CustomPropertySetName
+                : InventorStandardPropertyCatalog.TryGet(definition.Name, out var standard) ? standard.PropertySetName : null;
+            if (setName == null)
+            {
+                return null;
+            }
+
+            try
+            {
+                Property property = propertySets[setName][definition.Name];
+                exists = property != null;
+                return property;
+            }
+            catch (Exception ex) when (ex is COMException or ArgumentException or KeyNotFoundException)
+            {
+                return null;
+            }
+        }
+
+        private static void WritePropertyToVirtual(object virtualDefinition, PropertyPanelPropertyValue propertyValue, object value)
+        {
+            if (virtualDefinition is not VirtualComponentDefinition virtualComponent || SpecialPropertyCatalog.Contains(propertyValue.Name))
+            {
+                return;
+            }
+
+            Property property;
+            if (propertyValue.IsCustom)
+            {
+                property = GetOrCreateCustomProperty(virtualComponent.PropertySets[CustomPropertySetName], propertyValue.Name, value);
+            }
+            else if (InventorStandardPropertyCatalog.TryGet(propertyValue.Name, out var definition))
+            {
+                property = virtualComponent.PropertySets[definition.PropertySetName][definition.Name];
+            }
+            else
+            {
+                throw new InvalidOperationException("Standard property definition not found.");
+            }
+
+            property.Value = value;
+        }
+
+        private static bool ConvertPropertyValueToBool(object value)
+        {
+            return value switch
+            {
+                bool flag => flag,
+                string text => NormalizeBoolish(text) == "true",
+                null => false,
+                _ => value is IConvertible && Convert.ToDouble(value, CultureInfo.InvariantCulture) != 0
+            };
+        }
+
+        /// <summary>
+        /// A property is hidden when its hide rule matches the document: a property value or a document sub-type.
+        /// </summary>
+        private bool ShouldDisplayConfiguredProperty(Document document, PropertyPanelPropertyDefinition definition)
+        {
+            if (document == null || definition == null)
+            {
+                return true;
+            }
+
+            bool matches;
+            if (definition.HideIfSourceType is "Document sub-type" or "Special")
+            {
+                if (string.IsNullOrWhiteSpace(definition.HideIfValue))
+                {
+                    return true;
+                }
+
+                matches = IsDocumentSubType(document, definition.HideIfValue);
+            }
+            else
+            {
+                string propertyName = definition.HideIfPropertyId is int id
+                    ? m_propertyDefinitions.FirstOrDefault(p => p.Id == id)?.Name ?? definition.HideIfPropertyName
+                    : definition.HideIfPropertyName;
+                if (string.IsNullOrWhiteSpace(propertyName))
+                {
+                    return true;
+                }
+
+                matches = string.Equals(
+                    NormalizeBoolish(TryReadPropertyByName(document, propertyName) ?? string.Empty),
+                    NormalizeBoolish(definition.HideIfValue ?? string.Empty),
+                    StringComparison.OrdinalIgnoreCase);
+            }
+
+            bool hidden = definition.HideIfOperator == "Is not" ? !matches : matches;
+            return !hidden;
+        }
+
+        private static bool IsDocumentSubType(Document document, string subType)
+        {
+            try
+            {
+                return subType switch
+                {
+                    "Sheet metal" => document is PartDocument part && part.ComponentDefinition is SheetMetalComponentDefinition,
+                    "Weldment assembly" => document is AssemblyDocument assembly && assembly.ComponentDefinition is WeldmentComponentDefinition,
+                    "Content Center part" => document is PartDocument contentPart && contentPart.ComponentDefinition?.IsContentMember == true,
+                    _ => false
+                };
+            }
+            catch (COMException)
+            {
+                return false;
+            }
+        }
+
+        private static string TryReadPropertyByName(Document document, string propertyName)
+        {
+            if (document == null || string.IsNullOrWhiteSpace(propertyName))
+            {
+                return null;
+            }
+
+            try
+            {
+                foreach (PropertySet propertySet in document.PropertySets)
+                {
+                    foreach (Property property in propertySet)
+                    {
+                        if (string.Equals(property.Name, propertyName, StringComparison.OrdinalIgnoreCase))
+                        {
+                            object value = property.Value;
+                            return value is bool flag ? flag.ToString() : Convert.ToString(value, CultureInfo.CurrentCulture);
+                        }
+                    }
+                }
+            }
+            catch (COMException ex)
+            {
+                PropertyToolsLog.Write(nameof(PropertyPanelManager), $"Reading '{propertyName}' failed.", ex);
+            }
+
+            return null;
+        }
+
+        private static object TryReadComProperty(Property property, string memberName) => TryReadProperty(property, memberName);
+
+        private static bool TryWriteComProperty(Property property, string memberName, object value)
+        {
+            try
+            {
+                property.GetType().InvokeMember(memberName, System.Reflection.BindingFlags.SetProperty, null, property, new[] { value });
+                return true;
+            }
+            catch (Exception ex) when (ex is MissingMemberException or System.Reflection.TargetInvocationException or COMException or ArgumentException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>Reads a member late-bound, as the host's proxies expose more than their interfaces.</summary>
+        private static object TryReadProperty(object source, string memberName)
+        {
+            if (source == null)
+            {
+                return null;
+            }
+
+            try
+            {
+                return source.GetType().InvokeMember(memberName, System.Reflection.BindingFlags.GetProperty, null, source, null);
+            }
+            catch (Exception ex) when (ex is MissingMemberException or System.Reflection.TargetInvocationException or COMException or ArgumentException)
+            {
+                return null;
+            }
+        }
+
+        private static string TryReadStringProperty(object source, string memberName)
+        {
+            string text = Convert.ToString(TryReadProperty(source, memberName), CultureInfo.CurrentCulture);
+            return string.IsNullOrWhiteSpace(text) ? null : text;
+        }
+
+        private static System.Drawing.Bitmap ReadThumbnail(Document document) => DocumentThumbnailHelper.ReadThumbnail(document);
+
+        private static bool IsFileReadOnly(Document document)
+        {
+            try
+            {
+                string path = document?.FullFileName;
+                return !string.IsNullOrWhiteSpace(path)
+                    && System.IO.File.Exists(path)
+                    && (System.IO.File.GetAttributes(path) & System.IO.FileAttributes.ReadOnly) != 0;
+            }
+            catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or COMException)
+            {
+                return false;
+            }
+        }
+
+        private static bool IsPartOrAssembly(Document document) => MassDisplayFormatter.IsSupportedMassDocument(document);
+
+        /// <summary>The properties of the group the hover or thickness tooltip shows; null keeps the default lines.</summary>
+        private IReadOnlyList<(string Name, string Label)> ResolveTooltipGroup(int? groupId, string groupName)
+        {
+            if (groupId == null)
+            {
+                return null;
+            }
+
+            PropertyPanelGroupDefinition group = m_propertyPanelGroups.FirstOrDefault(g => g.Id == groupId.Value)
+                ?? m_propertyPanelGroups.FirstOrDefault(g => string.Equals(g.Name, groupName, StringComparison.OrdinalIgnoreCase));
+            if (group == null)
+            {
+                return null;
+            }
+
+            var definitions = SpecialPropertyCatalog.CreateGroupSelectablePropertyDefinitions(m_propertyDefinitions);
+            var result = new List<(string Name, string Label)>();
+            foreach (int propertyId in group.PropertyIds)
+            {
+                PropertyPanelPropertyDefinition definition = definitions.FirstOrDefault(d => d.Id == propertyId);
+                if (definition != null)
+                {
+                    result.Add((definition.Name, string.IsNullOrWhiteSpace(definition.DisplayName) ? definition.Name : definition.DisplayName));
+                }
+            }
+
+            return result;
         }
     }
 }

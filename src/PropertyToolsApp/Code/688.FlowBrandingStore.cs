@@ -48,6 +48,7 @@ namespace PropertyTools.Configuration
                 string ribbonTabName = doc.Root?.Element("RibbonTabName")?.Value?.Trim() ?? string.Empty;
                 string downloadUrl = doc.Root?.Element("DownloadUrl")?.Value?.Trim() ?? DefaultDownloadUrl;
                 string helpUrl = doc.Root?.Element("HelpUrl")?.Value?.Trim() ?? DefaultHelpUrl;
+                string updateManifestUrl = doc.Root?.Element("UpdateManifestUrl")?.Value?.Trim() ?? string.Empty;
 
                 string logoLight = doc.Root?.Element("LogoLight")?.Value?.Trim()
                                   ?? doc.Root?.Element("Logo")?.Value?.Trim()
@@ -86,7 +87,7 @@ namespace PropertyTools.Configuration
                     helpUrl = DefaultHelpUrl;
                 }
 
-                return new(logoLight, logoDark, about, ribbonTabName, downloadUrl, helpUrl);
+                return new(logoLight, logoDark, about, ribbonTabName, downloadUrl, helpUrl, updateManifestUrl);
             }
             catch (Exception ex)
             {
@@ -141,6 +142,8 @@ namespace PropertyTools.Configuration
                     new XElement("RibbonTabName", DefaultRibbonTabName),
                     new XComment(" Download link selection: 1-5 selects downloadSiteUrl[n] from the update manifest. "),
                     new XElement("DownloadUrl", DefaultDownloadUrl),
+                    new XComment(" Address of the update manifest (http, https, file or a local path); empty turns the update check off. "),
+                    new XElement("UpdateManifestUrl", string.Empty),
                     new XComment(" Help URL override: 'default' uses the built-in per-tab help. Set to a full URL to override all help buttons. "),
                     new XElement("HelpUrl", DefaultHelpUrl)));
 
@@ -187,6 +190,6 @@ namespace PropertyTools.Configuration
             }
         }
 
-        internal sealed record FlowBrandingData(string LogoLightPath, string LogoDarkPath, string AboutPath, string RibbonTabName, string DownloadUrl, string HelpUrl);
+        internal sealed record FlowBrandingData(string LogoLightPath, string LogoDarkPath, string AboutPath, string RibbonTabName, string DownloadUrl, string HelpUrl, string UpdateManifestUrl = "");
     }
 }

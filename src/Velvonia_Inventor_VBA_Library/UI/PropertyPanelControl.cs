@@ -125,7 +125,7 @@ namespace PropertyTools.UI
 
             int currentScreenX = Cursor.Position.X;
             int deltaX = currentScreenX - m_labelResizeStartScreenX;
-            SetLabelColumnWidth(m_labelResizeStartWidth + deltaX, updateHandle: true);
+            SetLabelColumnWidth(m_labelResizeStartWidth + deltaX, persistOverride: true);
         }
 
         private void LabelResizeHandle_MouseDoubleClick(object? sender, MouseEventArgs e)
@@ -413,13 +413,13 @@ namespace PropertyTools.UI
             }
 
             var dialog = new ExpressionPickerDialog(
-                activeRowPropertyName: row.Property?.DisplayName ?? string.Empty,
-                templateProperties: templateEntries ?? Array.Empty<ExpressionPickerDialog.PropertyEntry>(),
+                propertyDisplayName: row.Property?.DisplayName ?? string.Empty,
+                standardProperties: templateEntries ?? Array.Empty<ExpressionPickerDialog.PropertyEntry>(),
                 customProperties: customEntries ?? Array.Empty<ExpressionPickerDialog.PropertyEntry>(),
-                onInsertProperty: propertyName => InsertExpressionTokenIntoRow(row, propertyName),
+                insertCallback: propertyName => InsertExpressionTokenIntoRow(row, propertyName),
                 autoSizeProbe: AutoSizeProbe,
                 colors: m_currentColors,
-                onRefreshAutoSize: () =>
+                refreshCallback: () =>
                 {
                     try
                     {
@@ -435,7 +435,7 @@ namespace PropertyTools.UI
                         PropertyToolsLog.Write("PropertyPanelControl", "AutoSize refresh in expression picker failed.", ex);
                     }
                 },
-                onDeactivateAutoSize: () =>
+                deactivateCallback: () =>
                 {
                     try
                     {
@@ -944,5 +944,18 @@ namespace PropertyTools.UI
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// Row and combo metrics tried from the panel's debug menu; Release is the shipped layout.
+    /// </summary>
+    internal enum ComboLayoutDebugProfile
+    {
+        Release,
+        ShorterCombo,
+        ExtraBottomGap,
+        ExtraBottomGapShorterCombo,
+        TallRowsLargeGap,
+        TallRowsLargeGapShorterCombo
     }
 }

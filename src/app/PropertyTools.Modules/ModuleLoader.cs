@@ -377,6 +377,38 @@ internal sealed partial class ModuleLoader : IDisposable
         return TryCreateButtonDefinition(descriptor);
     }
 
+    /// <summary>
+    /// Creates the Inventor button of a module descriptor; a click runs the descriptor registered under that name.
+    /// </summary>
+    private ButtonDefinition? TryCreateButtonDefinition(ModuleButtonDescriptor descriptor)
+    {
+        try
+        {
+            string tooltip = descriptor.Tooltip ?? descriptor.Label;
+            ButtonDefinition buttonDef = m_inventorApp.CommandManager.ControlDefinitions.AddButtonDefinition(
+                descriptor.Label,
+                descriptor.InternalName,
+                CommandTypesEnum.kShapeEditCmdType,
+                m_clientId,
+                tooltip,
+                tooltip);
+            string internalName = descriptor.InternalName;
+            buttonDef.OnExecute += _ => ExecuteCurrentDescriptor(internalName);
+            if (!descriptor.SelfManagedIcon)
+            {
+                ApplyButtonIcon(buttonDef, descriptor.IconFilePath, GetCurrentIconColor(), descriptor.ThemedIcon);
+            }
+
+            PropertyToolsLog.WriteAlways("ModuleLoader", $"Created module ButtonDefinition '{internalName}'.");
+            return buttonDef;
+        }
+        catch (Exception ex)
+        {
+            PropertyToolsLog.WriteAlways("ModuleLoader", $"Creating module ButtonDefinition '{descriptor.InternalName}' failed.", ex);
+            return null;
+        }
+    }
+
     private static void ApplyButtonIcon(
         ButtonDefinition buttonDef,
         string? iconFilePath,

@@ -634,7 +634,7 @@ internal sealed partial class PropertyPanelControl : UserControl
             if (currentStyle != updatedStyle)
             {
                 _ = SetWindowLong(Handle, GWL_STYLE, updatedStyle);
-                _ = SetWindowPos(Handle, nint.Zero, 0, 0, 0, 0, SWP_NOMOVE | SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE | SWP_FRAMECHANGED);
+                _ = SetWindowPos(Handle, IntPtr.Zero, 0, 0, 0, 0, SWP_NOMOVE | SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE | SWP_FRAMECHANGED);
             }
 
             _ = ShowScrollBar(Handle, SB_HORZ, false);
@@ -764,7 +764,7 @@ internal sealed partial class PropertyPanelControl : UserControl
 
             if (m_programmaticUpdateSuspendCount++ == 0)
             {
-                _ = SendMessage(Handle, WM_SETREDRAW, nint.Zero, nint.Zero);
+                _ = SendMessage(Handle, WM_SETREDRAW, IntPtr.Zero, IntPtr.Zero);
             }
         }
 
@@ -787,7 +787,7 @@ internal sealed partial class PropertyPanelControl : UserControl
                 SuppressEditSelectionHighlight();
             }
 
-            _ = SendMessage(Handle, WM_SETREDRAW, new nint(1), nint.Zero);
+            _ = SendMessage(Handle, WM_SETREDRAW, new IntPtr(1), IntPtr.Zero);
             Invalidate();
         }
 
@@ -815,10 +815,10 @@ internal sealed partial class PropertyPanelControl : UserControl
 
         protected override void Dispose(bool disposing)
         {
-            if (m_editBgBrush != nint.Zero)
+            if (m_editBgBrush != IntPtr.Zero)
             {
                 _ = DeleteObject(m_editBgBrush);
-                m_editBgBrush = nint.Zero;
+                m_editBgBrush = IntPtr.Zero;
             }
 
             if (disposing)
@@ -834,9 +834,9 @@ internal sealed partial class PropertyPanelControl : UserControl
 
         private nint GetOrCreateEditBrush(System.Drawing.Color color)
         {
-            if (m_editBgBrush == nint.Zero || color != m_editBgBrushColor)
+            if (m_editBgBrush == IntPtr.Zero || color != m_editBgBrushColor)
             {
-                if (m_editBgBrush != nint.Zero)
+                if (m_editBgBrush != IntPtr.Zero)
                 {
                     _ = DeleteObject(m_editBgBrush);
                 }

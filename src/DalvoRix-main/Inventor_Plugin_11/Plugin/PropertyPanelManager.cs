@@ -46,6 +46,7 @@ namespace PropertyTools.UI
             m_thicknessButton?.UpdateShowThumbnail(m_thicknessShowThumbnail);
             m_thicknessButton?.UpdateTooltipOpacity(m_thicknessTooltipOpacityPercent);
             m_thicknessButton?.UpdateMassDisplayOptions(m_massUnit, m_massPrecision);
+            m_thicknessButton?.UpdateRayOptions(configuration.ThicknessShowRay, configuration.ThicknessRayLengthMm);
 
             if (m_dockableWindow == null)
             {
@@ -195,7 +196,7 @@ namespace PropertyTools.UI
                     ? ReadConfiguredPropertyValuesForMultiSelect(
                         m_lastMultiSelectInfo.Documents,
                         m_lastMultiSelectInfo.VirtualDefinitions)
-                    : ReadConfiguredPropertyValues(target.Document, target.VirtualDefinition, showList: !needsActivation);
+                    : ReadConfiguredPropertyValues(target.Document, target.VirtualDefinition, useStaleMassCache: !needsActivation);
                 IReadOnlyList<PropertyGroupRenderInfo> propertyGroups = showMulti
                     ? ResolveConfiguredPropertyGroupsForMultiSelect(
                         m_lastMultiSelectInfo.Documents,
@@ -204,25 +205,25 @@ namespace PropertyTools.UI
                     : ResolveConfiguredPropertyGroups(target.Document, target.VirtualDefinition);
                 long readPropertiesMs = stageTimer.ElapsedMilliseconds;
                 PropertyPanelValues values = new PropertyPanelValues(
-                    scope: m_currentScope,
-                    displayName: displayName,
-                    filePath: GetDocumentFilePath(target.Document),
-                    documentCategory: ResolveDocumentCategory(target.Document, target.VirtualDefinition),
-                    hasDocument: target.Document != null,
-                    canEdit: target.CanEdit,
-                    isReadOnly: IsFileReadOnly(target.Document),
-                    description: ReadDescription(target.Document),
-                    testList: ReadCustomProperty(target.Document, "test_list"),
-                    testCombo: ReadCustomProperty(target.Document, "test_combo"),
-                    testBool: ReadCustomBoolProperty(target.Document, "test_bool"),
-                    author: ReadAuthor(target.Document),
-                    mass: massDisplay,
-                    isPartOrAssembly: IsPartOrAssembly(target.Document),
-                    supportsMass: needsActivation,
-                    modelStateInfo: modelStateInfo,
-                    thumbnail: m_cachedThumbnail,
-                    definedProperties: configuredProperties,
-                    propertyGroups: propertyGroups);
+                    Scope: m_currentScope,
+                    TargetFileName: displayName,
+                    TargetFilePath: GetDocumentFilePath(target.Document),
+                    DocumentCategory: ResolveDocumentCategory(target.Document, target.VirtualDefinition),
+                    HasDocument: target.Document != null,
+                    CanEdit: target.CanEdit,
+                    IsReadOnly: IsFileReadOnly(target.Document),
+                    Description: ReadDescription(target.Document),
+                    TestList: ReadCustomProperty(target.Document, "test_list"),
+                    TestCombo: ReadCustomProperty(target.Document, "test_combo"),
+                    TestBool: ReadCustomBoolProperty(target.Document, "test_bool"),
+                    Author: ReadAuthor(target.Document),
+                    MassDisplay: massDisplay,
+                    IsPartOrAssembly: IsPartOrAssembly(target.Document),
+                    PhysicalPropertiesUpToDate: needsActivation,
+                    ModelState: modelStateInfo,
+                    Thumbnail: m_cachedThumbnail,
+                    DefinedProperties: configuredProperties,
+                    DefinedPropertyGroups: propertyGroups);
 
                 m_panelControl.SetValues(values);
                 long totalMs = totalTimer.ElapsedMilliseconds;
@@ -240,25 +241,25 @@ namespace PropertyTools.UI
                 m_panelControl.SetMultiSelectTooltip(null);
                 m_panelControl.SetValues(
                     new PropertyPanelValues(
-                        scope: m_currentScope,
-                        displayName: "(Not available)",
-                        filePath: string.Empty,
-                        documentCategory: string.Empty,
-                        hasDocument: false,
-                        canEdit: false,
-                        isReadOnly: false,
-                        description: string.Empty,
-                        testList: string.Empty,
-                        testCombo: string.Empty,
-                        testBool: false,
-                        author: string.Empty,
-                        mass: string.Empty,
-                        isPartOrAssembly: false,
-                        supportsMass: false,
-                        modelStateInfo: ModelStateInfo.None,
-                        thumbnail: null,
-                        definedProperties: Array.Empty<PropertyPanelPropertyValue>(),
-                        propertyGroups: null));
+                        Scope: m_currentScope,
+                        TargetFileName: "(Not available)",
+                        TargetFilePath: string.Empty,
+                        DocumentCategory: string.Empty,
+                        HasDocument: false,
+                        CanEdit: false,
+                        IsReadOnly: false,
+                        Description: string.Empty,
+                        TestList: string.Empty,
+                        TestCombo: string.Empty,
+                        TestBool: false,
+                        Author: string.Empty,
+                        MassDisplay: string.Empty,
+                        IsPartOrAssembly: false,
+                        PhysicalPropertiesUpToDate: false,
+                        ModelState: ModelStateInfo.None,
+                        Thumbnail: null,
+                        DefinedProperties: Array.Empty<PropertyPanelPropertyValue>(),
+                        DefinedPropertyGroups: null));
             }
         }
 

@@ -7,6 +7,7 @@ using System.Drawing;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
+using Environment = System.Environment;
 using PropertyTools;
 
 namespace PropertyTools.UI
