@@ -30,5 +30,7 @@ internal static class AddInFolder
         {
             File.Delete(licence);
         }
+
+        Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Autodesk\InventorConfig\PropertyExtensions", false);
     }
 }

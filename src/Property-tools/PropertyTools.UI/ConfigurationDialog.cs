@@ -217,6 +217,14 @@ namespace PropertyTools.UI
         private void HelpButton_Click(object? sender, EventArgs e)
         {
             var helpUrl = GetActiveHelpUrl();
+            if (string.Equals(helpUrl, DefaultHelpUrl, StringComparison.Ordinal))
+            {
+                var helpFileName = GetActiveHelpFileName();
+                using var helpDialog = new ConfigurationHelpDialog("Help: " + Path.GetFileNameWithoutExtension(helpFileName), ConfigurationHelpDialog.ReadHelpText(helpFileName), m_currentColors);
+                helpDialog.ShowDialog(this);
+                return;
+            }
+
             try
             {
                 Process.Start(new ProcessStartInfo { FileName = helpUrl, UseShellExecute = true });

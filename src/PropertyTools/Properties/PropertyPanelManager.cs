@@ -298,9 +298,7 @@ namespace PropertyTools.UI
 
             try
             {
-                return !string.IsNullOrWhiteSpace(left.FullFileName)
-                    ? string.Equals(left.FullFileName, right.FullFileName, StringComparison.OrdinalIgnoreCase)
-                    : string.Equals(left.InternalName, right.InternalName, StringComparison.OrdinalIgnoreCase);
+                return string.Equals(left.InternalName, right.InternalName, StringComparison.OrdinalIgnoreCase);
             }
             catch (COMException)
             {

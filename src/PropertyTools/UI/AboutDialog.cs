@@ -205,6 +205,12 @@ internal sealed class AboutDialog : Form
 
     internal static Image? LoadLogoImage(bool isDarkMode)
     {
+        var configuredLogoPath = ResolveConfiguredLogoPath();
+        if (!string.IsNullOrWhiteSpace(configuredLogoPath) && TryLoadConfiguredLogo(configuredLogoPath) is Image configuredLogo)
+        {
+            return configuredLogo;
+        }
+
         var branding = FlowBrandingStore.Load();
         var brandingPath = FlowBrandingStore.ResolveToAbsolutePath(isDarkMode ? branding.LogoDarkPath : branding.LogoLightPath);
         if (!string.IsNullOrWhiteSpace(brandingPath))

@@ -170,8 +170,8 @@ namespace Inventor.StandIn
         public StandInPartDefinition ComponentDefinition { get; }
         public StandInBody NativeObject { get; }
         public ComponentOccurrence ContainingOccurrence => Parent as ComponentOccurrence;
-        internal double[] Offset { get; }
-        internal double[] Size => ComponentDefinition.Size;
+        public double[] Offset { get; }
+        public double[] Size => ComponentDefinition.Size;
 
         public void FindUsingRay(Point RayStartPoint, UnitVector RayDirection, double Radius, out ObjectsEnumerator FoundEntities, out ObjectsEnumerator LocationPoints, bool FindFirstOnly = false)
         {

@@ -74,7 +74,7 @@ namespace Inventor.StandIn
         internal StandInPartDefinition(StandInPartDocument document)
         {
             m_document = document;
-            SetSize(1, 1, 1);
+            Resize(1, 1, 1);
             ModelStates = new StandInModelStates();
         }
 
@@ -96,7 +96,14 @@ namespace Inventor.StandIn
             }
         }
 
+        /// <summary>Changes the block, as a modelling command does.</summary>
         public void SetSize(double x, double y, double z)
+        {
+            Resize(x, y, z);
+            m_document.OnChanged(CommandTypesEnum.kShapeEditCmdType);
+        }
+
+        private void Resize(double x, double y, double z)
         {
             Size = new[] { x, y, z };
             Body = new StandInBody(this, this, new double[3], null);

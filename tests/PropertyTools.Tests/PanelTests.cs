@@ -1,0 +1,153 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Inventor;
+using Inventor.StandIn;
+using Microsoft.Win32;
+using PropertyTools.Configuration;
+using PropertyTools.UI;
+using Xunit;
+
+namespace PropertyTools.Tests;
+
+public class PanelTests
+{
+    [Fact]
+    public void TheToggleButtonHidesAndShowsThePanel()
+    {
+        using var session = new Session();
+        var toggle = (StandInButtonDefinition)session.App.CommandManager.ControlDefinitions["PropertyTools:PropertyTools:PropertyPanelCmd"];
+
+        toggle.Execute();
+        Assert.False(session.PanelWindow.Visible);
+        toggle.Execute();
+        Assert.True(session.PanelWindow.Visible);
+    }
+
+    [Fact]
+    public void AnOpenedPartShowsItsConfiguredProperties()
+    {
+        using var session = new Session();
+        session.Part("Block", properties: ("Part Number", "BLK-100"));
+
+        Assert.Equal("Block.ipt", session.Panel.LoadedValues.TargetFileName);
+        Assert.Equal("Part", session.Panel.LoadedValues.DocumentCategory);
+        Assert.Equal("BLK-100", session.Shown("Part Number").TextValue);
+        Assert.NotNull(session.Panel.LoadedValues.Thumbnail);
+    }
+
+    [Fact]
+    public void AnAppliedValueIsWrittenToTheDocumentAndShownAfterAReload()
+    {
+        using var session = new Session();
+        StandInDocument part = session.Part("Block");
+
+        session.EditorFor("Description").Text = "Bracket";
+        session.Click("Apply");
+        part.Save();
+        session.Reopen(part);
+
+        Assert.Equal("Bracket", session.App.ActiveDocument.PropertySets.FindProperty("Description").Value);
+        Assert.Equal("Bracket", session.Shown("Description").TextValue);
+    }
+
+    [Fact]
+    public void TwoSelectedOccurrencesShowTheCommonValueAndVariesWhereTheyDiffer()
+    {
+        using var session = new Session();
+        StandInPartDocument first = session.Part("First", properties: new (string, object)[] { ("Part Number", "P-1"), ("Author", "Ada") });
+        StandInPartDocument second = session.Part("Second", properties: new (string, object)[] { ("Part Number", "P-2"), ("Author", "Ada") });
+        var assembly = (StandInAssemblyDocument)session.App.Documents.Add(DocumentTypeEnum.kAssemblyDocumentObject);
+        assembly.SelectSet.Select(assembly.ComponentDefinition.Occurrences.Add(first));
+        assembly.SelectSet.Select(assembly.ComponentDefinition.Occurrences.Add(second, 12));
+
+        session.Menu("Enable multi-select component editing");
+        All<RadioButton>(session).Single(r => r.Text == "Selected").Checked = true;
+
+        Assert.Equal("*varies*", session.Shown("Part Number").TextValue);
+        Assert.Equal("Ada", session.Shown("Author").TextValue);
+    }
+
+    [Fact]
+    public void UpdateMassShowsTheNewMassInTheConfiguredUnitAndPrecision()
+    {
+        using var session = new Session(beforeStart: () => Session.Configure(massUnit: MassDisplayUnitOption.Gram, massPrecision: MassDisplayPrecisionOption.One));
+        StandInPartDocument part = session.Part("Block", 10, 5, 1.2, "Steel");
+        Assert.Equal(471.0.ToString("F1") + " g", session.Shown("¤ Physical Mass").TextValue);
+
+        part.ComponentDefinition.SetSize(10, 5, 2.4);
+        session.Click("Update");
+        session.Click("⟳");
+
+        Assert.Equal(942.0.ToString("F1") + " g", session.Shown("¤ Physical Mass").TextValue);
+    }
+
+    [Fact]
+    public void TheExternalILogicRuleRunsOnTheDocument()
+    {
+        string rule = Path.Combine(Path.GetTempPath(), "Prop-tools", "iLogic", "ExternalRule.iLogicVb");
+        Directory.CreateDirectory(Path.GetDirectoryName(rule));
+        File.WriteAllText(rule, "MessageBox.Show(\"Hello\")");
+        using var session = new Session(beforeStart: () => Session.Configure(showDebugGroups: true));
+        StandInPartDocument part = session.Part("Block");
+
+        session.Click("Ext iLogic test");
+
+        var iLogic = (StandInILogicAutomation)session.App.ApplicationAddIns.get_ItemById(StandInApplicationAddIns.ILogicClientId).Automation;
+        Assert.Equal((part, rule), Assert.Single(iLogic.RunRules));
+    }
+
+    [Fact]
+    public void PanelOptionsComeBackOnTheNextStart()
+    {
+        using (var session = new Session())
+        {
+            session.Menu("Apply properties automatically");
+            session.Menu("Small thumbnail");
+        }
+
+        using var next = new Session(reset: false);
+        Assert.True(next.Panel.ApplyPropertiesAutomatically);
+        Assert.True(next.Panel.PreviewSize < 200);
+    }
+
+    [Fact]
+    public void ConfigurePropertiesOpensTheConfigurationOnItsPropertiesTab()
+    {
+        using var session = new Session();
+        string activeTab = null;
+
+        Session.WithDialog<ConfigurationDialog>(
+            () => session.Menu("Configure Properties..."),
+            dialog =>
+            {
+                activeTab = (string)typeof(ConfigurationDialog).GetField("m_activeTabKey", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(dialog);
+                dialog.Close();
+            });
+
+        Assert.Equal("Properties", activeTab);
+    }
+
+    [Fact]
+    public void TheExpressionPickerInsertsAPropertyReferenceThatTheApplyEvaluates()
+    {
+        using var session = new Session();
+        StandInPartDocument part = session.Part("Block", properties: new (string, object)[] { ("Part Number", "P-7"), ("Author", "Ada") });
+        ((StandInProperty)part.PropertySets.FindProperty("Description")).Expression = "=<Part Number>-";
+        session.Click("Update");
+        Label label = All<Label>(session).First(l => l.Text == "Description" && l.Visible);
+        typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+            .Invoke(label.Controls.OfType<PictureBox>().First(), new object[] { EventArgs.Empty });
+
+        ExpressionPickerDialog picker = System.Windows.Forms.Application.OpenForms.OfType<ExpressionPickerDialog>().Single();
+        ListBox standard = Session.All<ListBox>(picker).First();
+        standard.SelectedItem = standard.Items.Cast<ExpressionPickerDialog.PropertyEntry>().First(entry => entry.Name == "Author");
+        Session.All<Button>(picker).First(b => b.Text == "Insert").PerformClick();
+        session.Click("Apply");
+
+        Assert.Equal("P-7-Ada", part.PropertySets.FindProperty("Description").Value);
+    }
+
+    private static System.Collections.Generic.IEnumerable<T> All<T>(Session session) where T : Control => Session.All<T>(session.Panel);
+}
