@@ -45,13 +45,13 @@ namespace PropertyTools.UI
                 {
                     int level = trimmed.Length - trimmed.TrimStart('#').Length;
                     float size = level == 1 ? 16f : level == 2 ? 13f : 11f;
-                    using var headingFont = new Font(FontName, size, FontStyle.Bold);
+                    var headingFont = new Font(FontName, size, FontStyle.Bold);
                     AppendInline(textBox, trimmed.TrimStart('#').Trim(), headingFont, palette, onLink, supportsItalics, renderMarkupLinks);
                     AppendStyledText(textBox, Environment.NewLine, headingFont, palette.Foreground, palette.Background);
                     continue;
                 }
 
-                using var font = new Font(FontName, BaseFontSize);
+                var font = new Font(FontName, BaseFontSize);
                 if (trimmed is "---" or "***" or "___")
                 {
                     AppendStyledText(textBox, new string('─', 40) + Environment.NewLine, font, palette.Foreground, palette.Background);
@@ -111,17 +111,17 @@ namespace PropertyTools.UI
                 position = match.Index + match.Length;
                 if (match.Groups["bold"].Success)
                 {
-                    using var bold = new Font(font, font.Style | FontStyle.Bold);
+                    var bold = new Font(font, font.Style | FontStyle.Bold);
                     AppendStyledText(textBox, match.Groups["bold"].Value, bold, palette.Foreground, palette.Background);
                 }
                 else if (match.Groups["italic"].Success)
                 {
-                    using var italic = new Font(font, font.Style | FontStyle.Italic);
+                    var italic = new Font(font, font.Style | FontStyle.Italic);
                     AppendStyledText(textBox, match.Groups["italic"].Value, italic, palette.Foreground, palette.Background);
                 }
                 else if (match.Groups["code"].Success)
                 {
-                    using var code = new Font(FontFamily.GenericMonospace, font.Size * 0.9f);
+                    var code = new Font(FontFamily.GenericMonospace, font.Size * 0.9f);
                     AppendStyledText(textBox, match.Groups["code"].Value, code, palette.Foreground, palette.CodeBackground);
                 }
                 else
@@ -135,7 +135,7 @@ namespace PropertyTools.UI
                     }
 
                     int start = textBox.TextLength;
-                    using var underlined = new Font(font, font.Style | FontStyle.Underline);
+                    var underlined = new Font(font, font.Style | FontStyle.Underline);
                     AppendStyledText(textBox, linkText, underlined, palette.Link, palette.Background);
                     onLink?.Invoke(start, linkText.Length, url);
                 }

@@ -107,7 +107,7 @@ namespace PropertyTools.UI
                 int start = rtb.TextLength;
                 rtb.AppendText(text + Environment.NewLine);
                 rtb.Select(start, text.Length);
-                using (var boldFont = new Font(rtb.Font, FontStyle.Bold | FontStyle.Underline))
+                var boldFont = new Font(rtb.Font, FontStyle.Bold | FontStyle.Underline);
                 {
                     rtb.SelectionFont = boldFont;
                     rtb.Select(rtb.TextLength, 0);
@@ -120,7 +120,7 @@ namespace PropertyTools.UI
                 int start = rtb.TextLength;
                 rtb.AppendText(text);
                 rtb.Select(start, text.Length);
-                using (var boldFont = new Font(rtb.Font, FontStyle.Bold))
+                var boldFont = new Font(rtb.Font, FontStyle.Bold);
                 {
                     rtb.SelectionFont = boldFont;
                     rtb.Select(rtb.TextLength, 0);

@@ -1,0 +1,142 @@
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Inventor;
+using Application = System.Windows.Forms.Application;
+using Inventor.StandIn;
+using PropertyTools.Commands;
+using PropertyTools.Configuration;
+using PropertyTools.UI;
+using Xunit;
+
+namespace PropertyTools.Tests;
+
+public class HoverTests
+{
+    private static StandInButtonDefinition Button(Session session, string name) =>
+        session.App.CommandManager.ControlDefinitions["PropertyTools:PropertyTools:" + name];
+
+    private static StandInAssemblyDocument Assembly(Session session, params StandInPartDocument[] parts)
+    {
+        var assembly = (StandInAssemblyDocument)session.App.Documents.Add(DocumentTypeEnum.kAssemblyDocumentObject);
+        double x = 0;
+        foreach (StandInPartDocument part in parts)
+        {
+            assembly.ComponentDefinition.Occurrences.Add(part, x);
+            x += part.ComponentDefinition.Size[0] + 2;
+        }
+
+        return assembly;
+    }
+
+    private static string PasteAndReadReport(Session session)
+    {
+        string report = null;
+        Session.WithDialog<Form>(
+            () => Session.WithDialog<PropertiesPasteDialog>(() => Button(session, "PropertyPasteCmd").Execute(), dialog => Session.All<Button>(dialog).First(b => b.Text == "OK").PerformClick()),
+            dialog =>
+            {
+                report = Session.All<RichTextBox>(dialog).Single().Text;
+                dialog.Close();
+            },
+            form => form.GetType().Name == "PasteReportDialog");
+        return report;
+    }
+
+    [Fact]
+    public void PropertiesCopiedFromAPartArePastedOntoTwoSelectedComponents()
+    {
+        using var session = new Session();
+        StandInPartDocument source = session.Part("Source", properties: new (string, object)[] { ("Description", "Bracket"), ("Author", "Ada") });
+        Button(session, "PropertyCopyCmd").Execute();
+        StandInPartDocument first = session.Part("First");
+        StandInPartDocument second = session.Part("Second");
+        StandInAssemblyDocument assembly = Assembly(session, first, second);
+        foreach (ComponentOccurrence occurrence in assembly.ComponentDefinition.Occurrences)
+        {
+            assembly.SelectSet.Select(occurrence);
+        }
+
+        string report = PasteAndReadReport(session);
+
+        Assert.All(new[] { first, second }, part => Assert.Equal(("Bracket", "Ada"), (part.PropertySets.FindProperty("Description").Value, part.PropertySets.FindProperty("Author").Value)));
+        Assert.Contains("Description (Bracket) → First.ipt, Second.ipt", report);
+        Assert.Contains("Author (Ada) → First.ipt, Second.ipt", report);
+    }
+
+    [Fact]
+    public void AMouseMoveOverABlockShowsItsPropertiesInTheTooltip()
+    {
+        using var session = new Session(licensed: true);
+        StandInPartDocument part = session.Part("Block", properties: new (string, object)[] { ("Part Number", "BLK-100"), ("Description", "Machined block") });
+        StandInAssemblyDocument assembly = Assembly(session, part);
+
+        Button(session, "HoverCmd").Execute();
+        session.App.CommandManager.ActiveInteraction.MouseEvents.RaiseMouseMove(session.App.ActiveView, 50, session.App.ActiveView.HeightPixels - 25);
+
+        Form tooltip = Application.OpenForms.OfType<ThemedTooltipForm>().Single(f => f.Visible);
+        Assert.Contains("Part Number: BLK-100", tooltip.Text);
+        Assert.Contains("Description: Machined block", tooltip.Text);
+    }
+
+    [Fact]
+    public void ARayThroughABlockOf12MillimetresMeasures12Millimetres()
+    {
+        using var session = new Session(licensed: true);
+        session.Part("Block", 10, 5, 1.2);
+
+        Button(session, "ThicknessCmd").Execute();
+        session.App.CommandManager.ActiveInteraction.MouseEvents.RaiseMouseMove(session.App.ActiveView, 50, session.App.ActiveView.HeightPixels - 25);
+
+        Form tooltip = Application.OpenForms.OfType<ThemedTooltipForm>().Single(f => f.Visible);
+        Assert.Contains("Thickness: " + 12.ToString("F3") + " mm", tooltip.Text);
+    }
+
+    [Fact]
+    public void CopyLeavesOutReadOnlyAndMissingPropertiesAndPasteRefusesHiddenPropertiesAndReadOnlyFiles()
+    {
+        using var session = new Session(beforeStart: () => Session.Configure(
+            new[]
+            {
+                new PropertyPanelPropertyDefinition { Id = 40, Name = "Coating", DisplayName = "Coating", IsCustom = true, SortOrder = 40, HideIfPropertyName = "Description", HideIfValue = "Purchased" },
+                new PropertyPanelPropertyDefinition { Id = 41, Name = "Batch", DisplayName = "Batch", IsCustom = true, IsReadOnly = true, SortOrder = 41 },
+                new PropertyPanelPropertyDefinition { Id = 42, Name = "Finish", DisplayName = "Finish", IsCustom = true, SortOrder = 42 },
+            },
+            allowEditingReadOnlyFiles: false));
+        session.Part("Source", properties: new (string, object)[] { ("Coating", "Zinc"), ("Batch", "7") });
+        Button(session, "PropertyCopyCmd").Execute();
+        StandInPartDocument bought = session.Part("Bought", properties: new (string, object)[] { ("Description", "Purchased"), ("Coating", "None") });
+        StandInPartDocument locked = session.Part("Locked", properties: new (string, object)[] { ("Coating", "None") });
+        File.SetAttributes(locked.FullFileName, FileAttributes.ReadOnly);
+        StandInAssemblyDocument assembly = Assembly(session, bought, locked);
+        foreach (ComponentOccurrence occurrence in assembly.ComponentDefinition.Occurrences)
+        {
+            assembly.SelectSet.Select(occurrence);
+        }
+
+        string report = PasteAndReadReport(session);
+        File.SetAttributes(locked.FullFileName, FileAttributes.Normal);
+
+        Assert.DoesNotContain("Batch", report);
+        Assert.DoesNotContain("Finish", report);
+        Assert.Equal("None", bought.PropertySets.FindProperty("Coating").Value);
+        Assert.Equal("None", locked.PropertySets.FindProperty("Coating").Value);
+        Assert.Contains("Skipped (not in target category)" + System.Environment.NewLine + "  • Coating → Bought.ipt", report);
+        Assert.Contains("Skipped (read-only on target)", report);
+        Assert.Contains("  • Coating → Locked.ipt", report);
+    }
+
+    [Fact]
+    public void HoverAndThicknessStayDisabledInFreeware()
+    {
+        using var session = new Session();
+        Assembly(session, session.Part("Block"));
+
+        Button(session, "HoverCmd").Execute();
+        Button(session, "ThicknessCmd").Execute();
+
+        Assert.False(Button(session, "HoverCmd").Enabled);
+        Assert.False(Button(session, "ThicknessCmd").Enabled);
+        Assert.Null(session.App.CommandManager.ActiveInteraction);
+    }
+}
