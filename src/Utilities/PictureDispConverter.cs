@@ -6,7 +6,7 @@ namespace PropertyTools.Utilities
 {
     /// <summary>
     /// Turns an image into the OLE picture Inventor's button icons take. Where the runtime has no OLE
-    /// pictures (Mono), the image itself is handed on.
+    /// pictures (Mono), a copy of the image is handed on, as the OLE picture is one.
     /// </summary>
     internal static class PictureDispConverter
     {
@@ -23,7 +23,7 @@ namespace PropertyTools.Utilities
             }
             catch (NotImplementedException)
             {
-                return image;
+                return new Bitmap(image);
             }
         }
 

@@ -19,7 +19,7 @@ namespace InventorHost
     internal sealed class HostForm : Form
     {
         private readonly StandInApplication m_application = new StandInApplication();
-        private readonly TabControl m_ribbon = new TabControl { Dock = DockStyle.Top, Height = 118 };
+        private readonly TabControl m_ribbon = new TabControl { Dock = DockStyle.Top, Height = 132 };
         private readonly TreeView m_browser = new TreeView { Dock = DockStyle.Left, Width = 200, HideSelection = false };
         private readonly GraphicsView m_view;
         private readonly Panel m_dockArea = new Panel { Dock = DockStyle.Right, Width = 400 };
@@ -328,15 +328,15 @@ namespace InventorHost
                 var panels = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
                 foreach (StandInRibbonPanel panel in tab.RibbonPanels)
                 {
-                    var group = new GroupBox { Text = panel.DisplayName, AutoSize = true, Height = 84 };
-                    var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = false };
+                    var group = new GroupBox { Text = panel.DisplayName, Height = 98 };
+                    var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown };
                     foreach (StandInCommandControl control in panel.CommandControls)
                     {
                         var button = new Button
                         {
                             Text = control.DisplayName,
                             Tag = control.Definition,
-                            Size = control.UseLargeIcon ? new Size(86, 58) : new Size(86, 28),
+                            Size = control.UseLargeIcon ? new Size(86, 72) : new Size(86, 33),
                             TextImageRelation = TextImageRelation.ImageAboveText,
                             FlatStyle = FlatStyle.Flat
                         };
@@ -344,6 +344,7 @@ namespace InventorHost
                         buttons.Controls.Add(button);
                     }
 
+                    group.Width = 12 + 92 * (int)Math.Ceiling(buttons.Controls.Cast<Control>().Sum(b => b.Height + 6) / 78.0);
                     group.Controls.Add(buttons);
                     panels.Controls.Add(group);
                 }
