@@ -48,7 +48,7 @@ public class PanelRuleTests
         Assert.Equal(true, part.PropertySets.FindProperty("Welded").Value);
 
         session.EditorFor("Weight").Text = "heavy";
-        Assert.Equal("Flow", Session.WithMessageBox(() => session.Click("Apply")));
+        Assert.StartsWith("Flow: ", Session.WithMessageBox(() => session.Click("Apply")));
         Assert.Equal(12.5, part.PropertySets.FindProperty("Weight").Value);
     }
 

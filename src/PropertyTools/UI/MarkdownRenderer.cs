@@ -45,13 +45,13 @@ namespace PropertyTools.UI
                 {
                     int level = trimmed.Length - trimmed.TrimStart('#').Length;
                     float size = level == 1 ? 16f : level == 2 ? 13f : 11f;
-                    var headingFont = new Font(FontName, size, FontStyle.Bold);
+                    using var headingFont = new Font(FontName, size, FontStyle.Bold);
                     AppendInline(textBox, trimmed.TrimStart('#').Trim(), headingFont, palette, onLink, supportsItalics, renderMarkupLinks);
                     AppendStyledText(textBox, Environment.NewLine, headingFont, palette.Foreground, palette.Background);
                     continue;
                 }
 
-                var font = new Font(FontName, BaseFontSize);
+                using var font = new Font(FontName, BaseFontSize);
                 if (trimmed is "---" or "***" or "___")
                 {
                     AppendStyledText(textBox, new string('─', 40) + Environment.NewLine, font, palette.Foreground, palette.Background);
@@ -81,10 +81,13 @@ namespace PropertyTools.UI
                 return;
             }
 
+            // Styles stick only once the box has its window (Mono drops them before); the box keeps its own
+            // copy of the font, so the caller may dispose the one it passes.
+            _ = textBox.Handle;
             int start = textBox.TextLength;
             textBox.AppendText(text);
             textBox.Select(start, textBox.TextLength - start);
-            textBox.SelectionFont = font;
+            textBox.SelectionFont = (Font)font.Clone();
             textBox.SelectionColor = foreground;
             textBox.SelectionBackColor = background;
             textBox.Select(textBox.TextLength, 0);
@@ -111,17 +114,17 @@ namespace PropertyTools.UI
                 position = match.Index + match.Length;
                 if (match.Groups["bold"].Success)
                 {
-                    var bold = new Font(font, font.Style | FontStyle.Bold);
+                    using var bold = new Font(font, font.Style | FontStyle.Bold);
                     AppendStyledText(textBox, match.Groups["bold"].Value, bold, palette.Foreground, palette.Background);
                 }
                 else if (match.Groups["italic"].Success)
                 {
-                    var italic = new Font(font, font.Style | FontStyle.Italic);
+                    using var italic = new Font(font, font.Style | FontStyle.Italic);
                     AppendStyledText(textBox, match.Groups["italic"].Value, italic, palette.Foreground, palette.Background);
                 }
                 else if (match.Groups["code"].Success)
                 {
-                    var code = new Font(FontFamily.GenericMonospace, font.Size * 0.9f);
+                    using var code = new Font(FontFamily.GenericMonospace, font.Size * 0.9f);
                     AppendStyledText(textBox, match.Groups["code"].Value, code, palette.Foreground, palette.CodeBackground);
                 }
                 else
@@ -135,7 +138,7 @@ namespace PropertyTools.UI
                     }
 
                     int start = textBox.TextLength;
-                    var underlined = new Font(font, font.Style | FontStyle.Underline);
+                    using var underlined = new Font(font, font.Style | FontStyle.Underline);
                     AppendStyledText(textBox, linkText, underlined, palette.Link, palette.Background);
                     onLink?.Invoke(start, linkText.Length, url);
                 }
