@@ -111,7 +111,7 @@ namespace InventorHost
         }
 
         /// <summary>Reads the manifest, loads its assembly and creates the add-in class it names.</summary>
-        private static ApplicationAddInServer LoadAddIn(string manifestPath)
+        internal static ApplicationAddInServer LoadAddIn(string manifestPath)
         {
             XElement manifest = XDocument.Load(manifestPath).Root;
             Guid classId = Guid.Parse((string)manifest.Element("ClassId"));
