@@ -24,6 +24,13 @@ public sealed class ToolsModuleConfiguration
     public AutoSizeOptions AutoSize { get; set; } = new();
 }
 
+public enum AutoSizeUpdateOnSaveMode
+{
+    Off,
+    OnDirtySaveOnly,
+    OnEverySave
+}
+
 public sealed class AutoSizeOptions
 {
     [XmlElement]

@@ -10,6 +10,12 @@ internal sealed record ReplaceWithSelectedRequest(
     IReadOnlyList<ComponentOccurrence> OccurrencesToReplace,
     string SourceFilePath);
 
+internal enum PickOccurrenceResultStatus
+{
+    Canceled,
+    Selected
+}
+
 internal sealed record PickOccurrenceResult(
     PickOccurrenceResultStatus Status,
     ComponentOccurrence? Occurrence);

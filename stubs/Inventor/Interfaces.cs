@@ -26,13 +26,36 @@ namespace Inventor
         ApplicationEvents ApplicationEvents { get; }
         AssetLibraries AssetLibraries { get; }
         CommandManager CommandManager { get; }
+        Documents Documents { get; }
         GeneralOptions GeneralOptions { get; }
         IntPtr MainFrameHWND { get; }
         SoftwareVersion SoftwareVersion { get; }
         string StatusBarText { get; set; }
         ThemeManager ThemeManager { get; }
         TransientGeometry TransientGeometry { get; }
+        TransientObjects TransientObjects { get; }
         UserInterfaceManager UserInterfaceManager { get; }
+        void CreateFileDialog(out FileDialog Dialog);
+    }
+
+    public interface Documents : IEnumerable
+    {
+        Document Open(string FullDocumentName, bool OpenVisible = true);
+    }
+
+    public interface FileDialog
+    {
+        string DialogTitle { get; set; }
+        string Filter { get; set; }
+        string InitialDirectory { get; set; }
+        string FileName { get; set; }
+        bool CancelError { get; set; }
+        void ShowSave();
+    }
+
+    public interface TransientObjects
+    {
+        object CreateColor(byte Red, byte Green, byte Blue, object Opacity = null);
     }
 
     public interface ApplicationAddIns : IEnumerable
@@ -43,6 +66,9 @@ namespace Inventor
     public interface ApplicationAddIn
     {
         object Automation { get; }
+        string DisplayName { get; }
+        string ClassIdString { get; }
+        bool Activated { get; }
     }
 
     public interface GeneralOptions
@@ -113,6 +139,8 @@ namespace Inventor
     {
         ControlDefinitions ControlDefinitions { get; }
         InteractionEvents CreateInteractionEvents();
+        object Pick(SelectionFilterEnum Filter, string Prompt);
+        void StopActiveCommand();
     }
 
     public interface ControlDefinitions : IEnumerable
@@ -321,6 +349,9 @@ namespace Inventor
         HighlightSets HighlightSets { get; }
         UnitsOfMeasure UnitsOfMeasure { get; }
         void Update();
+        void Save();
+        void SaveAs(string FileName, bool SaveCopyAs);
+        void Close(bool SkipSave = false);
     }
 
     public interface Document : _Document
@@ -332,7 +363,7 @@ namespace Inventor
         PartComponentDefinition ComponentDefinition { get; }
     }
 
-    public interface DrawingDocument
+    public interface DrawingDocument : Document
     {
         Sheet ActiveSheet { get; }
         Sheets Sheets { get; }
@@ -366,6 +397,8 @@ namespace Inventor
     {
         int Count { get; }
         object this[int Index] { get; }
+        void Clear();
+        void Select(object Entity);
     }
 
     public interface HighlightSets : IEnumerable
@@ -375,6 +408,7 @@ namespace Inventor
 
     public interface HighlightSet
     {
+        object Color { get; set; }
         void AddItem(object Item);
         void Clear();
         void Delete();
@@ -389,6 +423,8 @@ namespace Inventor
         ComponentOccurrencesEnumerator SubOccurrences { get; }
         bool Suppressed { get; }
         bool Visible { get; }
+        DocumentTypeEnum DefinitionDocumentType { get; }
+        void Replace(string FileName, bool ReplaceAll);
     }
 
     public interface ComponentOccurrences : IEnumerable
@@ -419,6 +455,9 @@ namespace Inventor
         object Document { get; }
         BOMStructureEnum BOMStructure { get; set; }
         bool IsContentMember { get; }
+        Box RangeBox { get; }
+        Parameters Parameters { get; }
+        SurfaceBodies SurfaceBodies { get; }
         void FindUsingRay(Point RayStartPoint, UnitVector RayDirection, double Radius, out ObjectsEnumerator FoundEntities, out ObjectsEnumerator LocationPoints, bool FindFirstOnly = false);
     }
 
@@ -451,10 +490,51 @@ namespace Inventor
 
     public interface Box
     {
+        Point MinPoint { get; }
+        Point MaxPoint { get; }
+    }
+
+    public interface OrientedBox
+    {
+        Vector DirectionOne { get; }
+        Vector DirectionTwo { get; }
+        Vector DirectionThree { get; }
+    }
+
+    public interface SurfaceBodies : IEnumerable
+    {
+        int Count { get; }
+        SurfaceBody this[int Index] { get; }
     }
 
     public interface Parameters
     {
+        UserParameters UserParameters { get; }
+    }
+
+    public interface UserParameters : IEnumerable
+    {
+        int Count { get; }
+        UserParameter AddByValue(string Name, object Value, object UnitsSpecifier);
+    }
+
+    public interface UserParameter
+    {
+        string Name { get; }
+        object Value { get; set; }
+        bool ExposedAsProperty { get; set; }
+        CustomPropertyFormat CustomPropertyFormat { get; }
+        void Delete();
+    }
+
+    public interface CustomPropertyFormat
+    {
+        CustomPropertyTypeEnum PropertyType { get; set; }
+        CustomPropertyPrecisionEnum Precision { get; set; }
+        string Units { get; set; }
+        bool ShowUnitsString { get; set; }
+        bool ShowLeadingZeros { get; set; }
+        bool ShowTrailingZeros { get; set; }
     }
 
     // ---------------- drawings ----------------
@@ -480,6 +560,13 @@ namespace Inventor
     public interface DocumentDescriptor
     {
         object ReferencedDocument { get; }
+        string FullDocumentName { get; }
+        FileDescriptor ReferencedFileDescriptor { get; }
+    }
+
+    public interface FileDescriptor
+    {
+        void ReplaceReference(string FullFileName);
     }
 
     public interface DrawingCurve
@@ -512,6 +599,7 @@ namespace Inventor
 
     public interface Vector
     {
+        double Length { get; }
         UnitVector AsUnitVector();
         Vector Copy();
         void ScaleBy(double ScaleFactor);
@@ -553,6 +641,7 @@ namespace Inventor
     public interface SurfaceBody
     {
         object Parent { get; }
+        OrientedBox OrientedMinimumRangeBox { get; }
         void FindUsingRay(Point RayStartPoint, UnitVector RayDirection, double Radius, out ObjectsEnumerator FoundEntities, out ObjectsEnumerator LocationPoints, bool FindFirstOnly = false);
     }
 
@@ -564,6 +653,30 @@ namespace Inventor
     }
 
     // ---------------- enums ----------------
+    public enum CustomPropertyTypeEnum
+    {
+        kTextPropertyType = 30721,
+        kNumberPropertyType = 30722
+    }
+
+    public enum CustomPropertyPrecisionEnum
+    {
+        kZeroDecimalPlacePrecision,
+        kOneDecimalPlacePrecision,
+        kTwoDecimalPlacesPrecision,
+        kThreeDecimalPlacesPrecision,
+        kFourDecimalPlacesPrecision,
+        kFiveDecimalPlacesPrecision,
+        kSixDecimalPlacesPrecision,
+        kSevenDecimalPlacesPrecision,
+        kEightDecimalPlacesPrecision
+    }
+
+    public enum SelectionFilterEnum
+    {
+        kAssemblyOccurrenceFilter = 100865
+    }
+
     public enum DocumentTypeEnum
     {
         kUnknownDocumentObject = 12289,

@@ -19,6 +19,7 @@ namespace InventorHost
     internal sealed class HostForm : Form
     {
         private readonly StandInApplication m_application = new StandInApplication();
+        private bool m_picking;
         private readonly TabControl m_ribbon = new TabControl { Dock = DockStyle.Top, Height = 132 };
         private readonly TreeView m_browser = new TreeView { Dock = DockStyle.Left, Width = 200, HideSelection = false };
         private readonly GraphicsView m_view;
@@ -76,6 +77,7 @@ namespace InventorHost
             m_application.ActiveDocumentChanged += (s, e) => OnActiveDocumentChanged();
             m_application.UserInterfaceManager.DockableWindows.WindowAdded += (s, window) => AddDockableWindow(window);
             m_refreshTimer.Tick += (s, e) => RefreshChrome();
+            m_application.CommandManager.PickHandler = Pick;
         }
 
         protected override void OnShown(EventArgs e)
@@ -104,10 +106,37 @@ namespace InventorHost
         protected override void OnKeyDown(KeyEventArgs e)
         {
             base.OnKeyDown(e);
-            if (e.KeyCode == Keys.Escape)
+            if (e.KeyCode == Keys.Escape || (e.KeyCode == Keys.Space && m_picking))
             {
-                m_application.CommandManager.TerminateActiveInteraction();
+                m_application.CommandManager.StopActiveCommand();
             }
+        }
+
+        // A pick waits until the user selects a component in the browser or the view; Esc or Space ends it without one.
+        private object Pick(Inventor.SelectionFilterEnum filter, string prompt)
+        {
+            StandInSelectSet selection = m_application.ActiveDocument?.SelectSet;
+            object picked = null;
+            bool stopped = selection == null;
+            EventHandler onStopped = (s, e) => stopped = true;
+            m_application.CommandManager.ActiveCommandStopped += onStopped;
+            m_picking = true;
+            try
+            {
+                while (!stopped && picked == null && !IsDisposed)
+                {
+                    Application.DoEvents();
+                    System.Threading.Thread.Sleep(10);
+                    picked = selection.Cast<object>().OfType<StandInOccurrence>().FirstOrDefault();
+                }
+            }
+            finally
+            {
+                m_picking = false;
+                m_application.CommandManager.ActiveCommandStopped -= onStopped;
+            }
+
+            return picked;
         }
 
         /// <summary>Reads the manifest, loads its assembly and creates the add-in class it names.</summary>

@@ -1,6 +1,7 @@
 /* Stand-in for the Windows window manager entry points (user32, gdi32) the add-in calls: under Mono the windows
  * are Mono's own, so messages, styles, scroll bars, carets, redraws and edit colours need no work; brushes are
- * kept in memory. A hook is not offered: the add-in then handles keys in its controls. */
+ * kept in memory. A hook is not offered: the add-in then handles keys in its controls. No keyboard state is kept
+ * either, so GetAsyncKeyState reads no key as down; the stand-in Inventor ends a pick on Esc or Space itself. */
 #include <stdint.h>
 #include <stdlib.h>
 
@@ -16,6 +17,7 @@ void *GetWindow(void *window, unsigned command) { return NULL; }
 int32_t SetWindowLong(void *window, int index, int32_t value) { return 0; }
 int SetWindowTextW(void *window, const uint16_t *text) { return 1; }
 int DestroyIcon(void *icon) { return 1; }
+int16_t GetAsyncKeyState(int key) { return 0; }
 
 void *CreateSolidBrush(uint32_t color)
 {

@@ -1,4 +1,5 @@
 using Inventor;
+using Point = System.Drawing.Point;
 
 namespace ToolsModule.UI;
 
@@ -304,7 +305,7 @@ internal sealed class ReplaceWithSelectedDialog : Form
                 _assemblyDocument,
                 "Select target component (to be replaced) - Press SPACE to return to dialog");
 
-            if (result.Status == ReplaceSelectionStatus.Succeeded && result.Occurrence is not null)
+            if (result.Status == PickOccurrenceResultStatus.Selected && result.Occurrence is not null)
             {
                 SetTargetOccurrence(result.Occurrence);
             }
@@ -340,7 +341,7 @@ internal sealed class ReplaceWithSelectedDialog : Form
                 _assemblyDocument,
                 "Select source component (replacement) - Press SPACE to return to dialog");
 
-            if (result.Status == ReplaceSelectionStatus.Succeeded && result.Occurrence is not null)
+            if (result.Status == PickOccurrenceResultStatus.Selected && result.Occurrence is not null)
             {
                 SetSourceOccurrence(result.Occurrence);
             }

@@ -29,6 +29,7 @@ namespace Inventor.StandIn
         public StandInSoftwareVersion SoftwareVersion { get; } = new StandInSoftwareVersion();
         public StandInThemeManager ThemeManager { get; } = new StandInThemeManager();
         public TransientGeometry TransientGeometry { get; } = new StandInTransientGeometry();
+        public TransientObjects TransientObjects { get; } = new StandInTransientObjects();
         public IntPtr MainFrameHWND { get; set; }
         public string StatusBarText { get; set; } = string.Empty;
 
@@ -47,10 +48,14 @@ namespace Inventor.StandIn
         ApplicationEvents Application.ApplicationEvents => ApplicationEvents;
         AssetLibraries Application.AssetLibraries => AssetLibraries;
         CommandManager Application.CommandManager => CommandManager;
+        Documents Application.Documents => Documents;
         GeneralOptions Application.GeneralOptions => GeneralOptions;
         SoftwareVersion Application.SoftwareVersion => SoftwareVersion;
         ThemeManager Application.ThemeManager => ThemeManager;
         UserInterfaceManager Application.UserInterfaceManager => UserInterfaceManager;
+
+        /// <summary>Inventor's file dialog, shown here as the Windows Forms one.</summary>
+        public void CreateFileDialog(out FileDialog Dialog) => Dialog = new StandInFileDialog();
 
         /// <summary>Makes a document the active one, raising the activation and environment events.</summary>
         public void Activate(StandInDocument document)
@@ -234,6 +239,41 @@ namespace Inventor.StandIn
 
             RunRules.Add((document, rulePath));
             m_application.StatusBarText = $"iLogic: ran '{Path.GetFileName(rulePath)}' on {document.DisplayName}.";
+        }
+    }
+
+    public sealed class StandInTransientObjects : TransientObjects
+    {
+        /// <summary>A colour, here a System.Drawing one, as the add-in's callers read it.</summary>
+        public object CreateColor(byte Red, byte Green, byte Blue, object Opacity = null) => System.Drawing.Color.FromArgb(Red, Green, Blue);
+    }
+
+    /// <summary>The save dialog; with CancelError set, a cancel throws as Inventor's does.</summary>
+    public sealed class StandInFileDialog : FileDialog
+    {
+        public string DialogTitle { get; set; }
+        public string Filter { get; set; }
+        public string InitialDirectory { get; set; }
+        public string FileName { get; set; }
+        public bool CancelError { get; set; }
+
+        public void ShowSave()
+        {
+            using (var dialog = new System.Windows.Forms.SaveFileDialog { Title = DialogTitle, Filter = Filter, InitialDirectory = InitialDirectory, FileName = FileName })
+            {
+                if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                {
+                    FileName = dialog.FileName;
+                }
+                else if (CancelError)
+                {
+                    throw new System.Runtime.InteropServices.COMException("The user cancelled the dialog.");
+                }
+                else
+                {
+                    FileName = string.Empty;
+                }
+            }
         }
     }
 }

@@ -165,9 +165,7 @@ namespace Inventor.StandIn
         /// <summary>Places a part or sub-assembly at an offset (centimetres), named as Inventor does ("Block:1").</summary>
         public StandInOccurrence Add(StandInDocument document, double x = 0, double y = 0, double z = 0)
         {
-            string baseName = Path.GetFileNameWithoutExtension(document.DisplayName);
-            int number = m_occurrences.Count(o => o.Name.StartsWith(baseName + ":", StringComparison.Ordinal)) + 1;
-            var occurrence = new StandInOccurrence(m_assembly, m_parent, document, null, $"{baseName}:{number}", new[] { x, y, z });
+            var occurrence = new StandInOccurrence(m_assembly, m_parent, document, null, NextName(document), new[] { x, y, z });
             m_occurrences.Add(occurrence);
             if (m_parent == null)
             {
@@ -188,6 +186,18 @@ namespace Inventor.StandIn
 
         public IEnumerator GetEnumerator() => m_occurrences.ToList().GetEnumerator();
 
+        internal string NextName(StandInDocument document)
+        {
+            string baseName = Path.GetFileNameWithoutExtension(document.DisplayName);
+            int number = 1;
+            while (m_occurrences.Any(o => o.Name == $"{baseName}:{number}"))
+            {
+                number++;
+            }
+
+            return $"{baseName}:{number}";
+        }
+
         internal void Remove(StandInOccurrence occurrence)
         {
             m_occurrences.Remove(occurrence);
@@ -195,7 +205,7 @@ namespace Inventor.StandIn
         }
     }
 
-    public sealed class StandInOccurrence : ComponentOccurrence, DocumentDescriptor
+    public sealed class StandInOccurrence : ComponentOccurrence, DocumentDescriptor, FileDescriptor
     {
         private readonly StandInAssemblyDocument m_assembly;
         private StandInOccurrences m_subOccurrences;
@@ -218,6 +228,27 @@ namespace Inventor.StandIn
         public double[] Offset { get; }
         public DocumentDescriptor ReferencedDocumentDescriptor => this;
         object DocumentDescriptor.ReferencedDocument => ReferencedDocument;
+        public string FullDocumentName => ReferencedDocument?.FullFileName ?? string.Empty;
+        public FileDescriptor ReferencedFileDescriptor => this;
+
+        /// <summary>Places another file instead of this one (or of every occurrence of the same file), named after it.</summary>
+        public void Replace(string FileName, bool ReplaceAll)
+        {
+            StandInDocument replaced = ReferencedDocument;
+            StandInDocument replacement = m_assembly.Application.Documents.Open(FileName, false);
+            foreach (StandInOccurrence occurrence in m_assembly.ComponentDefinition.Occurrences)
+            {
+                if (ReferenceEquals(occurrence, this) || (ReplaceAll && ReferenceEquals(occurrence.ReferencedDocument, replaced)))
+                {
+                    occurrence.ReferencedDocument = replacement;
+                    occurrence.Name = m_assembly.ComponentDefinition.Occurrences.NextName(replacement);
+                }
+            }
+
+            m_assembly.OnChanged(CommandTypesEnum.kShapeEditCmdType);
+        }
+
+        public void ReplaceReference(string FullFileName) => Replace(FullFileName, false);
         internal StandInVirtualDefinition VirtualDefinition { get; }
 
         public ComponentDefinition Definition => ReferencedDocument switch

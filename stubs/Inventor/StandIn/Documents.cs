@@ -11,7 +11,7 @@ using System.Xml.Linq;
 
 namespace Inventor.StandIn
 {
-    public sealed class StandInDocuments : IEnumerable
+    public sealed class StandInDocuments : Documents
     {
         private readonly StandInApplication m_application;
         private readonly List<StandInDocument> m_documents = new List<StandInDocument>();
@@ -74,6 +74,8 @@ namespace Inventor.StandIn
 
             return document;
         }
+
+        Document Documents.Open(string FullDocumentName, bool OpenVisible) => Open(FullDocumentName, OpenVisible);
 
         public StandInDocument ItemByName(string fullDocumentName) =>
             m_documents.FirstOrDefault(d => string.Equals(d.FullFileName, Path.GetFullPath(fullDocumentName), StringComparison.OrdinalIgnoreCase));

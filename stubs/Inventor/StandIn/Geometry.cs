@@ -172,6 +172,7 @@ namespace Inventor.StandIn
         public ComponentOccurrence ContainingOccurrence => Parent as ComponentOccurrence;
         public double[] Offset { get; }
         public double[] Size => ComponentDefinition.Size;
+        public OrientedBox OrientedMinimumRangeBox => new StandInOrientedBox(Size);
 
         public void FindUsingRay(Point RayStartPoint, UnitVector RayDirection, double Radius, out ObjectsEnumerator FoundEntities, out ObjectsEnumerator LocationPoints, bool FindFirstOnly = false)
         {

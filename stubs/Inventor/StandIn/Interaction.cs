@@ -26,6 +26,34 @@ namespace Inventor.StandIn
 
         /// <summary>Esc in the graphics view: ends the running interaction.</summary>
         public void TerminateActiveInteraction() => ActiveInteraction?.Terminate();
+
+        /// <summary>
+        /// Who answers a pick: the host lets the user click an entity, a test names one. It returns the entity, or
+        /// null when the pick is cancelled (Esc or <see cref="StopActiveCommand"/>).
+        /// </summary>
+        public Func<SelectionFilterEnum, string, object> PickHandler { get; set; }
+
+        /// <summary>Raised by <see cref="StopActiveCommand"/>, for the host to end a pick it waits on.</summary>
+        public event EventHandler ActiveCommandStopped;
+
+        public object Pick(SelectionFilterEnum Filter, string Prompt)
+        {
+            m_application.StatusBarText = Prompt;
+            try
+            {
+                return PickHandler?.Invoke(Filter, Prompt);
+            }
+            finally
+            {
+                m_application.StatusBarText = string.Empty;
+            }
+        }
+
+        public void StopActiveCommand()
+        {
+            TerminateActiveInteraction();
+            ActiveCommandStopped?.Invoke(this, EventArgs.Empty);
+        }
     }
 
     public sealed class StandInInteractionEvents : InteractionEvents

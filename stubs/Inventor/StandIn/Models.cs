@@ -44,6 +44,12 @@ namespace Inventor.StandIn
                 new XAttribute("bomStructure", ComponentDefinition.BOMStructure),
                 new XAttribute("contentMember", ComponentDefinition.IsContentMember)));
             ComponentDefinition.ModelStates.Write(root);
+            foreach (StandInUserParameter parameter in ComponentDefinition.Parameters)
+            {
+                root.Add(new XElement("Parameter", new XAttribute("name", parameter.Name), new XAttribute("value", parameter.Value), new XAttribute("units", parameter.Units),
+                    new XAttribute("exposed", parameter.ExposedAsProperty), new XAttribute("type", parameter.PropertyType), new XAttribute("precision", parameter.Precision),
+                    new XAttribute("showUnits", parameter.ShowUnitsString), new XAttribute("leadingZeros", parameter.ShowLeadingZeros), new XAttribute("trailingZeros", parameter.ShowTrailingZeros)));
+            }
         }
 
         protected override void ReadContent(XElement root, string folder)
@@ -54,6 +60,16 @@ namespace Inventor.StandIn
             ComponentDefinition.BOMStructure = Enum.TryParse((string)part?.Attribute("bomStructure"), out BOMStructureEnum structure) ? structure : BOMStructureEnum.kNormalBOMStructure;
             ComponentDefinition.IsContentMember = (bool?)part?.Attribute("contentMember") ?? false;
             ComponentDefinition.ModelStates.Read(root);
+            foreach (XElement element in root.Elements("Parameter"))
+            {
+                var parameter = (StandInUserParameter)ComponentDefinition.Parameters.AddByValue((string)element.Attribute("name"), ReadDouble(element, "value", 0), (string)element.Attribute("units"));
+                parameter.PropertyType = (CustomPropertyTypeEnum)Enum.Parse(typeof(CustomPropertyTypeEnum), (string)element.Attribute("type"));
+                parameter.Precision = (CustomPropertyPrecisionEnum)Enum.Parse(typeof(CustomPropertyPrecisionEnum), (string)element.Attribute("precision"));
+                parameter.ShowUnitsString = (bool)element.Attribute("showUnits");
+                parameter.ShowLeadingZeros = (bool)element.Attribute("leadingZeros");
+                parameter.ShowTrailingZeros = (bool)element.Attribute("trailingZeros");
+                parameter.ExposedAsProperty = (bool)element.Attribute("exposed");
+            }
         }
 
         protected override void Draw(Graphics graphics, float scale)
@@ -76,6 +92,7 @@ namespace Inventor.StandIn
             m_document = document;
             Resize(1, 1, 1);
             ModelStates = new StandInModelStates();
+            Parameters = new StandInParameters(document);
         }
 
         public object Document => m_document;
@@ -84,6 +101,10 @@ namespace Inventor.StandIn
         public bool IsContentMember { get; set; }
         public StandInModelStates ModelStates { get; }
         public StandInModelStatesTable ModelStatesTable => ModelStates.Table;
+        public StandInParameters Parameters { get; }
+        Parameters PartComponentDefinition.Parameters => Parameters;
+        public Box RangeBox => new StandInBox(new double[3], Size);
+        public SurfaceBodies SurfaceBodies => new StandInSurfaceBodies(Body);
         public StandInMassProperties MassProperties => new StandInMassProperties(Size[0] * Size[1] * Size[2] * ((StandInAsset)m_document.ActiveMaterial).Density / 1000);
 
         public BOMStructureEnum BOMStructure
@@ -323,7 +344,7 @@ namespace Inventor.StandIn
         public IEnumerator GetEnumerator() => m_views.GetEnumerator();
     }
 
-    public sealed class StandInDrawingView : DrawingView, DocumentDescriptor
+    public sealed class StandInDrawingView : DrawingView, DocumentDescriptor, FileDescriptor
     {
         internal StandInDrawingView(StandInDocument model, string name, string orientation, double x, double y)
         {
@@ -341,5 +362,10 @@ namespace Inventor.StandIn
         public double Y { get; }
         public DocumentDescriptor ReferencedDocumentDescriptor => this;
         public object ReferencedDocument => Model;
+        public string FullDocumentName => Model.FullFileName;
+        public FileDescriptor ReferencedFileDescriptor => this;
+
+        /// <summary>Points the view at another file of the same model.</summary>
+        public void ReplaceReference(string FullFileName) => Model = Model.Application.Documents.Open(FullFileName, false);
     }
 }

@@ -82,6 +82,14 @@ namespace Inventor.StandIn
         public IEnumerator GetEnumerator() => m_properties.GetEnumerator();
 
         internal StandInProperty Find(string name) => m_properties.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
+
+        internal void Remove(string name)
+        {
+            if (m_properties.RemoveAll(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)) > 0)
+            {
+                m_onChange?.Invoke();
+            }
+        }
     }
 
     public sealed class StandInProperty : Property

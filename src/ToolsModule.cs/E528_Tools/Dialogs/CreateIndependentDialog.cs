@@ -401,7 +401,6 @@ namespace ToolsModule.UI
             using (var dialog = new InventorForms.FolderBrowserDialog
             {
                 Description = "Select destination folder",
-                UseDescriptionForTitle = true,
                 SelectedPath = Directory.Exists(_newFolderTextBox.Text)
                     ? _newFolderTextBox.Text
                     : System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments)
