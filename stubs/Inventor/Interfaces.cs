@@ -40,6 +40,7 @@ namespace Inventor
 
     public interface Documents : IEnumerable
     {
+        Document Add(DocumentTypeEnum DocumentType, string TemplateFileName = "", bool CreateVisible = true);
         Document Open(string FullDocumentName, bool OpenVisible = true);
     }
 
@@ -93,6 +94,7 @@ namespace Inventor
     public interface TransientGeometry
     {
         Vector CreateVector(double XCoord = 0, double YCoord = 0, double ZCoord = 0);
+        Point2d CreatePoint2d(double XCoord = 0, double YCoord = 0);
     }
 
     // ---------------- events ----------------
@@ -540,6 +542,8 @@ namespace Inventor
     // ---------------- drawings ----------------
     public interface Sheets : IEnumerable
     {
+        int Count { get; }
+        Sheet this[int Index] { get; }
     }
 
     public interface Sheet
@@ -549,6 +553,9 @@ namespace Inventor
 
     public interface DrawingViews : IEnumerable
     {
+        int Count { get; }
+        DrawingView AddBaseView(_Document Model, Point2d Position, double Scale, ViewOrientationTypeEnum ViewOrientation, DrawingViewStyleEnum ViewStyle, string ModelViewName = "", object ArbitraryCamera = null, object AdditionalOptions = null);
+        DrawingView AddProjectedView(DrawingView ParentView, Point2d Position, DrawingViewStyleEnum ViewStyle, object Scale = null);
     }
 
     public interface DrawingView
@@ -653,6 +660,21 @@ namespace Inventor
     }
 
     // ---------------- enums ----------------
+    public enum ViewOrientationTypeEnum
+    {
+        kFrontViewOrientation = 10764,
+        kTopViewOrientation = 10765,
+        kRightViewOrientation = 10766,
+        kIsoTopRightViewOrientation = 10759
+    }
+
+    public enum DrawingViewStyleEnum
+    {
+        kHiddenLineDrawingViewStyle = 32257,
+        kHiddenLineRemovedDrawingViewStyle = 32258,
+        kShadedDrawingViewStyle = 32259
+    }
+
     public enum CustomPropertyTypeEnum
     {
         kTextPropertyType = 30721,

@@ -20,6 +20,7 @@ namespace InventorHost
     {
         private readonly StandInApplication m_application = new StandInApplication();
         private bool m_picking;
+        private string m_browserSignature;
         private readonly TabControl m_ribbon = new TabControl { Dock = DockStyle.Top, Height = 132 };
         private readonly TreeView m_browser = new TreeView { Dock = DockStyle.Left, Width = 200, HideSelection = false };
         private readonly GraphicsView m_view;
@@ -45,7 +46,7 @@ namespace InventorHost
             menu.Items.Add(MenuOf("File",
                 ("New Part", (s, e) => NewPart()),
                 ("New Assembly", (s, e) => m_application.Documents.Add(DocumentTypeEnum.kAssemblyDocumentObject)),
-                ("New Drawing", (s, e) => ((StandInDrawingDocument)m_application.Documents.Add(DocumentTypeEnum.kDrawingDocumentObject)).Sheets.Add()),
+                ("New Drawing", (s, e) => m_application.Documents.Add(DocumentTypeEnum.kDrawingDocumentObject)),
                 ("Open...", (s, e) => OpenDocuments()),
                 ("Save", (s, e) => Save(false)),
                 ("Save As...", (s, e) => Save(true)),
@@ -265,8 +266,14 @@ namespace InventorHost
             m_documentList.SelectedItem = m_application.ActiveDocument;
         }
 
+        // The browser is rebuilt when the document's name or its components change.
+        private string BrowserSignature() => m_application.ActiveDocument is StandInDocument document
+            ? document.DisplayName + "|" + string.Join("|", (document as StandInAssemblyDocument)?.ComponentDefinition.Occurrences.Cast<StandInOccurrence>().Select(o => o.Name) ?? Enumerable.Empty<string>())
+            : string.Empty;
+
         private void RefreshBrowser()
         {
+            m_browserSignature = BrowserSignature();
             m_browser.Nodes.Clear();
             StandInDocument document = m_application.ActiveDocument;
             if (document == null)
@@ -326,6 +333,11 @@ namespace InventorHost
         private void RefreshChrome()
         {
             m_status.Text = m_application.StatusBarText;
+            if (BrowserSignature() != m_browserSignature)
+            {
+                RefreshBrowser();
+            }
+
             StandInRibbon ribbon = m_application.UserInterfaceManager.Ribbons.ForDocument(m_application.ActiveDocument?.DocumentType ?? DocumentTypeEnum.kNoDocument);
             string signature = ribbon.Name + string.Join("|", ribbon.RibbonTabs.Cast<StandInRibbonTab>().Select(t =>
                 t.InternalName + ":" + string.Join(",", t.RibbonPanels.Cast<StandInRibbonPanel>().Select(p =>

@@ -48,7 +48,7 @@ public class ToolsModuleTests
         session.LoadModule("Tools");
         StandInPartDocument block = session.Part("Block");
         var drawing = (StandInDrawingDocument)session.App.Documents.Add(DocumentTypeEnum.kDrawingDocumentObject);
-        drawing.Sheets.Add().DrawingViews.Add(block, null, "Front", 10, 10);
+        drawing.ActiveSheet.DrawingViews.Add(block, null, "Front", 10, 10);
         drawing.SaveAs(Path.Combine(session.Folder, "Block.idw"), false);
         StandInAssemblyDocument assembly = Assembly(session, "Frame", block);
         assembly.SelectSet.Select(Occurrences(assembly)[0]);

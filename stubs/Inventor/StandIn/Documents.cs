@@ -26,7 +26,9 @@ namespace Inventor.StandIn
 
         public IEnumerator GetEnumerator() => m_documents.ToList().GetEnumerator();
 
-        /// <summary>A new, untitled document, made active as File > New does.</summary>
+        Document Documents.Add(DocumentTypeEnum DocumentType, string TemplateFileName, bool CreateVisible) => Add(DocumentType, CreateVisible);
+
+        /// <summary>A new, untitled document, made active as File > New does; a drawing's template gives it one sheet.</summary>
         public StandInDocument Add(DocumentTypeEnum documentType, bool visible = true)
         {
             m_application.ApplicationEvents.RaiseNewDocument(null, EventTimingEnum.kBefore);
@@ -38,6 +40,7 @@ namespace Inventor.StandIn
                 DocumentTypeEnum.kAssemblyDocumentObject => "Assembly",
                 _ => "Drawing"
             } + (++m_untitledCount);
+            (document as StandInDrawingDocument)?.Sheets.Add();
             m_documents.Add(document);
             m_application.ApplicationEvents.RaiseNewDocument(document, EventTimingEnum.kAfter);
             if (visible)

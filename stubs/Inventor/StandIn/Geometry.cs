@@ -96,6 +96,8 @@ namespace Inventor.StandIn
     public sealed class StandInTransientGeometry : TransientGeometry
     {
         public Vector CreateVector(double XCoord = 0, double YCoord = 0, double ZCoord = 0) => new StandInVector(XCoord, YCoord, ZCoord);
+
+        public Point2d CreatePoint2d(double XCoord = 0, double YCoord = 0) => new StandInPoint2d(XCoord, YCoord);
     }
 
     /// <summary>

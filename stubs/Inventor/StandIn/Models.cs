@@ -303,6 +303,8 @@ namespace Inventor.StandIn
             return sheet;
         }
 
+        Sheet Sheets.this[int Index] => this[Index];
+
         public IEnumerator GetEnumerator() => m_sheets.GetEnumerator();
     }
 
@@ -339,6 +341,27 @@ namespace Inventor.StandIn
             m_views.Add(view);
             m_document.OnChanged(CommandTypesEnum.kShapeEditCmdType);
             return view;
+        }
+
+        public DrawingView AddBaseView(_Document Model, Point2d Position, double Scale, ViewOrientationTypeEnum ViewOrientation, DrawingViewStyleEnum ViewStyle, string ModelViewName = "", object ArbitraryCamera = null, object AdditionalOptions = null)
+        {
+            string orientation = ViewOrientation switch
+            {
+                ViewOrientationTypeEnum.kTopViewOrientation => "Top",
+                ViewOrientationTypeEnum.kRightViewOrientation => "Right",
+                ViewOrientationTypeEnum.kIsoTopRightViewOrientation => "Iso",
+                _ => "Front"
+            };
+            return Add((StandInDocument)Model, null, orientation, Position.X, Position.Y);
+        }
+
+        /// <summary>A view projected from a parent: above it the top view, beside it the side view, diagonally the iso view.</summary>
+        public DrawingView AddProjectedView(DrawingView ParentView, Point2d Position, DrawingViewStyleEnum ViewStyle, object Scale = null)
+        {
+            var parent = (StandInDrawingView)ParentView;
+            double dx = Position.X - parent.X, dy = Position.Y - parent.Y;
+            string orientation = Math.Abs(dx) < 1e-9 ? (dy > 0 ? "Top" : "Bottom") : Math.Abs(dy) < 1e-9 ? (dx > 0 ? "Right" : "Left") : "Iso";
+            return Add(parent.Model, null, orientation, Position.X, Position.Y);
         }
 
         public IEnumerator GetEnumerator() => m_views.GetEnumerator();
