@@ -124,13 +124,7 @@ namespace PropertyTools
                 m_uiEvents.OnEnvironmentChange += m_environmentChangeHandler;
                 m_uiEvents.OnResetRibbonInterface += m_resetRibbonHandler;
 
-                RibbonSetup.CreateRibbonUI(InventorApp, m_configurationButton, m_aboutButton, m_donationButton,
-                    m_isFeatureAccessEnabled ? m_propertyPanelManager : null,
-                    m_isFeatureAccessEnabled ? m_hoverButton : null,
-                    m_isFeatureAccessEnabled ? m_thicknessButton : null,
-                    m_isFeatureAccessEnabled ? m_propertyCopyButton : null,
-                    m_isFeatureAccessEnabled ? m_propertyPasteButton : null,
-                    AddInCLSID, m_moduleLoader.ModuleButtons);
+                CreateRibbonUI();
                 WireExpressionPickerProbes();
                 m_moduleLoader.UpdateButtonStates(InventorApp.ActiveDocument);
                 UpdateHoverAndThicknessAvailability();
@@ -143,6 +137,18 @@ namespace PropertyTools
                 MessageBox.Show("Property-tools could not start:\n" + ex.Message, "Property-tools Error",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
+        }
+
+        // The ribbon, with the property buttons only while the operator's kill switch leaves them on.
+        private void CreateRibbonUI()
+        {
+            RibbonSetup.CreateRibbonUI(InventorApp, m_configurationButton, m_aboutButton, m_donationButton,
+                m_isFeatureAccessEnabled ? m_propertyPanelManager : null,
+                m_isFeatureAccessEnabled ? m_hoverButton : null,
+                m_isFeatureAccessEnabled ? m_thicknessButton : null,
+                m_isFeatureAccessEnabled ? m_propertyCopyButton : null,
+                m_isFeatureAccessEnabled ? m_propertyPasteButton : null,
+                AddInCLSID, m_moduleLoader.ModuleButtons);
         }
 
         // The release year of the running Inventor ("2025.2" gives 2025); 0 when it cannot be read.
@@ -290,13 +296,7 @@ namespace PropertyTools
             try
             {
                 PropertyToolsLog.Write(nameof(AddInServer), "Ribbon reset requested.");
-                RibbonSetup.CreateRibbonUI(InventorApp, m_configurationButton, m_aboutButton, m_donationButton,
-                    m_isFeatureAccessEnabled ? m_propertyPanelManager : null,
-                    m_isFeatureAccessEnabled ? m_hoverButton : null,
-                    m_isFeatureAccessEnabled ? m_thicknessButton : null,
-                    m_isFeatureAccessEnabled ? m_propertyCopyButton : null,
-                    m_isFeatureAccessEnabled ? m_propertyPasteButton : null,
-                    AddInCLSID, m_moduleLoader.ModuleButtons);
+                CreateRibbonUI();
                 m_moduleLoader?.UpdateButtonStates(InventorApp.ActiveDocument);
                 m_configurationButton?.RefreshAppearance();
                 m_aboutButton?.RefreshAppearance();

@@ -12,9 +12,6 @@ namespace PropertyTools.Tests;
 
 public class DialogTests
 {
-    private static StandInButtonDefinition Button(Session session, string name) =>
-        session.App.CommandManager.ControlDefinitions["PropertyTools:PropertyTools:" + name];
-
     private static void Press(Control root, string text) =>
         Session.All<Button>(root).First(b => b.Text == text && b.Visible && b.Enabled).PerformClick();
 
@@ -26,7 +23,7 @@ public class DialogTests
             new[] { new PropertyPanelListDefinition { Id = 1, Name = "Finish", ListOnly = true, Values = { "Paint" } } }));
         session.Part("Block");
 
-        Session.WithDialog<ConfigurationDialog>(() => Button(session, "ConfigurationCmd").Execute(), dialog =>
+        Session.WithDialog<ConfigurationDialog>(() => session.Button("ConfigurationCmd").Execute(), dialog =>
         {
             Press(dialog, "Lists");
             ListBox lists = Session.All<ListBox>(dialog).First(l => l.Visible && l.Items.Count > 0 && l.GetItemText(l.Items[0]) == "Finish");
@@ -63,7 +60,7 @@ public class DialogTests
             File.WriteAllText(manifest, "{\"latestVersion\":\"99.1\",\"releaseDate\":\"2026-11-01\",\"expires\":\"" + expires + "\",\"message\":\"Faster panel\",\"downloadSiteUrl\":\"https://example.invalid/flow\"}");
             string text = null;
             Session.WithDialog<Form>(
-                () => Session.WithDialog<AboutDialog>(() => Button(session, "AboutCmd").Execute(), about => Press(about, "Check for updates")),
+                () => Session.WithDialog<AboutDialog>(() => session.Button("AboutCmd").Execute(), about => Press(about, "Check for updates")),
                 updates =>
                 {
                     text = string.Join("\n", Session.All<Control>(updates).Select(c => c.Text));
@@ -90,7 +87,7 @@ public class DialogTests
         using var session = new Session();
         string title = null;
 
-        Session.WithDialog<AboutDialog>(() => Button(session, "DonateCmd").Execute(), dialog =>
+        Session.WithDialog<AboutDialog>(() => session.Button("DonateCmd").Execute(), dialog =>
         {
             title = dialog.Text;
             dialog.Close();
@@ -143,7 +140,7 @@ public class DialogTests
         session.Part("Block", properties: ("Vendor", "Other"));
         string message = null;
 
-        Session.WithDialog<ConfigurationDialog>(() => Button(session, "ConfigurationCmd").Execute(), dialog =>
+        Session.WithDialog<ConfigurationDialog>(() => session.Button("ConfigurationCmd").Execute(), dialog =>
         {
             Press(dialog, "Categories");
             message = Session.WithMessageBox(() => Press(dialog, "Test Category"));

@@ -13,27 +13,11 @@ namespace PropertyTools.Tests;
 
 public class HoverTests
 {
-    private static StandInButtonDefinition Button(Session session, string name) =>
-        session.App.CommandManager.ControlDefinitions["PropertyTools:PropertyTools:" + name];
-
-    private static StandInAssemblyDocument Assembly(Session session, params StandInPartDocument[] parts)
-    {
-        var assembly = (StandInAssemblyDocument)session.App.Documents.Add(DocumentTypeEnum.kAssemblyDocumentObject);
-        double x = 0;
-        foreach (StandInPartDocument part in parts)
-        {
-            assembly.ComponentDefinition.Occurrences.Add(part, x);
-            x += part.ComponentDefinition.Size[0] + 2;
-        }
-
-        return assembly;
-    }
-
     private static string PasteAndReadReport(Session session)
     {
         string report = null;
         Session.WithDialog<Form>(
-            () => Session.WithDialog<PropertiesPasteDialog>(() => Button(session, "PropertyPasteCmd").Execute(), dialog => Session.All<Button>(dialog).First(b => b.Text == "OK").PerformClick()),
+            () => Session.WithDialog<PropertiesPasteDialog>(() => session.Button("PropertyPasteCmd").Execute(), dialog => Session.All<Button>(dialog).First(b => b.Text == "OK").PerformClick()),
             dialog =>
             {
                 report = Session.All<RichTextBox>(dialog).Single().Text;
@@ -48,10 +32,10 @@ public class HoverTests
     {
         using var session = new Session();
         StandInPartDocument source = session.Part("Source", properties: new (string, object)[] { ("Description", "Bracket"), ("Author", "Ada") });
-        Button(session, "PropertyCopyCmd").Execute();
+        session.Button("PropertyCopyCmd").Execute();
         StandInPartDocument first = session.Part("First");
         StandInPartDocument second = session.Part("Second");
-        StandInAssemblyDocument assembly = Assembly(session, first, second);
+        StandInAssemblyDocument assembly = session.Assembly(null, first, second);
         foreach (ComponentOccurrence occurrence in assembly.ComponentDefinition.Occurrences)
         {
             assembly.SelectSet.Select(occurrence);
@@ -69,9 +53,9 @@ public class HoverTests
     {
         using var session = new Session(licensed: true);
         StandInPartDocument part = session.Part("Block", properties: new (string, object)[] { ("Part Number", "BLK-100"), ("Description", "Machined block") });
-        StandInAssemblyDocument assembly = Assembly(session, part);
+        StandInAssemblyDocument assembly = session.Assembly(null, part);
 
-        Button(session, "HoverCmd").Execute();
+        session.Button("HoverCmd").Execute();
         session.App.CommandManager.ActiveInteraction.MouseEvents.RaiseMouseMove(session.App.ActiveView, 50, session.App.ActiveView.HeightPixels - 25);
 
         Form tooltip = Application.OpenForms.OfType<ThemedTooltipForm>().Single(f => f.Visible);
@@ -85,7 +69,7 @@ public class HoverTests
         using var session = new Session(licensed: true);
         session.Part("Block", 10, 5, 1.2);
 
-        Button(session, "ThicknessCmd").Execute();
+        session.Button("ThicknessCmd").Execute();
         session.App.CommandManager.ActiveInteraction.MouseEvents.RaiseMouseMove(session.App.ActiveView, 50, session.App.ActiveView.HeightPixels - 25);
 
         Form tooltip = Application.OpenForms.OfType<ThemedTooltipForm>().Single(f => f.Visible);
@@ -104,11 +88,11 @@ public class HoverTests
             },
             allowEditingReadOnlyFiles: false));
         session.Part("Source", properties: new (string, object)[] { ("Coating", "Zinc"), ("Batch", "7") });
-        Button(session, "PropertyCopyCmd").Execute();
+        session.Button("PropertyCopyCmd").Execute();
         StandInPartDocument bought = session.Part("Bought", properties: new (string, object)[] { ("Description", "Purchased"), ("Coating", "None") });
         StandInPartDocument locked = session.Part("Locked", properties: new (string, object)[] { ("Coating", "None") });
         File.SetAttributes(locked.FullFileName, FileAttributes.ReadOnly);
-        StandInAssemblyDocument assembly = Assembly(session, bought, locked);
+        StandInAssemblyDocument assembly = session.Assembly(null, bought, locked);
         foreach (ComponentOccurrence occurrence in assembly.ComponentDefinition.Occurrences)
         {
             assembly.SelectSet.Select(occurrence);
@@ -130,13 +114,13 @@ public class HoverTests
     public void HoverAndThicknessStayDisabledInFreeware()
     {
         using var session = new Session();
-        Assembly(session, session.Part("Block"));
+        session.Assembly(null, session.Part("Block"));
 
-        Button(session, "HoverCmd").Execute();
-        Button(session, "ThicknessCmd").Execute();
+        session.Button("HoverCmd").Execute();
+        session.Button("ThicknessCmd").Execute();
 
-        Assert.False(Button(session, "HoverCmd").Enabled);
-        Assert.False(Button(session, "ThicknessCmd").Enabled);
+        Assert.False(session.Button("HoverCmd").Enabled);
+        Assert.False(session.Button("ThicknessCmd").Enabled);
         Assert.Null(session.App.CommandManager.ActiveInteraction);
     }
 }

@@ -17,7 +17,7 @@ public class PanelTests
     public void TheToggleButtonHidesAndShowsThePanel()
     {
         using var session = new Session();
-        var toggle = (StandInButtonDefinition)session.App.CommandManager.ControlDefinitions["PropertyTools:PropertyTools:PropertyPanelCmd"];
+        var toggle = session.Button("PropertyPanelCmd");
 
         toggle.Execute();
         Assert.False(session.PanelWindow.Visible);

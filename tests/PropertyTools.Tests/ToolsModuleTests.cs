@@ -11,18 +11,6 @@ namespace PropertyTools.Tests;
 
 public class ToolsModuleTests
 {
-    private static StandInAssemblyDocument Assembly(Session session, string name, params StandInPartDocument[] parts)
-    {
-        var assembly = (StandInAssemblyDocument)session.App.Documents.Add(DocumentTypeEnum.kAssemblyDocumentObject);
-        foreach (StandInPartDocument part in parts)
-        {
-            assembly.ComponentDefinition.Occurrences.Add(part);
-        }
-
-        assembly.SaveAs(Path.Combine(session.Folder, name + ".iam"), false);
-        return assembly;
-    }
-
     private static StandInOccurrence[] Occurrences(StandInAssemblyDocument assembly) => assembly.ComponentDefinition.Occurrences.Cast<StandInOccurrence>().ToArray();
 
     // Runs a Tools button; its dialog stays open (non-modal) for the test to fill in.
@@ -50,7 +38,7 @@ public class ToolsModuleTests
         var drawing = (StandInDrawingDocument)session.App.Documents.Add(DocumentTypeEnum.kDrawingDocumentObject);
         drawing.ActiveSheet.DrawingViews.Add(block, null, "Front", 10, 10);
         drawing.SaveAs(Path.Combine(session.Folder, "Block.idw"), false);
-        StandInAssemblyDocument assembly = Assembly(session, "Frame", block);
+        StandInAssemblyDocument assembly = session.Assembly("Frame", block);
         assembly.SelectSet.Select(Occurrences(assembly)[0]);
 
         Form dialog = Open(session, "Tools:CreateIndependent", "CreateIndependentDialog");
@@ -72,7 +60,7 @@ public class ToolsModuleTests
         session.LoadModule("Tools");
         StandInPartDocument block = session.Part("Block");
         StandInPartDocument plate = session.Part("Plate", 8, 8, 0.5);
-        StandInAssemblyDocument assembly = Assembly(session, "Frame", block, block, plate);
+        StandInAssemblyDocument assembly = session.Assembly("Frame", block, block, plate);
         assembly.SelectSet.Select(Occurrences(assembly)[0]);
         session.App.CommandManager.PickHandler = (filter, prompt) => Occurrences(assembly).Single(o => o.ReferencedDocument == plate);
 
@@ -108,7 +96,7 @@ public class ToolsModuleTests
         session.LoadModule("Tools");
         StandInPartDocument block = session.Part("Block");
         session.Part("Taken");
-        StandInAssemblyDocument assembly = Assembly(session, "Frame", block);
+        StandInAssemblyDocument assembly = session.Assembly("Frame", block);
         session.App.CommandManager.PickHandler = (filter, prompt) => null;
 
         Form dialog = Open(session, "Tools:CreateIndependent", "CreateIndependentDialog");

@@ -697,11 +697,10 @@ namespace PropertyTools.UI
         internal bool HasCopyPasteCache => m_copiedProperties.Count > 0;
 
         /// <summary>Properties can be copied from a part, an assembly or a virtual component.</summary>
-        internal bool CanCopyPropertiesFromCurrentTarget()
-        {
-            PropertyTargetContext target = ResolveCurrentTargetSafe();
-            return target.Document != null && (target.IsVirtual || IsPartOrAssembly(target.Document));
-        }
+        internal bool CanCopyPropertiesFromCurrentTarget() => CanCopyFrom(ResolveCurrentTargetSafe());
+
+        private static bool CanCopyFrom(PropertyTargetContext target) =>
+            target.Document != null && (target.IsVirtual || IsPartOrAssembly(target.Document));
 
         /// <summary>
         /// Copies the settable properties of the current target: not read-only, present on the target and
@@ -710,7 +709,7 @@ namespace PropertyTools.UI
         internal void ExecutePropertyCopy()
         {
             PropertyTargetContext target = ResolveCurrentTargetSafe();
-            if (!CanCopyPropertiesFromCurrentTarget())
+            if (!CanCopyFrom(target))
             {
                 return;
             }
