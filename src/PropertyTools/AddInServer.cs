@@ -129,7 +129,10 @@ namespace PropertyTools
                 m_moduleLoader.UpdateButtonStates(InventorApp.ActiveDocument);
                 UpdateHoverAndThicknessAvailability();
                 if (m_isFeatureAccessEnabled)
+                {
                     m_propertyPanelManager.EnsureDockableWindowCreated();
+                    m_propertyPanelManager.StartPollingTimer();
+                }
             }
             catch (Exception ex)
             {

@@ -49,6 +49,25 @@ public class DialogTests
     }
 
     [Fact]
+    public void GramAndTwoDecimalsChosenOnTheGeneralTabAreShownByThePanelAtOnce()
+    {
+        using var session = new Session();
+        StandInPartDocument part = session.Part("Block", 10, 5, 1.2, "Steel");
+        Session.Set(part.PropertySets, "Description", "Changed");
+        session.Click("Update");
+
+        Session.WithDialog<ConfigurationDialog>(() => session.Button("ConfigurationCmd").Execute(), dialog =>
+        {
+            ComboBox unit = Session.All<ComboBox>(dialog).Single(c => c.AccessibleName == "Mass unit" && c.Visible && c.Enabled);
+            unit.SelectedItem = "gram";
+            Session.All<ComboBox>(dialog).Single(c => c.AccessibleName == "Mass decimals" && c.Visible).SelectedItem = "2";
+            Session.WithMessageBox(() => Press(dialog, "OK"));
+        });
+
+        Assert.Equal(471.0.ToString("F2") + " g", session.Shown("¤ Physical Mass").TextValue);
+    }
+
+    [Fact]
     public void TheAboutDialogShowsAValidManifestFromALocalFileAndRefusesAnExpiredOne()
     {
         string manifest = Path.Combine(Path.GetTempPath(), "flow-manifest.json");

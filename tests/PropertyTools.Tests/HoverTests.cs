@@ -49,6 +49,23 @@ public class HoverTests
     }
 
     [Fact]
+    public void PropertiesCopiedFromOneComponentArePastedOntoAnotherOfTheSameAssembly()
+    {
+        using var session = new Session();
+        StandInPartDocument second = session.Part("Second");
+        StandInAssemblyDocument assembly = session.Assembly(null, session.Part("First", properties: ("Description", "Bracket")), second);
+        Session.All<RadioButton>(session.Panel).Single(r => r.Text == "Selected").Checked = true;
+        assembly.SelectSet.Select(assembly.ComponentDefinition.Occurrences[1]);
+        session.Button("PropertyCopyCmd").Execute();
+
+        assembly.SelectSet.Clear();
+        assembly.SelectSet.Select(assembly.ComponentDefinition.Occurrences[2]);
+        PasteAndReadReport(session);
+
+        Assert.Equal("Bracket", second.PropertySets.FindProperty("Description").Value);
+    }
+
+    [Fact]
     public void AMouseMoveOverABlockShowsItsPropertiesInTheTooltip()
     {
         using var session = new Session(licensed: true);

@@ -70,6 +70,70 @@ public class PanelTests
     }
 
     [Fact]
+    public void SelectedScopeFollowsTheSelectionAfterAPlainStart()
+    {
+        using var session = new Session();
+        StandInAssemblyDocument assembly = session.Assembly(null, session.Part("A", properties: ("Part Number", "P-A")), session.Part("B", properties: ("Part Number", "P-B")));
+        All<RadioButton>(session).Single(r => r.Text == "Selected").Checked = true;
+
+        assembly.SelectSet.Select(assembly.ComponentDefinition.Occurrences[1]);
+        Session.Wait(1000);
+        string first = session.Shown("Part Number").TextValue;
+        assembly.SelectSet.Clear();
+        assembly.SelectSet.Select(assembly.ComponentDefinition.Occurrences[2]);
+        Session.Wait(1000);
+
+        Assert.Equal(("P-A", "P-B"), (first, session.Shown("Part Number").TextValue));
+    }
+
+    [Fact]
+    public void AComponentShowsNoMassRatherThanTheCachedMassOfAnother()
+    {
+        using var session = new Session();
+        StandInAssemblyDocument assembly = session.Assembly(null, session.Part("A", 4, 4, 1), session.Part("B", 8, 4, 2));
+        All<RadioButton>(session).Single(r => r.Text == "Selected").Checked = true;
+        assembly.SelectSet.Select(assembly.ComponentDefinition.Occurrences[2]);
+        session.Click("⟳");
+        string massOfB = session.Shown("¤ Physical Mass").TextValue;
+
+        assembly.SelectSet.Clear();
+        assembly.SelectSet.Select(assembly.ComponentDefinition.Occurrences[1]);
+        Session.Set(assembly.PropertySets, "Description", "Changed");
+        session.Click("Update");
+
+        Assert.NotEqual(string.Empty, massOfB);
+        Assert.Equal(string.Empty, session.Shown("¤ Physical Mass").TextValue);
+    }
+
+    [Fact]
+    public void ATitleTypedOnADrawingIsApplied()
+    {
+        using var session = new Session();
+        StandInDocument drawing = session.App.Documents.Add(DocumentTypeEnum.kDrawingDocumentObject);
+
+        session.EditorFor("Title").Text = "Layout";
+        session.Click("Apply");
+
+        Assert.Equal("Layout", drawing.PropertySets.FindProperty("Title").Value);
+    }
+
+    [Fact]
+    public void TextTypedAfterAnApplyOutlastsTheRefreshThatTheApplyCauses()
+    {
+        using var session = new Session();
+        StandInPartDocument part = session.Part("Block");
+        session.EditorFor("Description").Text = "Bracket";
+        session.Click("Apply");
+
+        session.EditorFor("Title").Text = "Layout";
+        Session.Wait(3000);
+        string kept = session.EditorFor("Title").Text;
+        session.Click("Apply");
+
+        Assert.Equal(("Layout", "Layout"), (kept, part.PropertySets.FindProperty("Title").Value));
+    }
+
+    [Fact]
     public void UpdateMassShowsTheNewMassInTheConfiguredUnitAndPrecision()
     {
         using var session = new Session(beforeStart: () => Session.Configure(massUnit: MassDisplayUnitOption.Gram, massPrecision: MassDisplayPrecisionOption.One));

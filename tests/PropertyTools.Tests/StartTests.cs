@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using Inventor;
 using Inventor.StandIn;
 using PropertyTools.UI;
@@ -81,22 +80,12 @@ public class StartTests
     {
         using var session = new Session();
         StandInPartDocument part = session.Part("Block", properties: ("Description", "First"));
-        void Wait(int milliseconds)
-        {
-            DateTime end = DateTime.UtcNow.AddMilliseconds(milliseconds);
-            while (DateTime.UtcNow < end)
-            {
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
-        }
-
         part.PropertySets.FindProperty("Description").Value = "Second";
-        Wait(1000);
+        Session.Wait(1000);
         part.PropertySets.FindProperty("Description").Value = "Third";
-        Wait(1500);
+        Session.Wait(1500);
         string duringActivity = session.Shown("Description").TextValue;
-        Wait(2500);
+        Session.Wait(2500);
 
         Assert.Equal(("First", "Third"), (duringActivity, session.Shown("Description").TextValue));
     }

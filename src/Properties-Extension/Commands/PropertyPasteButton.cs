@@ -27,6 +27,7 @@ internal sealed partial class PropertyPasteButton
         CreateButtonDefinition();
         RefreshAppearance();
         UpdateAvailability(null);
+        propertyPanelManager.PropertiesCopied += (s, e) => UpdateAvailability(null);
     }
 
     internal void RefreshAppearance()

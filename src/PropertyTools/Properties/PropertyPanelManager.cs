@@ -110,6 +110,9 @@ namespace PropertyTools.UI
         /// <summary>Raised by the panel's "Configure properties" menu item.</summary>
         internal event EventHandler ConfigurePropertiesRequested;
 
+        /// <summary>Raised when a copy has filled the properties that Paste writes.</summary>
+        internal event EventHandler PropertiesCopied;
+
         internal Inventor.Application InventorApp => m_inventorApp;
 
         internal ButtonDefinition ToggleButtonDefinition => m_toggleButtonDef;
@@ -212,6 +215,12 @@ namespace PropertyTools.UI
             if (applyTheme)
             {
                 ApplyCurrentTheme();
+            }
+
+            // Text the user typed and has not applied yet stays while the target is the same.
+            if (m_panelControl?.HasUserEditedValues == true && string.Equals(m_lastTargetKey, ResolveCurrentTargetSafe().TargetKey, StringComparison.Ordinal))
+            {
+                return;
             }
 
             ApplyPendingChangesBeforeContextSwitch();
@@ -720,6 +729,7 @@ namespace PropertyTools.UI
             m_copiedSourceName = target.DisplayName;
             m_inventorApp.StatusBarText = $"{m_copiedProperties.Count} properties copied from {m_copiedSourceName}.";
             PropertyToolsLog.Write("PropertyPanelManager", $"Copied {m_copiedProperties.Count} properties from '{m_copiedSourceName}'.");
+            PropertiesCopied?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>

@@ -814,7 +814,9 @@ namespace PropertyTools.UI
                 {
                     case SpecialPropertyCatalog.MassPropertyId:
                         exists = MassDisplayFormatter.IsSupportedMassDocument(document);
-                        value = !exists ? string.Empty : useStaleMassCache ? m_cachedMassDisplay : ReadMassDisplay(document);
+                        value = !exists ? string.Empty
+                            : !useStaleMassCache ? ReadMassDisplay(document)
+                            : string.Equals(m_loadedTarget?.TargetKey, m_cachedMassTargetKey, StringComparison.Ordinal) ? m_cachedMassDisplay : string.Empty;
                         break;
                     case SpecialPropertyCatalog.BomStructurePropertyId:
                         BOMStructureEnum? structure = document switch
@@ -1049,13 +1051,20 @@ namespace PropertyTools.UI
         }
 
         /// <summary>
-        /// A property is hidden when its hide rule matches the document: a property value or a document sub-type.
+        /// A property is hidden when its hide rule matches the document: a property value or a document sub-type;
+        /// a special property also when the document does not have it.
         /// </summary>
         private bool ShouldDisplayConfiguredProperty(Document document, PropertyPanelPropertyDefinition definition)
         {
             if (document == null || definition == null)
             {
                 return true;
+            }
+
+            // A special property the document does not have (a drawing's mass or BOM structure) is not shown.
+            if (TryReadSpecialPropertyValue(document, definition, out _, out _, out bool exists, out _, true) && !exists)
+            {
+                return false;
             }
 
             bool matches;

@@ -28,8 +28,11 @@ namespace PropertyTools.UI
             m_listDefinitions = configuration.ListDefinitions ?? Array.Empty<PropertyPanelListDefinition>();
             m_categoryDefinitions = configuration.DocumentCategories ?? Array.Empty<DocumentCategoryDefinition>();
             m_propertyPanelGroups = configuration.PropertyPanelGroups ?? Array.Empty<PropertyPanelGroupDefinition>();
+            bool massFormatChanged = m_massUnit != configuration.MassUnit || m_massPrecision != configuration.MassPrecision;
             m_massUnit = configuration.MassUnit;
             m_massPrecision = configuration.MassPrecision;
+            if (massFormatChanged && string.Equals(m_loadedTarget?.TargetKey, m_cachedMassTargetKey, StringComparison.Ordinal))
+                m_cachedMassDisplay = ReadMassDisplay(m_loadedTarget.Document);
             m_hoverTooltipGroupName = configuration.HoverPropertyGroup ?? "Default properties";
             m_hoverTooltipGroupId = configuration.HoverPropertyGroupId;
             m_hoverShowThumbnail = configuration.HoverShowThumbnail;

@@ -119,7 +119,8 @@ namespace PropertyTools.UI
             layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 70f));
             layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 30f));
             layout.ColumnCount = 3;
-            layout.RowCount = 5;
+            layout.RowCount = 6;
+            layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
@@ -1373,8 +1374,43 @@ namespace PropertyTools.UI
             layout.Controls.Add(m_otherLayout, 0, 3);
             layout.SetColumnSpan(m_otherLayout, 3);
 
+            // The mass options are not licence-gated like the Hover and Thickness sections above them.
+            FlowLayoutPanel massRow = new FlowLayoutPanel
+            {
+                AutoSize = true,
+                FlowDirection = FlowDirection.LeftToRight,
+                WrapContents = false,
+                Margin = new Padding(0, 0, 0, 8)
+            };
+            m_massUnitComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
+            m_massUnitComboBox.Width = 150;
+            m_massUnitComboBox.Margin = Padding.Empty;
+            m_massUnitComboBox.AccessibleName = "Mass unit";
+            m_massUnitComboBox.AccessibleDescription = "Unit of the mass shown by the property panel and the tooltips.";
+            m_massPrecisionComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
+            m_massPrecisionComboBox.Width = 150;
+            m_massPrecisionComboBox.Margin = Padding.Empty;
+            m_massPrecisionComboBox.AccessibleName = "Mass decimals";
+            m_massPrecisionComboBox.AccessibleDescription = "Number of decimals of the mass shown by the property panel and the tooltips.";
+            massRow.Controls.Add(new Label { AutoSize = true, Anchor = AnchorStyles.Left, Text = "Unit:", Margin = new Padding(0, 3, 8, 0) });
+            massRow.Controls.Add(m_massUnitComboBox);
+            massRow.Controls.Add(new Label { AutoSize = true, Anchor = AnchorStyles.Left, Text = "Decimals:", Margin = new Padding(12, 3, 8, 0) });
+            massRow.Controls.Add(m_massPrecisionComboBox);
+
+            FlowLayoutPanel massSection = new FlowLayoutPanel
+            {
+                AutoSize = true,
+                FlowDirection = FlowDirection.TopDown,
+                WrapContents = false,
+                Margin = Padding.Empty
+            };
+            massSection.Controls.Add(new Label { AutoSize = true, Text = "Mass", Font = new Font(SystemFonts.DefaultFont, FontStyle.Bold), Margin = new Padding(0, 0, 0, 8) });
+            massSection.Controls.Add(massRow);
+            layout.Controls.Add(massSection, 0, 4);
+            layout.SetColumnSpan(massSection, 3);
+
             m_themeModeInfoLabel.Margin = new Padding(0, 16, 0, 0);
-            layout.Controls.Add(m_themeModeInfoLabel, 0, 4);
+            layout.Controls.Add(m_themeModeInfoLabel, 0, 5);
             layout.SetColumnSpan(m_themeModeInfoLabel, 3);
 
             // ── Dialog-level buttons ─────────────────────────────────────
