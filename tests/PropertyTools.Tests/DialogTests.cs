@@ -68,6 +68,28 @@ public class DialogTests
     }
 
     [Fact]
+    public void TheToolsTabShowsItsOwnHelp()
+    {
+        using var session = new Session(licensed: true);
+        session.LoadModule("Tools");
+        string help = null;
+
+        Session.WithDialog<ConfigurationDialog>(() => session.Button("ConfigurationCmd").Execute(), dialog =>
+        {
+            Press(dialog, "Tools");
+            Session.WithDialog<ConfigurationHelpDialog>(() => Press(dialog, "Help"), helpDialog =>
+            {
+                help = Session.All<RichTextBox>(helpDialog).Single().Text;
+                helpDialog.Close();
+            });
+            dialog.Close();
+        });
+
+        Assert.StartsWith("Tools", help);
+        Assert.Contains("AutoSize", help);
+    }
+
+    [Fact]
     public void TheAboutDialogShowsAValidManifestFromALocalFileAndRefusesAnExpiredOne()
     {
         string manifest = Path.Combine(Path.GetTempPath(), "flow-manifest.json");

@@ -81,16 +81,35 @@ public class HoverTests
     }
 
     [Fact]
-    public void ARayThroughABlockOf12MillimetresMeasures12Millimetres()
+    public void HoverSwitchedOffEndsItsInteractionAndSwitchedOnAgainShowsTooltipsUntilEsc()
     {
         using var session = new Session(licensed: true);
-        session.Part("Block", 10, 5, 1.2);
+        session.Assembly(null, session.Part("Block", properties: ("Part Number", "BLK-100")));
+        StandInButtonDefinition hover = session.Button("HoverCmd");
+        hover.Execute();
+        hover.Execute();
+        bool endedByOff = session.App.CommandManager.ActiveInteraction == null;
+
+        hover.Execute();
+        session.App.CommandManager.ActiveInteraction.MouseEvents.RaiseMouseMove(session.App.ActiveView, 50, session.App.ActiveView.HeightPixels - 25);
+        bool shown = Application.OpenForms.OfType<ThemedTooltipForm>().Any(f => f.Visible && f.Text.Contains("BLK-100"));
+        session.App.CommandManager.StopActiveCommand();
+
+        Assert.Equal((true, true, false), (endedByOff, shown, hover.Pressed));
+    }
+
+    [Fact]
+    public void ARayThroughAnActivePartOf12MillimetresMeasures12MillimetresAndNamesThePart()
+    {
+        using var session = new Session(licensed: true);
+        session.Part("Block", 10, 5, 1.2, properties: ("Part Number", "BLK-100"));
 
         session.Button("ThicknessCmd").Execute();
         session.App.CommandManager.ActiveInteraction.MouseEvents.RaiseMouseMove(session.App.ActiveView, 50, session.App.ActiveView.HeightPixels - 25);
 
         Form tooltip = Application.OpenForms.OfType<ThemedTooltipForm>().Single(f => f.Visible);
         Assert.Contains("Thickness: " + 12.ToString("F3") + " mm", tooltip.Text);
+        Assert.Contains("BLK-100", tooltip.Text);
     }
 
     [Fact]

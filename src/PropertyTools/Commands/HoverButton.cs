@@ -160,9 +160,9 @@ namespace PropertyTools.Commands
             {
                 try
                 {
-                    ((System.Reflection.EventInfo)new System.Runtime.InteropServices.ComAwareEventInfo(typeof(MouseEventsSink_Event), "OnMouseClick")).RemoveEventHandler(m_mouseEvents, m_mouseClickHandler);
-                    ((System.Reflection.EventInfo)new System.Runtime.InteropServices.ComAwareEventInfo(typeof(MouseEventsSink_Event), "OnMouseMove")).RemoveEventHandler(m_mouseEvents, m_mouseMoveHandler);
-                    ((System.Reflection.EventInfo)new System.Runtime.InteropServices.ComAwareEventInfo(typeof(InteractionEventsSink_Event), "OnTerminate")).RemoveEventHandler(m_interactionEvents, m_terminateHandler);
+                    m_mouseEvents.OnMouseClick -= m_mouseClickHandler;
+                    m_mouseEvents.OnMouseMove -= m_mouseMoveHandler;
+                    m_interactionEvents.OnTerminate -= m_terminateHandler;
                     m_interactionEvents.Stop();
                 }
                 catch { }

@@ -243,12 +243,16 @@ namespace Inventor.StandIn
             Body = body;
             Axis = axis;
             High = high;
-            NativeObject = nativeFace;
+            m_nativeFace = nativeFace;
         }
+
+        private readonly StandInFace m_nativeFace;
 
         public SurfaceBody Parent => Body;
         public SurfaceEvaluator Evaluator => this;
-        public StandInFace NativeObject { get; }
+
+        /// <summary>The part's own face behind a proxy; a plain face, as in Inventor, has no such member to read.</summary>
+        public StandInFace NativeObject => m_nativeFace ?? throw new MissingMemberException(nameof(Face), nameof(NativeObject));
         public ComponentOccurrence ContainingOccurrence => Body.ContainingOccurrence;
         internal StandInBody Body { get; }
         internal int Axis { get; }
