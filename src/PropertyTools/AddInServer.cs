@@ -79,7 +79,6 @@ namespace PropertyTools
                 m_thicknessButton = new ThicknessButton(AddInCLSID);
                 m_propertyPanelManager = new PropertyPanelManager(InventorApp, AddInCLSID, m_hoverButton, m_thicknessButton);
                 m_propertyPanelManager.ApplyConfiguration(configuration);
-                m_propertyPanelManager.ConfigurePropertiesRequested += (s, e) => m_configurationButton?.ExecuteInternal("Properties");
                 m_propertyCopyButton = new PropertyCopyButton(AddInCLSID, m_propertyPanelManager);
                 m_propertyPasteButton = new PropertyPasteButton(AddInCLSID, m_propertyPanelManager);
 
@@ -124,7 +123,13 @@ namespace PropertyTools
                 m_uiEvents.OnEnvironmentChange += m_environmentChangeHandler;
                 m_uiEvents.OnResetRibbonInterface += m_resetRibbonHandler;
 
-                CreateRibbonUI();
+                RibbonSetup.CreateRibbonUI(InventorApp, m_configurationButton, m_aboutButton, m_donationButton,
+                    m_isFeatureAccessEnabled ? m_propertyPanelManager : null,
+                    m_isFeatureAccessEnabled ? m_hoverButton : null,
+                    m_isFeatureAccessEnabled ? m_thicknessButton : null,
+                    m_isFeatureAccessEnabled ? m_propertyCopyButton : null,
+                    m_isFeatureAccessEnabled ? m_propertyPasteButton : null,
+                    AddInCLSID, m_moduleLoader.ModuleButtons);
                 WireExpressionPickerProbes();
                 m_moduleLoader.UpdateButtonStates(InventorApp.ActiveDocument);
                 UpdateHoverAndThicknessAvailability();
@@ -140,18 +145,6 @@ namespace PropertyTools
                 MessageBox.Show("Property-tools could not start:\n" + ex.Message, "Property-tools Error",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
-        }
-
-        // The ribbon, with the property buttons only while the operator's kill switch leaves them on.
-        private void CreateRibbonUI()
-        {
-            RibbonSetup.CreateRibbonUI(InventorApp, m_configurationButton, m_aboutButton, m_donationButton,
-                m_isFeatureAccessEnabled ? m_propertyPanelManager : null,
-                m_isFeatureAccessEnabled ? m_hoverButton : null,
-                m_isFeatureAccessEnabled ? m_thicknessButton : null,
-                m_isFeatureAccessEnabled ? m_propertyCopyButton : null,
-                m_isFeatureAccessEnabled ? m_propertyPasteButton : null,
-                AddInCLSID, m_moduleLoader.ModuleButtons);
         }
 
         // The release year of the running Inventor ("2025.2" gives 2025); 0 when it cannot be read.
@@ -299,7 +292,13 @@ namespace PropertyTools
             try
             {
                 PropertyToolsLog.Write(nameof(AddInServer), "Ribbon reset requested.");
-                CreateRibbonUI();
+                RibbonSetup.CreateRibbonUI(InventorApp, m_configurationButton, m_aboutButton, m_donationButton,
+                    m_isFeatureAccessEnabled ? m_propertyPanelManager : null,
+                    m_isFeatureAccessEnabled ? m_hoverButton : null,
+                    m_isFeatureAccessEnabled ? m_thicknessButton : null,
+                    m_isFeatureAccessEnabled ? m_propertyCopyButton : null,
+                    m_isFeatureAccessEnabled ? m_propertyPasteButton : null,
+                    AddInCLSID, m_moduleLoader.ModuleButtons);
                 m_moduleLoader?.UpdateButtonStates(InventorApp.ActiveDocument);
                 m_configurationButton?.RefreshAppearance();
                 m_aboutButton?.RefreshAppearance();
@@ -519,6 +518,10 @@ namespace PropertyTools
             {
                 m_propertyPanelManager.RefreshToggleButtonAppearance();
                 m_propertyPanelManager.NotifyApplicationReady(beforeOrAfter);
+                m_propertyPanelManager.ConfigurePropertiesRequested += (s, e) =>
+                {
+                    m_configurationButton?.ExecuteInternal("Properties");
+                };
             }
             m_moduleLoader?.UpdateButtonStates(null);
         }

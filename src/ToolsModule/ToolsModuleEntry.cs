@@ -15,29 +15,29 @@ namespace ToolsModule;
 public sealed class ToolsModuleEntry : IPropertyToolsModule, IAutoSizeCapable
 {
     private const string SettingsFileName = "ToolsModuleConfiguration.xml";
-    private static readonly XmlSerializer s_serializer = new XmlSerializer(typeof(ToolsModuleConfiguration));
+    private static readonly XmlSerializer _serializer = new XmlSerializer(typeof(ToolsModuleConfiguration));
 
-    private IModuleHost m_host;
-    private Form m_openDialog;
+    private IModuleHost _host;
+    private Form _openDialog;
 
     public string ModuleId => "Tools";
     public string DisplayName => "Tools";
     internal ToolsModuleConfiguration Configuration { get; private set; } = new ToolsModuleConfiguration();
-    private string SettingsPath => Path.Combine(m_host.GetConfigDirectory(), SettingsFileName);
+    private string SettingsPath => Path.Combine(_host.GetConfigDirectory(), SettingsFileName);
 
     public void Initialize(IModuleHost host)
     {
-        m_host = host;
+        _host = host;
         Configuration = LoadConfiguration();
-        m_host.DocumentSaving += OnDocumentSaving;
+        _host.DocumentSaving += OnDocumentSaving;
     }
 
     public IReadOnlyList<ModuleButtonDescriptor> GetRibbonButtons() => new[]
     {
         AssemblyButton("Tools:CreateIndependent", "Create Independent", "Copies a first-level component to a new file and places the copy instead.",
-            "CreateIndependent.png", assembly => new CreateIndependentDialog(m_host.InventorApp, assembly, Log, Configuration.CreateIndependent)),
+            "CreateIndependent.png", assembly => new CreateIndependentDialog(_host.InventorApp, assembly, Log, Configuration.CreateIndependent)),
         AssemblyButton("Tools:ReplaceWithSelected", "Replace with Selected", "Replaces a first-level component with another component of the assembly.",
-            "ReplaceSelected.png", assembly => new ReplaceWithSelectedDialog(m_host.InventorApp, assembly, Log))
+            "ReplaceSelected.png", assembly => new ReplaceWithSelectedDialog(_host.InventorApp, assembly, Log))
     };
 
     public Control CreateSettingsPage() => new SettingsPage(this);
@@ -47,7 +47,7 @@ public sealed class ToolsModuleEntry : IPropertyToolsModule, IAutoSizeCapable
 
     public Bitmap GetAutoSizeSmallIcon()
     {
-        string path = Path.Combine(m_host.GetModuleDirectory(ModuleId), "AutoSize.png");
+        string path = Path.Combine(_host.GetModuleDirectory(ModuleId), "AutoSize.png");
         return File.Exists(path) ? new Bitmap(path) : null;
     }
 
@@ -57,12 +57,12 @@ public sealed class ToolsModuleEntry : IPropertyToolsModule, IAutoSizeCapable
 
     public void Dispose()
     {
-        if (m_host != null)
+        if (_host != null)
         {
-            m_host.DocumentSaving -= OnDocumentSaving;
+            _host.DocumentSaving -= OnDocumentSaving;
         }
 
-        m_openDialog?.Close();
+        _openDialog?.Close();
     }
 
     internal void SaveConfiguration(ToolsModuleConfiguration configuration)
@@ -70,7 +70,7 @@ public sealed class ToolsModuleEntry : IPropertyToolsModule, IAutoSizeCapable
         Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath));
         using (FileStream stream = File.Create(SettingsPath))
         {
-            s_serializer.Serialize(stream, configuration);
+            _serializer.Serialize(stream, configuration);
         }
 
         Configuration = configuration;
@@ -83,12 +83,12 @@ public sealed class ToolsModuleEntry : IPropertyToolsModule, IAutoSizeCapable
             if (File.Exists(SettingsPath))
             {
                 using FileStream stream = File.OpenRead(SettingsPath);
-                return (ToolsModuleConfiguration)s_serializer.Deserialize(stream);
+                return (ToolsModuleConfiguration)_serializer.Deserialize(stream);
             }
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException or UnauthorizedAccessException)
         {
-            m_host.Log("Tools settings could not be read; the defaults apply.", ex);
+            _host.Log("Tools settings could not be read; the defaults apply.", ex);
         }
 
         return new ToolsModuleConfiguration();
@@ -99,9 +99,9 @@ public sealed class ToolsModuleEntry : IPropertyToolsModule, IAutoSizeCapable
         InternalName = internalName,
         Label = label,
         Tooltip = tooltip,
-        IconFilePath = Path.Combine(m_host.GetModuleDirectory(ModuleId), icon),
+        IconFilePath = Path.Combine(_host.GetModuleDirectory(ModuleId), icon),
         Execute = () => ShowDialog(createDialog),
-        ShouldEnable = document => (document ?? m_host.InventorApp.ActiveDocument) is AssemblyDocument,
+        ShouldEnable = document => (document ?? _host.InventorApp.ActiveDocument) is AssemblyDocument,
         RibbonPanelName = "Tools",
         RibbonPanelInternalName = "Tools:Panel",
         PlaceInEnvironmentTabs = true,
@@ -111,20 +111,20 @@ public sealed class ToolsModuleEntry : IPropertyToolsModule, IAutoSizeCapable
     // The dialogs stay non-modal so that the user can pick in the assembly while they are open; one at a time.
     private void ShowDialog(Func<AssemblyDocument, Form> createDialog)
     {
-        if (m_openDialog is { IsDisposed: false })
+        if (_openDialog is { IsDisposed: false })
         {
-            m_openDialog.Activate();
+            _openDialog.Activate();
             return;
         }
 
-        if (m_host.InventorApp.ActiveDocument is not AssemblyDocument assembly)
+        if (_host.InventorApp.ActiveDocument is not AssemblyDocument assembly)
         {
             return;
         }
 
-        m_openDialog = createDialog(assembly);
-        m_openDialog.FormClosed += (sender, e) => ((Form)sender).Dispose();
-        m_openDialog.Show();
+        _openDialog = createDialog(assembly);
+        _openDialog.FormClosed += (sender, e) => ((Form)sender).Dispose();
+        _openDialog.Show();
     }
 
     private void OnDocumentSaving(object sender, DocumentSavingEventArgs e)
@@ -135,13 +135,13 @@ public sealed class ToolsModuleEntry : IPropertyToolsModule, IAutoSizeCapable
         }
     }
 
-    private void Log(string message) => m_host.Log(message);
+    private void Log(string message) => _host.Log(message);
 
     /// <summary>The Tools tab of the configuration dialog: the settings, edited on a copy that OK or Apply saves.</summary>
     private sealed class SettingsPage : UserControl, IModuleSettingsPage
     {
-        private readonly ToolsModuleEntry m_module;
-        private readonly ToolsModuleConfiguration m_edited;
+        private readonly ToolsModuleEntry _module;
+        private readonly ToolsModuleConfiguration _edited;
 
         static SettingsPage()
         {
@@ -153,17 +153,17 @@ public sealed class ToolsModuleEntry : IPropertyToolsModule, IAutoSizeCapable
 
         internal SettingsPage(ToolsModuleEntry module)
         {
-            m_module = module;
+            _module = module;
             using (var copy = new MemoryStream())
             {
-                s_serializer.Serialize(copy, module.Configuration);
+                _serializer.Serialize(copy, module.Configuration);
                 copy.Position = 0;
-                m_edited = (ToolsModuleConfiguration)s_serializer.Deserialize(copy);
+                _edited = (ToolsModuleConfiguration)_serializer.Deserialize(copy);
             }
 
-            Controls.Add(new PropertyGrid { Dock = DockStyle.Fill, SelectedObject = m_edited, ToolbarVisible = false });
+            Controls.Add(new PropertyGrid { Dock = DockStyle.Fill, SelectedObject = _edited, ToolbarVisible = false });
         }
 
-        public void Save() => m_module.SaveConfiguration(m_edited);
+        public void Save() => _module.SaveConfiguration(_edited);
     }
 }

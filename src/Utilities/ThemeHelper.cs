@@ -92,7 +92,7 @@ namespace PropertyTools.Utilities
 
         internal static bool IsDialogDarkMode()
         {
-            return UsesDarkColors(s_inventorApp);
+            return UsesDarkColors(s_inventorApp ?? AddInServer.InventorApp);
         }
 
         internal static DialogColors GetDialogColors()

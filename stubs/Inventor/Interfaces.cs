@@ -670,9 +670,7 @@ namespace Inventor
 
     public enum DrawingViewStyleEnum
     {
-        kHiddenLineDrawingViewStyle = 32257,
-        kHiddenLineRemovedDrawingViewStyle = 32258,
-        kShadedDrawingViewStyle = 32259
+        kHiddenLineRemovedDrawingViewStyle = 32258
     }
 
     public enum CustomPropertyTypeEnum
@@ -701,7 +699,6 @@ namespace Inventor
 
     public enum DocumentTypeEnum
     {
-        kUnknownDocumentObject = 12289,
         kPartDocumentObject = 12290,
         kAssemblyDocumentObject = 12291,
         kDrawingDocumentObject = 12292,
@@ -713,14 +710,11 @@ namespace Inventor
     {
         kBefore = 18689,
         kAfter = 18690,
-        kAbort = 18691,
     }
 
     public enum HandlingCodeEnum
     {
         kEventNotHandled = 19457,
-        kEventHandled = 19458,
-        kEventCanceled = 19459,
     }
 
     public enum CommandTypesEnum
@@ -738,12 +732,10 @@ namespace Inventor
     public enum EnvironmentStateEnum
     {
         kActivateEnvironmentState = 1,
-        kTerminateEnvironmentState = 2,
     }
 
     public enum DockingStateEnum
     {
-        kFloat = 1,
         kDockRight = 2,
     }
 
@@ -790,6 +782,5 @@ namespace Inventor
 
     public enum SolutionNatureEnum
     {
-        kUnknownSolution = 0,
     }
 }

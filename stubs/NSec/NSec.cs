@@ -14,9 +14,9 @@ namespace NSec.Cryptography
     {
         public static Ed25519 Ed25519 { get; } = new Ed25519();
 
-        public abstract int PublicKeySize { get; }
+        internal abstract int PublicKeySize { get; }
 
-        public abstract int SignatureSize { get; }
+        internal abstract int SignatureSize { get; }
 
         public bool Verify(PublicKey publicKey, byte[] data, byte[] signature)
         {
@@ -34,9 +34,9 @@ namespace NSec.Cryptography
         {
         }
 
-        public override int PublicKeySize => Ed25519PublicKeyParameters.KeySize;
+        internal override int PublicKeySize => Ed25519PublicKeyParameters.KeySize;
 
-        public override int SignatureSize => Ed25519PublicKeyParameters.KeySize * 2;
+        internal override int SignatureSize => Ed25519PublicKeyParameters.KeySize * 2;
 
         private protected override bool VerifyCore(byte[] publicKey, byte[] data, byte[] signature)
         {
@@ -55,7 +55,7 @@ namespace NSec.Cryptography
             Bytes = bytes;
         }
 
-        public SignatureAlgorithm Algorithm { get; }
+        internal SignatureAlgorithm Algorithm { get; }
 
         internal byte[] Bytes { get; }
 

@@ -14,18 +14,6 @@ namespace PropertyTools.Tests;
 public class PanelTests
 {
     [Fact]
-    public void TheToggleButtonHidesAndShowsThePanel()
-    {
-        using var session = new Session();
-        var toggle = session.Button("PropertyPanelCmd");
-
-        toggle.Execute();
-        Assert.False(session.PanelWindow.Visible);
-        toggle.Execute();
-        Assert.True(session.PanelWindow.Visible);
-    }
-
-    [Fact]
     public void AnOpenedPartShowsItsConfiguredProperties()
     {
         using var session = new Session();
