@@ -843,6 +843,16 @@ namespace PropertyTools.UI
             return true;
         }
 
+        // Which documents have a special property, as the reading above finds it, without reading its value:
+        // the mass and the BOM structure parts and assemblies, the material parts.
+        private static bool SpecialPropertyExists(Document document, int specialId) => specialId switch
+        {
+            SpecialPropertyCatalog.MassPropertyId => MassDisplayFormatter.IsSupportedMassDocument(document),
+            SpecialPropertyCatalog.BomStructurePropertyId => document is PartDocument or AssemblyDocument,
+            SpecialPropertyCatalog.MaterialSelectorPropertyId => document is PartDocument,
+            _ => false
+        };
+
         private string ReadMassDisplay(Document document)
         {
             if (!MassDisplayFormatter.IsSupportedMassDocument(document))
@@ -1062,7 +1072,7 @@ namespace PropertyTools.UI
             }
 
             // A special property the document does not have (a drawing's mass or BOM structure) is not shown.
-            if (TryReadSpecialPropertyValue(document, definition, out _, out _, out bool exists, out _, true) && !exists)
+            if (SpecialPropertyCatalog.TryGet(definition.Name, out var special) && !SpecialPropertyExists(document, special.Id))
             {
                 return false;
             }
