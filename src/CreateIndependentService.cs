@@ -475,10 +475,11 @@ namespace ToolsModule
                 in assemblyDocument.ComponentDefinition.Occurrences)
             {
                 if (ReferenceEquals(firstLevelOccurrence, occurrence) ||
+                    (occurrence.ParentOccurrence is null &&
                     string.Equals(
                         firstLevelOccurrence.Name,
                         occurrence.Name,
-                        StringComparison.Ordinal))
+                        StringComparison.Ordinal)))
                 {
                     return true;
                 }

@@ -263,7 +263,7 @@ internal static class ReplaceWithSelectedService
         foreach (ComponentOccurrence candidate in assemblyDocument.ComponentDefinition.Occurrences)
         {
             if (ReferenceEquals(candidate, occurrence) ||
-                string.Equals(candidate.Name, occurrence.Name, StringComparison.Ordinal))
+                (occurrence.ParentOccurrence is null && string.Equals(candidate.Name, occurrence.Name, StringComparison.Ordinal)))
             {
                 return true;
             }

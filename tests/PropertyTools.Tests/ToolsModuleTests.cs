@@ -112,6 +112,23 @@ public class ToolsModuleTests
         Assert.Same(block, Occurrences(assembly).Single().ReferencedDocument);
     }
 
+    [Fact]
+    public void CreateIndependentLeavesOutASelectedSubComponentNamedAsAFirstLevelOne()
+    {
+        using var session = new Session();
+        session.LoadModule("Tools");
+        StandInPartDocument block = session.Part("Block");
+        StandInAssemblyDocument sub = session.Assembly("Sub", block);
+        StandInAssemblyDocument assembly = session.Assembly("Frame", block);
+        assembly.ComponentDefinition.Occurrences.Add(sub, 20);
+        var nested = (StandInOccurrence)Occurrences(assembly)[1].SubOccurrences[1];
+        assembly.SelectSet.Select(nested);
+
+        Form dialog = Open(session, "Tools:CreateIndependent", "CreateIndependentDialog");
+
+        Assert.Equal((nested.Name, ""), (Occurrences(assembly)[0].Name, Named(dialog, "Original file").Text));
+    }
+
     [Theory]
     [InlineData("Off", false, false)]
     [InlineData("OnDirtySaveOnly", true, false)]
