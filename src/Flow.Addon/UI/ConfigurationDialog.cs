@@ -370,8 +370,7 @@ internal sealed partial class ConfigurationDialog : Form
             foreach (var candidate in allItems)
             {
                 if (!candidate.IsCategory ||
-                    (selectedItem is not null && candidate.Id == selectedItem.Id) ||
-                    WouldCreateCategoryCycle(selectedItem, candidate.Id))
+                    m_listValuesListBox.SelectedItems.OfType<PropertyPanelListItemDefinition>().Any(item => WouldCreateCategoryCycle(item, candidate.Id)))
                 {
                     continue;
                 }
