@@ -198,7 +198,8 @@ namespace PropertyTools.UI
                     a.ListOnly != b.ListOnly ||
                     a.AllowBlank != b.AllowBlank ||
                     a.SortOrder != b.SortOrder ||
-                    a.Values.Count != b.Values.Count)
+                    a.Values.Count != b.Values.Count ||
+                    a.Items.Count != b.Items.Count)
                 {
                     return false;
                 }
@@ -208,6 +209,20 @@ namespace PropertyTools.UI
                         if (!string.Equals(a.Values[j], b.Values[j], StringComparison.Ordinal))
                             return false;
                     }
+
+                for (var j = 0; j < a.Items.Count; j++)
+                {
+                    var leftItem = a.Items[j];
+                    var rightItem = b.Items[j];
+                    if (leftItem == null || rightItem == null ||
+                        leftItem.Id != rightItem.Id ||
+                        !string.Equals(leftItem.Value, rightItem.Value, StringComparison.Ordinal) ||
+                        leftItem.IsCategory != rightItem.IsCategory ||
+                        leftItem.ParentCategoryId != rightItem.ParentCategoryId)
+                    {
+                        return false;
+                    }
+                }
                 }
 
             return true;
