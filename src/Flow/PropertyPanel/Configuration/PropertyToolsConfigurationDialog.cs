@@ -270,16 +270,26 @@ namespace PropertyTools.UI
         // drops it from every document category group.
         private void CleanUpOrphanReferences(int deletedPropertyId, string deletedPropertyName)
         {
+            var nameStillUsed = false;
+            foreach (var remaining in m_propertyDefinitions)
+            {
+                if (string.Equals(remaining.Name, deletedPropertyName, StringComparison.OrdinalIgnoreCase))
+                {
+                    nameStillUsed = true;
+                    break;
+                }
+            }
+
             foreach (var definition in m_propertyDefinitions)
             {
                 if (definition.LinkedListPropertyId == deletedPropertyId)
                     definition.LinkedListPropertyId = null;
-                if (string.Equals(definition.LinkedListPropertyName, deletedPropertyName, StringComparison.OrdinalIgnoreCase))
+                if (!nameStillUsed && string.Equals(definition.LinkedListPropertyName, deletedPropertyName, StringComparison.OrdinalIgnoreCase))
                     definition.LinkedListPropertyName = string.Empty;
 
                 if (definition.HideIfPropertyId == deletedPropertyId)
                     definition.HideIfPropertyId = null;
-                if (string.Equals(definition.HideIfPropertyName, deletedPropertyName, StringComparison.OrdinalIgnoreCase))
+                if (!nameStillUsed && string.Equals(definition.HideIfPropertyName, deletedPropertyName, StringComparison.OrdinalIgnoreCase))
                     definition.HideIfPropertyName = string.Empty;
             }
 
@@ -296,6 +306,11 @@ namespace PropertyTools.UI
                     references.Add("List property \"" + definition.DisplayName + "\" (linked list source)");
                 else if (string.Equals(definition.LinkedListPropertyName, deletedPropertyName, StringComparison.OrdinalIgnoreCase))
                     references.Add("List property \"" + definition.DisplayName + "\" (linked list source by name)");
+
+                if (definition.HideIfPropertyId == deletedPropertyId)
+                    references.Add("Property \"" + definition.DisplayName + "\" (hide rule source)");
+                else if (string.Equals(definition.HideIfPropertyName, deletedPropertyName, StringComparison.OrdinalIgnoreCase))
+                    references.Add("Property \"" + definition.DisplayName + "\" (hide rule source by name)");
             }
 
             IReadOnlyList<string> groups = m_docCategoryControl.GetGroupsContainingProperty(deletedPropertyId);
