@@ -81,6 +81,27 @@ public class HoverTests
     }
 
     [Fact]
+    public void HoverAndThicknessAnswerForTheFrontBlockOfTwoStackedBlocks()
+    {
+        using var session = new Session(licensed: true);
+        StandInPartDocument upper = session.Part("Upper", 10, 5, 3, properties: ("Part Number", "UP-1"));
+        StandInAssemblyDocument assembly = session.Assembly(null, session.Part("Lower", properties: ("Part Number", "LOW-1")));
+        assembly.ComponentDefinition.Occurrences.Add(upper, 0, 0, 5);
+        StandInView view = session.App.ActiveView;
+
+        session.Button("HoverCmd").Execute();
+        session.App.CommandManager.ActiveInteraction.MouseEvents.RaiseMouseMove(view, 50, view.HeightPixels - 25);
+        string hovered = Application.OpenForms.OfType<ThemedTooltipForm>().Single(f => f.Visible).Text;
+        session.App.CommandManager.StopActiveCommand();
+        session.Button("ThicknessCmd").Execute();
+        session.App.CommandManager.ActiveInteraction.MouseEvents.RaiseMouseMove(view, 50, view.HeightPixels - 25);
+        string measured = Application.OpenForms.OfType<ThemedTooltipForm>().Single(f => f.Visible).Text;
+
+        Assert.Contains("Part Number: UP-1", hovered);
+        Assert.Contains("Thickness: " + 30.ToString("F3") + " mm", measured);
+    }
+
+    [Fact]
     public void HoverSwitchedOffEndsItsInteractionAndSwitchedOnAgainShowsTooltipsUntilEsc()
     {
         using var session = new Session(licensed: true);

@@ -563,7 +563,7 @@ internal sealed partial class ThicknessButton : HoverTooltipBase
                 if (points[j] is not Point pt)
                     continue;
 
-                double d = pt.DistanceTo(modelPos);
+                double d = pt.DistanceTo(rayOrigin);
                 if (d < closestDistTf)
                 {
                     closestDistTf = d;

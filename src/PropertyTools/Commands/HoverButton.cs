@@ -716,7 +716,7 @@ namespace PropertyTools.Commands
                     if (document == null || point == null)
                         continue;
 
-                    double distance = point.DistanceTo(modelPosition);
+                    double distance = point.DistanceTo(rayOrigin);
                     if (distance < bestDistance)
                     {
                         bestDistance = distance;
