@@ -123,6 +123,23 @@ public class DialogTests
     }
 
     [Fact]
+    public void TheAboutDialogOpensWithoutTheBrandedLogoWhenItIsNoImage()
+    {
+        string logo = Path.Combine(Path.GetTempPath(), "flow-logo.png");
+        File.WriteAllText(logo, "not an image");
+        using var session = new Session(beforeStart: () => File.WriteAllText(Path.Combine(AddInFolder.Path, "Flow_Brand.xml"), $"<FlowBrand><Logo>{logo}</Logo></FlowBrand>"));
+        bool shown = false;
+
+        Session.WithDialog<AboutDialog>(() => session.Button("AboutCmd").Execute(), about =>
+        {
+            shown = about.Visible;
+            about.Close();
+        });
+
+        Assert.True(shown);
+    }
+
+    [Fact]
     public void TheDonationButtonOpensTheDonationDialog()
     {
         using var session = new Session();

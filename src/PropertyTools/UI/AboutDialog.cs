@@ -215,7 +215,7 @@ internal sealed class AboutDialog : Form
         var brandingPath = FlowBrandingStore.ResolveToAbsolutePath(isDarkMode ? branding.LogoDarkPath : branding.LogoLightPath);
         if (!string.IsNullOrWhiteSpace(brandingPath))
         {
-            return LoadAndCropLogo(brandingPath);
+            return TryLoadConfiguredLogo(brandingPath);
         }
 
         return null;
