@@ -182,23 +182,33 @@ public class PanelTests
     }
 
     [Fact]
-    public void TheExpressionPickerInsertsAPropertyReferenceThatTheApplyEvaluates()
+    public void TheExpressionPickerInsertsAPropertyReferenceThatTheApplyEvaluatesAndAClearedFormulaKeepsItsValue()
     {
         using var session = new Session();
         StandInPartDocument part = session.Part("Block", properties: new (string, object)[] { ("Part Number", "P-7"), ("Author", "Ada") });
         ((StandInProperty)part.PropertySets.FindProperty("Description")).Expression = "=<Part Number>-";
         session.Click("Update");
-        Label label = All<Label>(session).First(l => l.Text == "Description" && l.Visible);
-        typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-            .Invoke(label.Controls.OfType<PictureBox>().First(), new object[] { EventArgs.Empty });
-
-        ExpressionPickerDialog picker = System.Windows.Forms.Application.OpenForms.OfType<ExpressionPickerDialog>().Single();
+        ExpressionPickerDialog picker = ShowFormula(session, "Description");
         ListBox standard = Session.All<ListBox>(picker).First();
         standard.SelectedItem = standard.Items.Cast<ExpressionPickerDialog.PropertyEntry>().First(entry => entry.Name == "Author");
         Session.All<Button>(picker).First(b => b.Text == "Insert").PerformClick();
         session.Click("Apply");
+        string evaluated = (string)part.PropertySets.FindProperty("Description").Value;
 
-        Assert.Equal("P-7-Ada", part.PropertySets.FindProperty("Description").Value);
+        ShowFormula(session, "Description").Close();
+        session.EditorFor("Description").Text = string.Empty;
+        session.Click("Apply");
+
+        Assert.Equal(("P-7-Ada", "P-7-Ada", ""), (evaluated, part.PropertySets.FindProperty("Description").Value, ((StandInProperty)part.PropertySets.FindProperty("Description")).Expression));
+    }
+
+    /// <summary>Clicks the formula sign of a row, which shows its formula and opens the picker.</summary>
+    private static ExpressionPickerDialog ShowFormula(Session session, string displayName)
+    {
+        Label label = All<Label>(session).First(l => l.Text == displayName && l.Visible);
+        typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+            .Invoke(label.Controls.OfType<PictureBox>().First(), new object[] { EventArgs.Empty });
+        return System.Windows.Forms.Application.OpenForms.OfType<ExpressionPickerDialog>().Single(f => f.Visible);
     }
 
     private static System.Collections.Generic.IEnumerable<T> All<T>(Session session) where T : Control => Session.All<T>(session.Panel);

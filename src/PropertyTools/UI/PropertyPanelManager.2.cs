@@ -145,7 +145,8 @@ namespace PropertyTools.UI
             var loadedExpression = loadedProperty.ExpressionText ?? string.Empty;
             var currentExpression = currentProperty.ExpressionText ?? string.Empty;
 
-            if (!string.Equals(loadedExpression, currentExpression, StringComparison.Ordinal))
+            if (!string.Equals(loadedExpression, currentExpression, StringComparison.Ordinal)
+                && !string.IsNullOrWhiteSpace(currentExpression))
             {
                 if (virtualDefinition != null)
                 {
@@ -158,7 +159,8 @@ namespace PropertyTools.UI
                 return;
             }
 
-            if (string.Equals(loadedText, currentText, StringComparison.Ordinal))
+            if (string.Equals(loadedText, currentText, StringComparison.Ordinal)
+                && string.Equals(loadedExpression, currentExpression, StringComparison.Ordinal))
             {
                 return;
             }
