@@ -15,7 +15,7 @@ internal static class AddInFolder
 
     internal static void Reset()
     {
-        foreach (string name in new[] { "Flow_Global.xml", "Flow_Brand.xml" })
+        foreach (string name in new[] { "Flow_Global.xml", "Flow_Brand.xml", "Property-tools.xml" })
         {
             File.Delete(System.IO.Path.Combine(Path, name));
         }

@@ -87,6 +87,17 @@ public class ConfigurationStoreTests
     }
 
     [Fact]
+    public void ALegacyFileIsMovedIntoTheConfigurationFolderAndItsTabNameCanBeSetBackToTheDefault()
+    {
+        File.WriteAllText(Path.Combine(AddInFolder.Path, "Property-tools.xml"), "<PropertyTools><Ribbon><TabName>Shop</TabName></Ribbon><PropertyPanel><Title>Shop panel</Title></PropertyPanel></PropertyTools>");
+
+        PropertyToolsConfigurationData legacy = PropertyToolsConfigurationStore.Load();
+        Session.Configure();
+
+        Assert.Equal(("Shop panel", "Shop", "Flow"), (legacy.PropertyPanelTitle, legacy.RibbonTabName, PropertyToolsConfigurationStore.Load().RibbonTabName));
+    }
+
+    [Fact]
     public void ABrokenConfigurationFileGivesTheDefaults()
     {
         string folder = Path.Combine(AddInFolder.Path, "Config");

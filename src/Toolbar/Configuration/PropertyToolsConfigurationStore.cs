@@ -158,6 +158,7 @@ internal static class PropertyToolsConfigurationStore
 
         SetPropertyPanelTitle(savedConfigurationDocument, propertyPanelTitle.Trim());
         FlowBrandingStore.SaveRibbonTabName(ribbonTabName.Trim());
+        SetRibbonTabName(savedConfigurationDocument, ribbonTabName.Trim());
         SetAboutDialogLogoPath(savedConfigurationDocument, NormalizeLogoPath(aboutDialogLogoPath?.Trim(), resolvedConfigurationFolderPath));
         SetAppearanceColor(savedConfigurationDocument, "Other", otherColor);
         SetAppearanceColor(savedConfigurationDocument, "Assembly", assemblyColor);
@@ -399,6 +400,7 @@ internal static class PropertyToolsConfigurationStore
             return;
         }
 
+        Directory.CreateDirectory(Path.GetDirectoryName(configurationFilePath)!);
         File.Move(legacyConfigurationFilePath, configurationFilePath);
     }
 
