@@ -509,7 +509,7 @@ namespace ToolsModule.UI
             }
 
             string originalPath = CreateIndependentService.GetOccurrenceFileName(_occurrence);
-            string newPath = _useVaultNumberingCheckBox.Checked
+            string newPath = _useVaultNumberingCheckBox.Checked && _newFileNameTextBox.Text == "******"
                 ? CreateIndependentService.ResolveVaultNumberedFilePath(_invApp, originalPath, _newFolderTextBox.Text, this.GetSelectedVaultSchemeId(), _log)
                 : CreateIndependentService.BuildNewFilePath(originalPath, _newFolderTextBox.Text, _newFileNameTextBox.Text);
             if (string.IsNullOrWhiteSpace(newPath))
