@@ -85,10 +85,10 @@ internal static class AutoSizeService
         } && IsAvailable(document, options) && IsActivated(document, options);
     }
 
-    // The size in centimetres along the part's axes, or along the oriented minimum box's directions.
+    // The size in centimetres along the part's axes, or along the oriented minimum box's directions for a single-body part.
     private static double[] MeasureSize(PartComponentDefinition definition, bool oriented)
     {
-        if (oriented)
+        if (oriented && definition.SurfaceBodies.Count == 1)
         {
             OrientedBox box = definition.SurfaceBodies[1].OrientedMinimumRangeBox;
             return new[] { box.DirectionOne.Length, box.DirectionTwo.Length, box.DirectionThree.Length };
