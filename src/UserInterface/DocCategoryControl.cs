@@ -991,6 +991,8 @@ namespace PropertyTools.UI
             {
                 m_groupNameTextBox.Text = m_editingGroup.Name;
                 m_groupCollapsedByDefaultCheckBox.Checked = m_editingGroup.CollapsedByDefault;
+                m_groupEditorDirty = false;
+                UpdateGroupEditorButtonState();
                 RefreshGroupPropertyList();
                 RefreshGroupPropertyCombo();
                 UpdateGroupPropertyButtonState();
@@ -1638,7 +1640,9 @@ namespace PropertyTools.UI
             }
 
             m_categoryNameTextBox.Enabled = true;
+            var wasDirty = m_categoryEditorDirty;
             m_categoryNameTextBox.Text = m_editingCategory.Name;
+            m_categoryEditorDirty = wasDirty;
             m_addRuleButton.Enabled = true;
             m_testRuleButton.Enabled = InventorApp?.ActiveDocument != null;
             m_categoryGroupComboBox.Enabled = true;
