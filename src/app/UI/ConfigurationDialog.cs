@@ -298,6 +298,10 @@ namespace PropertyTools.UI
             m_propertyListComboBox.SelectedIndex = 0;
             m_linkedListPropertyTextBox.Text = string.Empty;
             m_linkedListMappingsListView.Items.Clear();
+            m_hideIfPropertyNameTextBox.Text = string.Empty;
+            m_hideIfOperatorComboBox.SelectedIndex = 0;
+            m_hideIfValueTextBox.Text = string.Empty;
+            m_propertyTooltipTextBox.Text = string.Empty;
 
             PropertyTypeOrReadOnly_Changed(this, EventArgs.Empty);
             UpdatePropertyListButtonState();
