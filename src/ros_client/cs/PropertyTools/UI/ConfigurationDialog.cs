@@ -84,6 +84,33 @@ namespace PropertyTools.UI
 				}
 			}
 
+			bool useLinkedLists = m_propertyListComboBox.Enabled && IsLinkedListsSelected();
+			string linkedListPropertyName = m_linkedListPropertyTextBox.Text.Trim();
+			List<PropertyPanelLinkedListMapping> linkedListMappings = GetLinkedListMappingsFromListView();
+			if (useLinkedLists)
+			{
+				if (string.IsNullOrWhiteSpace(linkedListPropertyName))
+				{
+					MessageBox.Show(this, "Please enter a value for \"Linked list based on iProperty\".", "Flow", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+					m_linkedListPropertyTextBox.Focus();
+					return false;
+				}
+
+				if (linkedListMappings.Count == 0)
+				{
+					MessageBox.Show(this, "Please add at least one Property Value / List mapping for the linked list.", "Flow", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+					m_addLinkedListMappingButton.Focus();
+					return false;
+				}
+
+				if (linkedListMappings.Any(m => m.ListId.HasValue == false))
+				{
+					MessageBox.Show(this, "One or more linked list mappings have no list assigned. Please assign a list to every mapping.", "Flow", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+					m_addLinkedListMappingButton.Focus();
+					return false;
+				}
+			}
+
 			PropertyPanelPropertyDefinition target = null;
 			if (m_selectedPropertyId.HasValue)
 			{
@@ -129,31 +156,8 @@ namespace PropertyTools.UI
 				? (m_hideIfSubTypeValueComboBox.SelectedItem?.ToString() ?? "Sheet metal")
 				: m_hideIfValueTextBox.Text.Trim();
 			target.Tooltip = m_propertyTooltipTextBox.Text.Trim();
-			if (m_propertyListComboBox.Enabled && IsLinkedListsSelected())
+			if (useLinkedLists)
 			{
-				string linkedListPropertyName = m_linkedListPropertyTextBox.Text.Trim();
-				if (string.IsNullOrWhiteSpace(linkedListPropertyName))
-				{
-					MessageBox.Show(this, "Please enter a value for \"Linked list based on iProperty\".", "Flow", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-					m_linkedListPropertyTextBox.Focus();
-					return false;
-				}
-
-				List<PropertyPanelLinkedListMapping> linkedListMappings = GetLinkedListMappingsFromListView();
-				if (linkedListMappings.Count == 0)
-				{
-					MessageBox.Show(this, "Please add at least one Property Value / List mapping for the linked list.", "Flow", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-					m_addLinkedListMappingButton.Focus();
-					return false;
-				}
-
-				if (linkedListMappings.Any(m => m.ListId.HasValue == false))
-				{
-					MessageBox.Show(this, "One or more linked list mappings have no list assigned. Please assign a list to every mapping.", "Flow", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-					m_addLinkedListMappingButton.Focus();
-					return false;
-				}
-
 				target.UseLinkedLists = true;
 				target.LinkedListPropertyName = linkedListPropertyName;
 				target.LinkedListMappings = linkedListMappings;
