@@ -178,6 +178,8 @@ internal sealed partial class PropertyPanelControl : UserControl
                 editorCell = CreateComboEditorHost(treeDropDown);
                 var row = new ConfiguredPropertyRow(property, rowIndex, label, expressionIndicator, editorCell, editorControl, textBox, checkBox, comboBox, massValueLabel, massUpdateButton, materialLibraryComboBox, materialComboBox, treeDropDown);
                 row.NotInListIndicator = notInListIndicator;
+                row.TypeConflictIndicator = typeConflictIndicator;
+                row.MandatoryBadge = mandatoryBadge;
                 return row;
             }
             comboBox = CreateComboBox();
