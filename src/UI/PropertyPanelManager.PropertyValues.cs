@@ -294,12 +294,6 @@ namespace PropertyTools.UI
                 return;
             }
 
-            if (string.IsNullOrWhiteSpace(expressionText))
-            {
-                WriteConfiguredPropertyValue(document, propertyValue, string.Empty);
-                return;
-            }
-
             if (SpecialPropertyCatalog.Contains(propertyValue.Name))
             {
                 return;
