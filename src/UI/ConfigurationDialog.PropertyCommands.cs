@@ -270,15 +270,7 @@ namespace PropertyTools.UI
         // drops it from every document category group.
         private void CleanUpOrphanReferences(int deletedPropertyId, string deletedPropertyName)
         {
-            var nameStillUsed = false;
-            foreach (var remaining in m_propertyDefinitions)
-            {
-                if (string.Equals(remaining.Name, deletedPropertyName, StringComparison.OrdinalIgnoreCase))
-                {
-                    nameStillUsed = true;
-                    break;
-                }
-            }
+            var nameStillUsed = m_propertyDefinitions.Any(remaining => string.Equals(remaining.Name, deletedPropertyName, StringComparison.OrdinalIgnoreCase));
 
             foreach (var definition in m_propertyDefinitions)
             {
