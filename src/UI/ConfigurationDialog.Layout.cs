@@ -1468,8 +1468,8 @@ namespace PropertyTools.UI
             buttonContainer.Controls.Add(buttons);
             root.Dock = DockStyle.Fill;
 
-            Controls.Add(buttonContainer);
             Controls.Add(root);
+            Controls.Add(buttonContainer);
             AcceptButton = m_okButton;
             CancelButton = m_cancelButton;
         }

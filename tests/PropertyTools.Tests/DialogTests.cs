@@ -25,6 +25,8 @@ public class DialogTests
 
         Session.WithDialog<ConfigurationDialog>(() => session.Button("ConfigurationCmd").Execute(), dialog =>
         {
+            Control buttonStrip = Session.All<Button>(dialog).First(b => b.Text == "OK").Parent.Parent;
+            Assert.True(dialog.Controls.OfType<TableLayoutPanel>().Single().Bottom <= buttonStrip.Top);
             Press(dialog, "Lists");
             ListBox lists = Session.All<ListBox>(dialog).First(l => l.Visible && l.Items.Count > 0 && l.GetItemText(l.Items[0]) == "Finish");
             lists.SelectedIndex = 0;
